@@ -1,0 +1,3 @@
+namespace Pritanor {
+    public enum DamageSchool { Steel, Piercing, Magic, Siege }
+}

@@ -1,0 +1,3 @@
+namespace Pritanor {
+    public enum DefenseClass { Unarmored, Armored, Warded }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace Pritanor {
+    /// <summary>One garrison site: unlocked by wave, built, defended, upgraded (level 0..2) or fallen.</summary>
+    [Serializable]
+    public sealed class ForwardOutpostState {
+        public int Id;
+        public string Name;
+        public int UnlockWave;
+        public bool Built, Destroyed;
+        public float Health, MaxHealth;
+        public int UpgradeLevel;
+    }
+}

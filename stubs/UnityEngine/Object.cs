@@ -29,6 +29,8 @@ namespace UnityEngine {
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
+        /// <summary>Runs once the component is on its GameObject, before Awake.</summary>
+        internal virtual void OnAdded() { }
         internal override void OnDestroyed() {
             if (destroyed) return;
             if (this is Behaviour behaviour && gameObject.activeInHierarchy && behaviour.enabled) StandInEngine.Send(this, "OnDisable");
@@ -80,11 +82,21 @@ namespace UnityEngine {
             var component = (T)Activator.CreateInstance(typeof(T), true);
             component.gameObject = this; component.name = name;
             components.Add(component);
+            component.OnAdded();
             if (component is MonoBehaviour) {
                 StandInEngine.Send(component, "Awake");
                 if (activeInHierarchy && !component.destroyed) StandInEngine.Send(component, "OnEnable");
             }
             return component;
+        }
+
+        /// <summary>Only the cube is used: a unit cube mesh, a renderer and a unit box collider.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type) {
+            var go = new GameObject("Cube");
+            go.AddComponent<MeshFilter>().sharedMesh = Mesh.UnitCube();
+            go.AddComponent<MeshRenderer>();
+            go.AddComponent<BoxCollider>();
+            return go;
         }
 
         public T GetComponent<T>() {

@@ -18,6 +18,7 @@ namespace UnityEngine {
             foreach (GameObject go in objects.ToArray()) Object.DestroyImmediate(go);
             objects.Clear();
             Time.Reset();
+            Graphics.StandInReset();
             context = new MainThreadContext();
             SynchronizationContext.SetSynchronizationContext(context);
         }

@@ -168,13 +168,13 @@ namespace Pritanor
         {
             t = Mathf.Clamp01(t);
             // Arc height depends on kind. An archer shot over 10 units rises 1.2, and one over 4
-            // units is clamped up to 0.75. A BlightHurler shot over 20 units rises 3.8. Wyrmling
-            // is fixed at 1.1 and every other kind at 0.25.
+            // units is clamped up to 0.75. A BlightHurler shot over 20 units rises 3.8. An Orc's
+            // thrown axe is fixed at 1.1 and every other kind at 0.25.
             float height = kind == EnemyKind.SkeletonArcher
                 ? Mathf.Clamp(Vector3.Distance(e.From, e.To) * 0.12f, 0.75f, 3f)
                 : kind == EnemyKind.BlightHurler
                     ? Mathf.Clamp(Vector3.Distance(e.From, e.To) * 0.19f, 3f, 7f)
-                    : (kind == EnemyKind.Wyrmling ? 1.1f : 0.25f);
+                    : (kind == EnemyKind.Orc ? 1.1f : 0.25f);
             // Sin(πt) is zero at both ends, so the projectile leaves exactly from From and lands
             // exactly on To.
             return Vector3.Lerp(e.From, e.To, t) +
@@ -202,7 +202,7 @@ namespace Pritanor
             Vector3 along = e.To - e.From;
             Quaternion aim = along.sqrMagnitude > 0.001f
                 ? Quaternion.LookRotation(along) : Quaternion.identity;
-            if (kind == EnemyKind.Wyrmling)
+            if (kind == EnemyKind.Orc)
             {
                 // Three full turns (1080°) over the flight.
                 Quaternion spin = aim * Quaternion.Euler(t * 1080, 0, -12);
@@ -245,7 +245,7 @@ namespace Pritanor
             if (t < 0.16f)
             {
                 for (int burst = 0; burst < 5; burst++)
-                    Particle(kind == EnemyKind.Wyrmling ? 7 : 9,
+                    Particle(kind == EnemyKind.Orc ? 7 : 9,
                         e.From + Vector3.up * burst * 0.08f,
                         Vector3.one * 0.15f * (1 - t / 0.16f));
             }

@@ -137,8 +137,8 @@ namespace Pritanor
                 return;
             }
             // Any source outside 0..FriendlyCount that is not handled above falls back to the
-            // Archer look.
-            UnitKind kind=source>=0&&source<FriendlyCount?(UnitKind)source:UnitKind.Archer;
+            // Ranger look.
+            UnitKind kind=source>=0&&source<FriendlyCount?(UnitKind)source:UnitKind.Ranger;
             if(kind==UnitKind.Pikeman&&source>=0&&source<FriendlyCount){
                 Vector3 forward=effect.To-effect.From;
                 Quaternion rot=forward.sqrMagnitude>.001f?Quaternion.LookRotation(forward):Quaternion.identity;

@@ -147,7 +147,7 @@ namespace Pritanor
         {
             // This case is handled before the friendly-range test, so it always draws and reports
             // success whatever its kind.
-            if (effect.SourceKind == (int)UnitKind.Saboteur && effect.SequenceIndex == 92) { DrawGarrisonStakeImpact(effect, t); return true; }
+            if (effect.SourceKind == (int)UnitKind.Arbalest && effect.SequenceIndex == 92) { DrawGarrisonStakeImpact(effect, t); return true; }
             // Returning false tells the caller this method drew nothing for the effect.
             if (effect.SourceKind < 0 || effect.SourceKind >= FriendlyCount) return false;
             var kind = (UnitKind)effect.SourceKind;

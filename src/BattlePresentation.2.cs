@@ -501,7 +501,7 @@ namespace Pritanor
                 DrawWarbossActor(e, shown, elapsed, ref body, ref motion);
                 return;
             }
-            if (e.Kind == EnemyKind.GoblinShaman && e.CreaturePhase > 0)
+            if (e.Kind == EnemyKind.Charger && e.CreaturePhase > 0)
             {
                 DrawCommandChargeActor(e, shown, elapsed, ref body, ref motion);
                 return;

@@ -161,7 +161,7 @@ namespace Pritanor
                     int count = Mathf.Min(1023, all.Count - offset);
                     all.CopyTo(offset, buffer, 0, count);
                     var batch = new RenderParams(frostMaterial) { shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off, receiveShadows = false };
-                    Graphics.RenderMeshInstanced(ref batch, frostMeshes[style], 0, buffer, count);
+                    Graphics.RenderMeshInstanced(in batch, frostMeshes[style], 0, buffer, count);
                     // The triangle count is widened to long so large instance counts do not
                     // overflow int.
                     LastInstances += count; LastDrawCalls++; LastSubmittedTriangles += (long)frostMeshes[style].GetIndexCount(0) / 3L * count;
@@ -396,7 +396,7 @@ namespace Pritanor
                     if (count == 0) continue;
                     // Unlike frost, the grave parts cast and receive shadows.
                     var batch = new RenderParams(graveMaterials[rank]) { shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On, receiveShadows = true };
-                    Graphics.RenderMeshInstanced(ref batch, graveMeshes[part], 0, buffer, count);
+                    Graphics.RenderMeshInstanced(in batch, graveMeshes[part], 0, buffer, count);
                     LastDrawCalls++; LastInstances += count; LastSubmittedTriangles += (long)graveMeshes[part].GetIndexCount(0) / 3L * count;
                 }
         }

@@ -507,7 +507,7 @@ namespace Pritanor
             float fade = Mathf.Clamp01(1f - t);
             // Beam width grows with the star rank of the source, by 0.018 per star.
             float width = 0.075f + 0.018f * effect.SourceStar;
-            if (effect.SourceKind == (int)UnitKind.StormScaleHydra)
+            if (effect.SourceKind == (int)UnitKind.TempestArchon)
             {
                 if (effect.Type == 0)
                 {

@@ -257,7 +257,7 @@ namespace Pritanor
                     shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.On,
                     receiveShadows = true
                 };
-                Graphics.RenderMesh(ref fragmentParams, fragment.Mesh, 0, fragment.Matrix);
+                Graphics.RenderMesh(in fragmentParams, fragment.Mesh, 0, fragment.Matrix);
                 LastDrawCalls++;
                 LastInstances++;
                 LastSubmittedTriangles += fragment.Mesh.GetIndexCount(0) / 3;

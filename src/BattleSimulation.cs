@@ -137,7 +137,7 @@ public sealed partial class BattleSimulation {
             if (!CoopFodder(army[index].Kind)) continue;
             // Replacements cycle in blocks of five: two guards, a shaman, a hurler, then an
             // assassin. Every fourth replacement is 2★.
-            EnemyKind replacement = added % 5 < 2 ? EnemyKind.OrcGuard : added % 5 == 2 ? EnemyKind.OrcShaman : added % 5 == 3 ? EnemyKind.BlightHurler : EnemyKind.ShadowAssassin;
+            EnemyKind replacement = added % 5 < 2 ? EnemyKind.Phalanx : added % 5 == 2 ? EnemyKind.OrcShaman : added % 5 == 3 ? EnemyKind.BlightHurler : EnemyKind.ShadowAssassin;
             army[index] = new EnemySpawn(replacement, added % 4 == 3 ? 2 : 1); added++;
         }
     }
@@ -284,7 +284,7 @@ public sealed partial class BattleSimulation {
             };
             // Member ids assume fewer than ten members per squad. Attack timers are staggered so
             // that members do not fire on the same frame.
-            for (int i=0;i<members;i++) d.Members[i]=new MemberCombatState{ Id=squad.Id*10+i, Index=i, Health=hp/members, MaxHealth=hp/members, MaxMana=def.ManaCost, Mana=squad.Kind==UnitKind.OrcShaman ? def.ManaCost*.5f : 0f, AttackTimer=def.AttackInterval*i/members};
+            for (int i=0;i<members;i++) d.Members[i]=new MemberCombatState{ Id=squad.Id*10+i, Index=i, Health=hp/members, MaxHealth=hp/members, MaxMana=def.ManaCost, Mana=squad.Kind==UnitKind.ShieldInfantry ? def.ManaCost*.5f : 0f, AttackTimer=def.AttackInterval*i/members};
             UpdateMemberPositions(d); Defenders.Add(d); WaveStats(d);
         }
         RefreshFormations();

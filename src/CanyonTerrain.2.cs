@@ -132,7 +132,7 @@ namespace Pritanor {
             const float cell = 2;
             int startKey = CreatureCell(Mathf.RoundToInt(start.x / cell), Mathf.RoundToInt(start.z / cell));
             int goalKey = CreatureCell(Mathf.RoundToInt(goal.x / cell), Mathf.RoundToInt(goal.z / cell));
-            var startPoint = CreatureCellPoint(startKey), goalPoint = CreatureCellPoint(goalKey);
+            Vector3 startPoint = CreatureCellPoint(startKey), goalPoint = CreatureCellPoint(goalKey);
             // The search runs between 2 m cell centres, so the link from the real start to its
             // cell, and from the goal's cell to the real goal, must be walkable too.
             if (!CreatureGroundSegment(start, startPoint) || !CreatureGroundSegment(goalPoint, goal)) return false;

@@ -1,4 +1,5 @@
 using System;
+using UnityEngine;
 
 namespace Pritanor {
     /// <summary>One garrison site: unlocked by wave, built, defended, upgraded (level 0..2) or fallen.</summary>
@@ -6,6 +7,7 @@ namespace Pritanor {
     public sealed class ForwardOutpostState {
         public int Id;
         public string Name;
+        public Vector3 Position;
         public int UnlockWave;
         public bool Built, Destroyed;
         public float Health, MaxHealth;

@@ -1,3 +1,5 @@
+using System;
+
 namespace Pritanor {
     /// <summary>The valley's forward outposts (garrison sites 0..5) and their upgrade rules.</summary>
     public sealed class ForwardOutposts {
@@ -21,6 +23,10 @@ namespace Pritanor {
             players = players < 1 ? 1 : players > CouncilModel.MaxPlayers ? CouncilModel.MaxPlayers : players;
             return (100f + 40f * (id / 2) + 50f * level) * (0.75f + 0.25f * players);
         }
+        public void BeginWave(CanyonTerrain map, int wave, int players) { throw new NotImplementedException(); }
+        public void Tick(CouncilModel council, BattleSimulation battle, CanyonTerrain map, float dt, bool complete) { throw new NotImplementedException(); }
+        public void CompleteWave(bool success) { throw new NotImplementedException(); }
+        public static ForwardOutpostState[] Sites(CanyonTerrain map) { throw new NotImplementedException(); }
         public static string EquipmentName(int level) => level <= 0 ? "watchtower" : level == 1 ? "stake ballista" : "cannon battery";
     }
 }

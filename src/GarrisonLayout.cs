@@ -7,6 +7,7 @@ namespace Pritanor {
     /// wave 4 and the outpost steps at waves 7 and 10.
     /// </summary>
     public static class GarrisonLayout {
+        public const int SiteCount = 6;
         static readonly float[] xs = { -152f, 152f, -138f, 138f, -98f, 98f }, zs = { 56f, 59f, -22f, -22f, -175f, -175f };
         public static float X(int id) => xs[id];
         public static float Z(int id) => zs[id];

@@ -16,9 +16,20 @@ namespace Pritanor {
             new Color(1f, .72f, .2f), new Color(.25f, .6f, 1f), new Color(.3f, .85f, .45f), new Color(.68f, .4f, .95f) };
 
         public CouncilModel Council { get; private set; }
+        public CanyonTerrain Map { get; private set; }
+        public BattleSimulation Battle { get; private set; }
+        public BattlePresentation Presentation { get; private set; }
+        public CommandZonePresentation Zones { get; private set; }
+        public OnlineCoordinator Online { get; private set; }
 
         private void Awake() {
             Council = new CouncilModel();
+        }
+
+        private void Start() {
+        }
+
+        private void Update() {
         }
     }
 }

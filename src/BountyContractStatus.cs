@@ -1,0 +1,3 @@
+namespace Pritanor {
+    public enum BountyContractStatus { Inactive, Offered, Active, Completed, Failed }
+}

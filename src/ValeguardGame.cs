@@ -20,10 +20,12 @@ namespace Pritanor {
         public BattleSimulation Battle { get; private set; }
         public BattlePresentation Presentation { get; private set; }
         public CommandZonePresentation Zones { get; private set; }
+        public RelaySession Relay { get; private set; }
         public OnlineCoordinator Online { get; private set; }
 
         private void Awake() {
             Council = new CouncilModel();
+            Relay = gameObject.AddComponent<RelaySession>();
         }
 
         private void Start() {

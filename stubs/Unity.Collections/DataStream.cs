@@ -4,7 +4,7 @@ using System;
 using System.Buffers.Binary;
 
 namespace Unity.Collections {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { Temp = 2 }
 
     public struct DataStreamWriter {
         internal byte[] Buffer;

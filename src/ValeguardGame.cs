@@ -26,9 +26,17 @@ namespace Pritanor {
         private void Awake() {
             Council = new CouncilModel();
             Relay = gameObject.AddComponent<RelaySession>();
+            Map = gameObject.AddComponent<CanyonTerrain>();
+            // High above the southern end of the valley, looking north over the whole battlefield.
+            var view = new GameObject("Main Camera");
+            view.transform.SetParent(transform, false);
+            view.transform.localPosition = new Vector3(0f, 300f, -420f);
+            view.transform.localRotation = Quaternion.LookRotation(new Vector3(0f, -300f, 380f));
+            view.AddComponent<Camera>();
         }
 
         private void Start() {
+            Map.Build();
         }
 
         private void Update() {

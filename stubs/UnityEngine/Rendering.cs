@@ -33,6 +33,7 @@ namespace UnityEngine {
 
     public sealed class Texture2D : Texture {
         internal Texture2D() { }
+        public Texture2D(int width, int height) { }
     }
 
     public class Font : Object {

@@ -23,10 +23,42 @@ namespace Pritanor {
             players = players < 1 ? 1 : players > CouncilModel.MaxPlayers ? CouncilModel.MaxPlayers : players;
             return (100f + 40f * (id / 2) + 50f * level) * (0.75f + 0.25f * players);
         }
-        public void BeginWave(CanyonTerrain map, int wave, int players) { throw new NotImplementedException(); }
-        public void Tick(CouncilModel council, BattleSimulation battle, CanyonTerrain map, float dt, bool complete) { throw new NotImplementedException(); }
-        public void CompleteWave(bool success) { throw new NotImplementedException(); }
-        public static ForwardOutpostState[] Sites(CanyonTerrain map) { throw new NotImplementedException(); }
+        /// <summary>
+        /// Sites unlock with their wave and stand at full health for the party; a fallen watch is rebuilt bare. A campaign
+        /// that starts over locks them again.
+        /// </summary>
+        public void BeginWave(CanyonTerrain map, int wave, int players) {
+            foreach (ForwardOutpostState site in States) {
+                site.Position = map.GarrisonPosition(site.Id);
+                if (wave < site.UnlockWave) { site.Built = site.Destroyed = false; site.UpgradeLevel = 0; site.Health = site.MaxHealth = 0f; }
+                else if (!site.Built || site.Destroyed) { site.Built = true; site.Destroyed = false; site.MaxHealth = site.Health = HealthForSite(site.Id, players, site.UpgradeLevel); }
+            }
+            map.GunshipForecastForts = States;
+        }
+        /// <summary>
+        /// A battered site falls. At the wave's end the held sites report their pay: 3 gold and 1 XP each, 2 gold more per
+        /// upgrade level and 1 XP more when fully equipped.
+        /// </summary>
+        public void Tick(CouncilModel council, BattleSimulation battle, CanyonTerrain map, float dt, bool complete) {
+            int held = 0, gold = 0, xp = 0;
+            foreach (ForwardOutpostState site in States) {
+                if (!site.Built || site.Destroyed) continue;
+                if (site.Health <= 0f) { site.Destroyed = true; battle.EventMessage = site.Name + " has fallen!"; continue; }
+                held++; gold += 3 + 2 * site.UpgradeLevel; xp += 1 + site.UpgradeLevel / 2;
+            }
+            if (complete) council.SetForwardOutpostRewards(held, gold, Math.Min(CouncilModel.MaxOutpostXp, xp));
+        }
+        /// <summary>A fallen site loses its equipment; after a won wave the standing ones are repaired.</summary>
+        public void CompleteWave(bool success) {
+            foreach (ForwardOutpostState site in States)
+                if (site.Destroyed) site.UpgradeLevel = 0;
+                else if (success && site.Built) site.Health = site.MaxHealth;
+        }
+        public static ForwardOutpostState[] Sites(CanyonTerrain map) {
+            var sites = new ForwardOutposts().States;
+            foreach (ForwardOutpostState site in sites) site.Position = map.GarrisonPosition(site.Id);
+            return sites;
+        }
         public static string EquipmentName(int level) => level <= 0 ? "watchtower" : level == 1 ? "stake ballista" : "cannon battery";
     }
 }

@@ -1,14 +1,15 @@
 namespace Pritanor {
     /// <summary>
     /// The six garrison sites, by id, in valley coordinates. Each stands 7 m outward of its spur
-    /// (CanyonTerrain.DefineGarrisonRoutes), off the main roads: 0/1 Westwatch and Eastwatch at the
-    /// mountain-pass mouths, 2/3 Riverwatch above the river crossings, 4/5 the Ashfang and
+    /// (CanyonTerrain.DefineGarrisonRoutes), off the main roads: 0/1 Westwatch and Eastwatch on the
+    /// mountain-pass tails where they meet the roads, within reach of the backline traverse that
+    /// the wave 5 Bridgebreaker crosses between them (CanyonTerrain.BridgebreakerPath), 2/3 Riverwatch above the river crossings, 4/5 the Ashfang and
     /// Blightscar watches on the mine trails. They open in pairs with the outpost expansion at
     /// wave 4 and the outpost steps at waves 7 and 10.
     /// </summary>
     public static class GarrisonLayout {
         public const int SiteCount = 6;
-        static readonly float[] xs = { -152f, 152f, -138f, 138f, -98f, 98f }, zs = { 56f, 59f, -22f, -22f, -175f, -175f };
+        static readonly float[] xs = { -104f, 110f, -138f, 138f, -98f, 98f }, zs = { 73f, 73f, -22f, -22f, -175f, -175f };
         public static float X(int id) => xs[id];
         public static float Z(int id) => zs[id];
         public static int UnlockWave(int id) => 4 + id / 2 * 3;

@@ -22,9 +22,12 @@ namespace Pritanor {
         public CommandZonePresentation Zones { get; private set; }
         public RelaySession Relay { get; private set; }
         public OnlineCoordinator Online { get; private set; }
+        /// <summary>The commander this screen belongs to.</summary>
+        public int LocalCommander { get; set; }
 
         private void Awake() {
             Council = new CouncilModel();
+            Zones = gameObject.AddComponent<CommandZonePresentation>();
             Relay = gameObject.AddComponent<RelaySession>();
             Map = gameObject.AddComponent<CanyonTerrain>();
             // High above the southern end of the valley, looking north over the whole battlefield.
@@ -37,9 +40,14 @@ namespace Pritanor {
 
         private void Start() {
             Map.Build();
+            Zones.Initialize(Map, OwnerColors);
         }
 
         private void Update() {
+        }
+
+        private void LateUpdate() {
+            Zones.Refresh(Council, LocalCommander);
         }
     }
 }

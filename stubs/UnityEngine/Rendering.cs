@@ -1,8 +1,11 @@
 // Stand-in for the engine's rendering side (Graphics, Material, MaterialPropertyBlock, Shader, Texture,
-// Font, RenderParams, Resources): it records what is submitted and draws nothing. There is no art here,
-// so Resources.Load finds nothing; built-in resources are blank objects.
+// Font, RenderParams, Resources): it records what is submitted and draws nothing. There is no art here:
+// Resources.Load finds only the blank placeholders shipped in the program's Resources folder, as blank
+// objects; built-in resources are blank objects.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering {
@@ -127,14 +130,25 @@ namespace UnityEngine {
 
     public static class Resources {
         static readonly Dictionary<(Type, string), Object> builtin = new Dictionary<(Type, string), Object>();
-        /// <summary>No art ships here: nothing is found.</summary>
-        public static T Load<T>(string path) where T : Object => null;
+        static readonly Dictionary<(Type, string), Object> loaded = new Dictionary<(Type, string), Object>();
+        /// <summary>
+        /// No art ships here, only blank placeholders: a file for the path (any extension) under the
+        /// Resources folder beside the program makes it load as a blank object of the asked type.
+        /// </summary>
+        public static T Load<T>(string path) where T : Object {
+            string folder = Path.Combine(AppContext.BaseDirectory, "Resources", Path.GetDirectoryName(path));
+            if (!Directory.Exists(folder) || !Directory.EnumerateFiles(folder, Path.GetFileName(path) + ".*").Any()) return null;
+            return Blank<T>(loaded, path);
+        }
         /// <summary>Built-in resources always exist; here each is a blank object of the asked type.</summary>
-        public static T GetBuiltinResource<T>(string path) where T : Object {
-            if (!builtin.TryGetValue((typeof(T), path), out Object found) || !found) {
-                found = (T)Activator.CreateInstance(typeof(T), true);
+        public static T GetBuiltinResource<T>(string path) where T : Object => Blank<T>(builtin, path);
+
+        static T Blank<T>(Dictionary<(Type, string), Object> cache, string path) where T : Object {
+            if (!cache.TryGetValue((typeof(T), path), out Object found) || !found) {
+                // A material has no empty constructor: a blank one has no shader.
+                found = typeof(T) == typeof(Material) ? new Material((Shader)null) : (Object)Activator.CreateInstance(typeof(T), true);
                 found.name = path;
-                builtin[(typeof(T), path)] = found;
+                cache[(typeof(T), path)] = found;
             }
             return (T)found;
         }

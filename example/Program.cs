@@ -11,10 +11,11 @@ namespace Pritanor.Example {
             StandInEngine.Reset();
             var root = new GameObject("Valeguard");
             ValeguardGame game = root.AddComponent<ValeguardGame>();
-            string message = null;
+            string message = null, battleMessage = null;
             for (int frame = 0; frame < frames; frame++) {
                 StandInEngine.Frame(1f / 30f);
                 if (game.Council.LastMessage != message) { message = game.Council.LastMessage; Console.WriteLine("[council] " + message); }
+                if (game.Battle.EventMessage != battleMessage) { battleMessage = game.Battle.EventMessage; Console.WriteLine("[battle] " + battleMessage); }
             }
             StandInEngine.Quit();
             Console.WriteLine("Ran " + frames + " frames.");

@@ -40,10 +40,14 @@ namespace Pritanor {
 
         private void Start() {
             Map.Build();
+            Battle = new BattleSimulation(Council, Map);
             Zones.Initialize(Map, OwnerColors);
         }
 
         private void Update() {
+            // The wave begins once each time the council enters combat: a battle that is not running has ended its last wave.
+            if (Council.Phase == Phase.Combat && !Battle.Running) Battle.Begin();
+            Battle.Tick(Time.deltaTime);
         }
 
         private void LateUpdate() {

@@ -1,19 +1,19 @@
 namespace Pritanor {
     /// <summary>
-    /// One entry of CouncilModel.Definitions. Positions the game never reads (move speed, splash
-    /// radius, description, role, armour pierce, heal suppression, siege) are taken but not kept.
+    /// One entry of CouncilModel.Definitions. Description and role are taken but not kept.
     /// </summary>
     public sealed class UnitDef {
         public readonly UnitKind Kind;
         public readonly string Name, Faction, Class;
         public readonly int Cost, MinLevel;
-        public readonly float Health, Damage, Range, AttackInterval, AggroRadius;
-        public readonly bool CanTargetAir, IsMelee;
+        public readonly float Health, Damage, Range, AttackInterval, MoveSpeed, AggroRadius, SplashRadius, ArmorPierce, HealSuppression;
+        public readonly bool CanTargetAir, IsMelee, Siege;
 
         public UnitDef(UnitKind kind, string name, string faction, string unitClass, int cost, int minLevel, float health, float damage, float range, float attackInterval,
             float moveSpeed, float aggroRadius, float splashRadius, string description, string role, bool canTargetAir, bool isMelee, float armorPierce, float healSuppression, bool siege) {
             Kind = kind; Name = name; Faction = faction; Class = unitClass; Cost = cost; MinLevel = minLevel; Health = health; Damage = damage; Range = range;
-            AttackInterval = attackInterval; AggroRadius = aggroRadius; CanTargetAir = canTargetAir; IsMelee = isMelee;
+            AttackInterval = attackInterval; MoveSpeed = moveSpeed; AggroRadius = aggroRadius; SplashRadius = splashRadius; CanTargetAir = canTargetAir; IsMelee = isMelee;
+            ArmorPierce = armorPierce; HealSuppression = healSuppression; Siege = siege;
         }
 
         /// <summary>Mana a member gathers (10 per basic attack) before it casts its ability.</summary>

@@ -178,7 +178,7 @@ public sealed partial class BattlePresentation
                         }
                         // The body, shield arrows and body arrows all use the same origin, turn,
                         // scale and motion, so the attached arrows stay on the body.
-                        AddModel(FriendlyCount + (int)enemy.Kind, enemy.Star, drawOrigin, DarkArmyBodyTurn(enemy, enemyFacing, elapsed), enemyScale, enemyMotion);
+                        AddModel(FriendlyCount + (int)enemy.Kind, enemy.Star, drawOrigin, DarkArmyBodyTurn(enemy, enemyFacing, elapsed), enemyScale, enemyMotion, default, true);
                         DrawShieldArrows(enemy, drawOrigin, DarkArmyBodyTurn(enemy, enemyFacing, elapsed), enemyScale, enemyMotion, elapsed);
                         DrawBodyArrows(enemy, drawOrigin, DarkArmyBodyTurn(enemy, enemyFacing, elapsed), enemyScale, elapsed, enemyMotion);
                         // A torch and its light pool are added only when RegisterEnemyTorch

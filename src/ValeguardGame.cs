@@ -29,9 +29,15 @@ namespace Pritanor {
         }
 
         private void Start() {
+            Presentation = new BattlePresentation();
+            FogOfWarPresentation.Exploration = Battle.Exploration;
         }
 
         private void Update() {
+        }
+
+        private void LateUpdate() {
+            Presentation.Render(Council, Map, Battle);
         }
     }
 }

@@ -41,6 +41,8 @@ namespace Pritanor {
         private void Start() {
             Map.Build();
             Battle = new BattleSimulation(Council, Map);
+            Presentation = new BattlePresentation();
+            FogOfWarPresentation.Exploration = Battle.Exploration;
             Zones.Initialize(Map, OwnerColors);
         }
 
@@ -51,6 +53,7 @@ namespace Pritanor {
         }
 
         private void LateUpdate() {
+            Presentation.Render(Council, Map, Battle);
             Zones.Refresh(Council, LocalCommander);
         }
     }

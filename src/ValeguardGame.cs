@@ -44,12 +44,15 @@ namespace Pritanor {
             Presentation = new BattlePresentation();
             FogOfWarPresentation.Exploration = Battle.Exploration;
             Zones.Initialize(Map, OwnerColors);
+            Online = new OnlineCoordinator(Relay, Council, Battle);
+            Presentation.SetSnapshotView(Online);
         }
 
         private void Update() {
             // The wave begins once each time the council enters combat: a battle that is not running has ended its last wave.
             if (Council.Phase == Phase.Combat && !Battle.Running) Battle.Begin();
             Battle.Tick(Time.deltaTime);
+            Online.Update();
         }
 
         private void LateUpdate() {

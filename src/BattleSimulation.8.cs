@@ -92,7 +92,7 @@ public sealed partial class BattleSimulation {
             case UnitKind.BombardCannon: case UnitKind.MortarBattery: QueueSiege(d, m, target, damage, false); return;
             case UnitKind.WyrmBane: QueueHunterBolt(d, m, target, damage * (HunterPrey(target) ? 2f : 1f), false); return;
             case UnitKind.Sapper:
-                Vector3 drop = target.Position; drop.y = map.GroundHeight(drop);
+                Vector3 drop = Ground(target.Position);
                 float lob = 0.45f + FlatDistance(m.Position, drop) / 12f;
                 sapperBombs.Add(new Shot { From = m.Position + Vector3.up * 1.2f, To = drop, ImpactAt = Elapsed + lob, Damage = damage, Radius = splash, Source = d, Member = m });
                 Fx(d, m.Position + Vector3.up * 1.2f, drop, Amber, lob, splash, 0);
@@ -161,7 +161,7 @@ public sealed partial class BattleSimulation {
         Vector3 goal = target != null ? m.FlightDestination : m.Post, offset = goal - d.Anchor; offset.y = 0f;
         if (offset.magnitude > SoldierLeash(d)) goal = d.Anchor + offset.normalized * SoldierLeash(d);
         Vector3 step = goal - m.BodyPosition; step.y = 0f;
-        if (step.sqrMagnitude > 0.0001f) { m.Facing = Mathf.Atan2(step.x, step.z) * Mathf.Rad2Deg; m.BodyPosition += Vector3.ClampMagnitude(step, def.MoveSpeed * dt); }
+        if (step.sqrMagnitude > 0.0001f) { m.Facing = Heading(m.BodyPosition, goal); m.BodyPosition += Vector3.ClampMagnitude(step, def.MoveSpeed * dt); }
         Settle(d, m);
         bool near = target != null && FlatDistance(m.Position, target.Position) <= range;
         Act(d, m, def, target, near, near && GyroFacesTarget(m, target));
@@ -207,7 +207,7 @@ public sealed partial class BattleSimulation {
             Shot s = rangerArrows[i]; if (Elapsed < s.ImpactAt) continue;
             rangerArrows.RemoveAt(i);
             bool hit = s.Target.Alive;
-            Vector3 at = hit ? s.Target.Position + Vector3.up * 0.8f : new Vector3(s.To.x, map.GroundHeight(s.To), s.To.z);
+            Vector3 at = hit ? s.Target.Position + Vector3.up * 0.8f : Ground(s.To);
             // Volley arrows are the ability's: they strike as magic.
             bool previous = abilityEffects; abilityEffects = s.Ability;
             if (hit) Hit(s.Target, s.Damage, s.Source, s.Member, false, true);
@@ -297,7 +297,7 @@ public sealed partial class BattleSimulation {
         bool holy = m != null && m.HolyEmpowerUntil > Elapsed, heavy = CombatMatchups.BypassesPhalanxShields(kind);
         DamageSchool school = d == null ? DamageSchool.Steel : CombatMatchups.FriendlySchool(kind, abilityEffects || holy, ranged);
         if (!heavy && school != DamageSchool.Magic) {
-            if (ranged && !splash && m != null && enemy.Kind == EnemyKind.Phalanx && Mathf.Abs(Mathf.DeltaAngle(enemy.Facing, Mathf.Atan2(m.Position.x - enemy.Position.x, m.Position.z - enemy.Position.z) * Mathf.Rad2Deg)) <= 60f) {
+            if (ranged && !splash && m != null && enemy.Kind == EnemyKind.Phalanx && Mathf.Abs(Mathf.DeltaAngle(enemy.Facing, Heading(enemy.Position, m.Position))) <= 60f) {
                 enemy.EmbeddedArrowCount = Mathf.Min(12, enemy.EmbeddedArrowCount + 1); enemy.LastArrowEmbedAt = Elapsed;
                 return false;
             }
@@ -315,7 +315,7 @@ public sealed partial class BattleSimulation {
         if (d != null && def.HealSuppression > 0f) { enemy.AntiHealAmount = enemy.AntiHealUntil > Elapsed ? Mathf.Max(enemy.AntiHealAmount, def.HealSuppression) : def.HealSuppression; enemy.AntiHealUntil = Elapsed + 4f; }
         if (ranged && !splash && m != null && school == DamageSchool.Piercing && kind != UnitKind.ScoutBrigade && kind != UnitKind.DwarfEngineer) {
             enemy.EmbeddedBodyArrowCount = Mathf.Min(3, enemy.EmbeddedBodyArrowCount + 1); enemy.LastBodyArrowEmbedAt = Elapsed;
-            enemy.BodyArrowYaw1 = enemy.BodyArrowYaw0; enemy.BodyArrowYaw0 = Mathf.DeltaAngle(enemy.Facing, Mathf.Atan2(m.Position.x - enemy.Position.x, m.Position.z - enemy.Position.z) * Mathf.Rad2Deg);
+            enemy.BodyArrowYaw1 = enemy.BodyArrowYaw0; enemy.BodyArrowYaw0 = Mathf.DeltaAngle(enemy.Facing, Heading(enemy.Position, m.Position));
         }
         if (d != null) WaveStats(d).Damage += dealt;
         if (holy && !splash && dealt > 0f) HealFrom(d, d, dealt * 0.35f, false);
@@ -392,7 +392,7 @@ public sealed partial class BattleSimulation {
         float radius = Mathf.Max(2f, def.SplashRadius) * d.Bonuses.SplashMultiplier;
         for (int i = 0; i < shells; i++) {
             Vector3 to = target.Position + lane * ((i - (shells - 1) * 0.5f) * 1.6f);
-            if (!target.Flying) to.y = map.GroundHeight(to);
+            if (!target.Flying) to = Ground(to);
             float flight = (kind == UnitKind.DwarfGyrocopter ? 0.35f : 0.9f) + Vector3.Distance(from, to) / 22f + i * 0.2f;
             siegeRounds.Add(new Shot { From = from, To = to, ImpactAt = Elapsed + flight, Damage = damage / shells, Radius = radius, Source = d, Member = m, Ability = ability });
             Fx(d, from, to, Amber, flight, radius, 0, false, ability);
@@ -446,8 +446,7 @@ public sealed partial class BattleSimulation {
     }
 
     void Fx(DefenderState d, Vector3 from, Vector3 to, Color color, float life, float size, int type, bool explosion = false, bool ability = false, float launch = 0f, int sequence = 0) {
-        AddEffect(from, to, color, life, size, type, explosion, -1, new Vector3(launch, 0f, 0f), d.Squad.Star, (int)d.Squad.Kind, ability || abilityEffects);
-        if (sequence != 0) Effects[Effects.Count - 1].SequenceIndex = sequence;
+        AddEffect(from, to, color, life, size, type, explosion, -1, new Vector3(launch, 0f, 0f), d.Squad.Star, (int)d.Squad.Kind, ability).SequenceIndex = sequence;
     }
 
     /// <summary>Targetable by a squad of this kind from p: living, in sight, not in the air for melee or ground-only squads.</summary>
@@ -475,7 +474,7 @@ public sealed partial class BattleSimulation {
         groundOnly ? SelectGroundTarget(d, m.Position, Range(d)) : SelectTarget(d, d.Anchor, AggroRadius(d.Squad.Kind, council.Wave), d.Squad.Priority);
 
     static bool GyroFacesTarget(MemberCombatState m, EnemyState target) =>
-        Mathf.Abs(Mathf.DeltaAngle(m.Facing, Mathf.Atan2(target.Position.x - m.Position.x, target.Position.z - m.Position.z) * Mathf.Rad2Deg)) <= 45f;
+        Mathf.Abs(Mathf.DeltaAngle(m.Facing, Heading(m.Position, target.Position))) <= 45f;
 
     static Vector3 AutoStation(DefenderState d) => d.HasCombatStation ? d.CombatStation : d.Anchor;
 
@@ -487,8 +486,7 @@ public sealed partial class BattleSimulation {
                 Vector3 point = a + ab * Mathf.Clamp01(ab.sqrMagnitude > 0f ? Vector3.Dot(new Vector3(p.x - a.x, 0f, p.z - a.z), ab) / ab.sqrMagnitude : 0f);
                 if (FlatSqr(point, p) < bestSqr) { bestSqr = FlatSqr(point, p); best = point; }
             }
-        best.y = map.GroundHeight(best);
-        return best;
+        return Ground(best);
     }
 
     static float SoldierLeash(DefenderState d) => LeashRadius(d.Squad.Kind);

@@ -5,19 +5,14 @@ using Pritanor.Tests;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The game as the host starts it, with its valley built once for the class.</summary>
-public sealed class DefenderField {
-    public readonly ValeguardGame Game = GameHarness.Start();
-}
-
 /// <summary>Deployed squads fight: each test begins a fresh wave-1 session on the same game and plays it frame by frame.</summary>
-public class DefenderCombatTests : IClassFixture<DefenderField> {
+public class DefenderCombatTests : IClassFixture<ValleyGame> {
     readonly ValeguardGame game;
     int nextEnemyId = 100000;
     CouncilModel Council => game.Council;
     CanyonTerrain Map => game.Map;
     BattleSimulation Battle => game.Battle;
-    public DefenderCombatTests(DefenderField field) { game = field.Game; }
+    public DefenderCombatTests(ValleyGame fixture) { game = fixture.Game; }
 
     /// <summary>A fresh wave-1 session; commander 0 plants the war flag at home, where the tests' squads stand.</summary>
     Vector3 Fresh() {

@@ -50,7 +50,8 @@ namespace Pritanor {
 
         private void Update() {
             // The wave begins once each time the council enters combat: a battle that is not running has ended its last wave.
-            if (Council.Phase == Phase.Combat && !Battle.Running) Battle.Begin();
+            // A replica's wave comes from the host.
+            if (Council.Phase == Phase.Combat && !Battle.Running && !Battle.Replica) Battle.Begin();
             Battle.Tick(Time.deltaTime);
             Online.Update();
         }

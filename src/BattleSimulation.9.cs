@@ -82,6 +82,8 @@ public sealed partial class BattleSimulation {
     void DamageMember(DefenderState d, MemberCombatState m, float damage, bool melee) {
         if (!m.Alive || damage <= 0f) return;
         if (melee) damage *= d.Squad.Kind == UnitKind.ShieldInfantry ? .7f : d.Squad.Kind == UnitKind.DawnKnight ? 1f - DawnKnightMeleeReduction : 1f;
+        // An Oathblade meets a melee blow with a parry, which the presentation shows for 0.32 s.
+        if (melee && d.Squad.Kind == UnitKind.Oathblade) m.ParryUntil = Elapsed + 0.32f;
         ExpireShield(m);
         SquadWaveStats stats = WaveStats(d);
         float absorbed = Mathf.Min(m.ShieldHealth, damage);

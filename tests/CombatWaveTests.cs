@@ -5,17 +5,13 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>One game root, its valley built once, for every wave below; each test starts a fresh campaign on it.</summary>
-public sealed class CombatWaveGame {
-    public readonly ValeguardGame Game = Pritanor.Tests.GameHarness.Start();
-}
-
-public class CombatWaveTests : IClassFixture<CombatWaveGame> {
+public class CombatWaveTests : IClassFixture<Pritanor.Tests.GameFixture> {
     const float Step = .1f;
     readonly ValeguardGame game;
     CouncilModel Council => game.Council;
     BattleSimulation Battle => game.Battle;
 
-    public CombatWaveTests(CombatWaveGame fixture) { game = fixture.Game; }
+    public CombatWaveTests(Pritanor.Tests.GameFixture fixture) { game = fixture.Game; }
 
     // A fresh campaign at the wave; commanders act through the council, and the next frame begins the wave.
     void Setup(int wave, int players) { Council.Reset(7319, players); Assert.True(Council.DebugFreshSetup(wave, 50, 9)); }

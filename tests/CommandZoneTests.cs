@@ -5,16 +5,17 @@ using UnityEngine;
 using Xunit;
 
 namespace Pritanor.Tests {
-    /// <summary>Job 11: the command zones and war banners that the game root refreshes each frame for the local commander.</summary>
-    public class CommandZoneTests : IClassFixture<CommandZoneTests.Valley> {
-        // The valley is built once for the class; each test starts a fresh two-commander council on it.
-        public sealed class Valley { public readonly ValeguardGame Game = GameHarness.Start(); }
+    /// <summary>
+    /// Job 11: the command zones and war banners that the game root refreshes each frame for the
+    /// local commander. Each test starts a fresh two-commander council on the class's game.
+    /// </summary>
+    public class CommandZoneTests : IClassFixture<GameFixture> {
 
         readonly ValeguardGame game;
         CouncilModel Council => game.Council;
 
-        public CommandZoneTests(Valley valley) {
-            game = valley.Game;
+        public CommandZoneTests(GameFixture fixture) {
+            game = fixture.Game;
             Council.Reset(7319, 2);
             game.LocalCommander = 0;
             GameHarness.Frames(1);

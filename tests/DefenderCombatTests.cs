@@ -6,13 +6,13 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>Deployed squads fight: each test begins a fresh wave-1 session on the same game and plays it frame by frame.</summary>
-public class DefenderCombatTests : IClassFixture<ValleyGame> {
+public class DefenderCombatTests : IClassFixture<GameFixture> {
     readonly ValeguardGame game;
     int nextEnemyId = 100000;
     CouncilModel Council => game.Council;
     CanyonTerrain Map => game.Map;
     BattleSimulation Battle => game.Battle;
-    public DefenderCombatTests(ValleyGame fixture) { game = fixture.Game; }
+    public DefenderCombatTests(GameFixture fixture) { game = fixture.Game; }
 
     /// <summary>A fresh wave-1 session; commander 0 plants the war flag at home, where the tests' squads stand.</summary>
     Vector3 Fresh() {

@@ -2,6 +2,11 @@ using System;
 using UnityEngine;
 
 namespace Pritanor.Tests {
+    /// <summary>A started game shared by a test class, so its valley is built once.</summary>
+    public sealed class GameFixture {
+        public readonly ValeguardGame Game = GameHarness.Start();
+    }
+
     /// <summary>Plays the engine's part for tests, as the example host does.</summary>
     static class GameHarness {
         public const float Step = 1f / 30f;

@@ -5,18 +5,14 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>Job 10: the battle presentation renders every frame as the game root drives it.</summary>
-public class PresentationTests : IClassFixture<PresentationTests.Game> {
-    /// <summary>One started game for the class: the valley is built once.</summary>
-    public sealed class Game {
-        public readonly ValeguardGame Root = GameHarness.Start();
-    }
+public class PresentationTests : IClassFixture<GameFixture> {
 
     readonly ValeguardGame game;
     BattlePresentation View => game.Presentation;
     CouncilModel Council => game.Council;
 
-    public PresentationTests(Game fixture) {
-        game = fixture.Root;
+    public PresentationTests(GameFixture fixture) {
+        game = fixture.Game;
         // Each test starts from a one-commander council at wave 1 with its flag planted, and the
         // default view.
         Council.Reset(7319, 1);

@@ -5,14 +5,9 @@ using Pritanor.Tests;
 using UnityEngine;
 using Xunit;
 
-/// <summary>The game as the host starts it; its first frame builds the valley, once for the whole class.</summary>
-public sealed class ValleyGame {
-    public readonly ValeguardGame Game = GameHarness.Start();
-}
-
-public class ValleyTests : IClassFixture<ValleyGame> {
+public class ValleyTests : IClassFixture<GameFixture> {
     readonly CanyonTerrain map;
-    public ValleyTests(ValleyGame fixture) { map = fixture.Game.Map; }
+    public ValleyTests(GameFixture fixture) { map = fixture.Game.Map; }
 
     static Ray Down(Vector3 p) => new Ray(new Vector3(p.x, 115f, p.z), Vector3.down);
     static string Refusal(CanyonTerrain map, Vector3 at) {

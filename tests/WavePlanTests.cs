@@ -174,10 +174,9 @@ public class WavePlanTests {
 }
 
 /// <summary>The map-based forecasts on the valley the game builds at start, built once for the class.</summary>
-public class WavePlanValleyTests : IClassFixture<WavePlanValleyTests.Valley> {
-    public sealed class Valley { public readonly CanyonTerrain Map = GameHarness.Start().Map; }
+public class WavePlanValleyTests : IClassFixture<GameFixture> {
     readonly CanyonTerrain map;
-    public WavePlanValleyTests(Valley valley) { map = valley.Map; }
+    public WavePlanValleyTests(GameFixture fixture) { map = fixture.Game.Map; }
 
     [Fact]
     public void BossWavesShowTheirApproachesAndIngressOnTheBuiltValley() {

@@ -158,6 +158,27 @@ public class CombatWaveTests : IClassFixture<Pritanor.Tests.GameFixture> {
     }
 
     [Fact]
+    public void WaveFiveBossFallingToTheSquadsCompletesTheContractAndQueuesItsReward() {
+        Setup(5, 1);
+        Deploy(UnitKind.Arbalest, 3, 1, 12);
+        Ready();
+        BountyContractState contract = Battle.Contract;
+        while (contract.EnemyId < 0) Frame();
+        // The boss is brought, nearly spent, before the squad on the west road.
+        EnemyState boss = Battle.Enemies.Single(e => e.Id == contract.EnemyId);
+        Vector3[] road = game.Map.Routes[0];
+        boss.Position = road[road.Length - 12]; boss.Health = 1f;
+        int xp = Council.Players[0].Xp, level = Council.Players[0].Level;
+        for (int i = 0; i < 600 && contract.Status == BountyContractStatus.Active; i++) Frame();
+        Assert.Equal(BountyContractStatus.Completed, contract.Status);
+        Assert.False(boss.Alive);
+        Assert.True(Council.ContractResolved); Assert.True(Council.ContractSucceeded);
+        Assert.Single(Council.Players[0].PendingContractRewards);
+        Assert.True(Council.Players[0].Xp > xp || Council.Players[0].Level > level);
+        RunWave();
+    }
+
+    [Fact]
     public void GarrisonsOpenForTheWaveAreAttackedCanFallAndPayWhileHeld() {
         Setup(4, 1);
         Ready();

@@ -173,7 +173,8 @@ public sealed partial class BattleSimulation {
     /// <summary>Every second wolf or skitterer on the main roads leaves them to hunt down the valley; column ranks keep their orders.</summary>
     public static bool[] CritterFlankIndices(int wave, int players, EnemySpawn[] composition, int[] routes) {
         bool[] flank = new bool[composition.Length];
-        for (int i = 0, seen = 0; i < composition.Length && HasCritterFlanks(wave); i++)
+        if (!HasCritterFlanks(wave)) return flank;
+        for (int i = 0, seen = 0; i < composition.Length; i++)
             if ((composition[i].Kind == EnemyKind.Wolf || composition[i].Kind == EnemyKind.Skitterer) && composition[i].MarchGroup < 0 && routes[i] < 4)
                 flank[i] = seen++ % 2 == 1;
         return flank;
@@ -254,8 +255,8 @@ public sealed partial class BattleSimulation {
         return p;
     }
     /// <summary>
-    /// A living Phalanx holds its shield canopy up unless it is stunned, striking (AttackUntil) or opened by a melee or
-    /// magic hit (WeakpointUntil).
+    /// A living Phalanx holds its shield canopy up unless it is stunned, striking (AttackUntil) or has its weak point
+    /// exposed (WeakpointUntil).
     /// </summary>
     public static bool PhalanxCanopyActive(EnemyState enemy, float elapsed) => enemy.Kind == EnemyKind.Phalanx && enemy.Alive
         && enemy.StunnedUntil <= elapsed && enemy.AttackUntil <= elapsed && enemy.WeakpointUntil <= elapsed;

@@ -36,8 +36,9 @@ namespace Pritanor
         public Vector3 BarrierPosition => new Vector3(0f, 0f, 117f);
 
         /// <summary>
-        /// Plain colours stand in for the missing art. Each corruptible material also gets its four
-        /// blighted bands (CorruptedMaterial), greyed a little more per band.
+        /// Plain colours of the units' palette material (Art/PaletteShader) stand in for the missing
+        /// terrain art. Each corruptible material also gets its four blighted bands (CorruptedMaterial),
+        /// greyed a little more per band.
         /// </summary>
         private void CreatePalette()
         {
@@ -67,7 +68,7 @@ namespace Pritanor
             }
             for (int owner = 0; owner < ValeguardGame.OwnerColors.Length; owner++) AddMaterial("owner" + owner, ValeguardGame.OwnerColors[owner]);
         }
-        private void AddMaterial(string name, Color colour) { palette[name] = new Material((Shader)null) { name = name, color = colour }; }
+        private void AddMaterial(string name, Color colour) { palette[name] = new Material(Resources.Load<Material>("Art/PaletteShader")) { name = name, color = colour }; }
 
         /// <summary>
         /// One child object per chunk batch, drawn with the batch's palette material. With collide, the
@@ -375,7 +376,6 @@ namespace Pritanor
 
         private Vector3[][] segmentRoutes, segmentPaths;
         private float[] mainRoadRuns, branchRuns;
-        private static float[][] passRuns;
         /// <summary>
         /// Flat distance to the nearest segment of the main roads, or (unless mainRoads) of any route
         /// and, once CompleteGarrisonRoutes has joined them, the garrison approaches, so that scenery
@@ -452,8 +452,7 @@ namespace Pritanor
         {
             float outside = Mathf.InverseLerp(150f, 164f, Mathf.Abs(p.x));
             if (outside <= 0f) return 0f;
-            passRuns ??= mountainLines.Select(line => Runs(new[] { line }, new HashSet<(float, float, float, float)>())).ToArray();
-            float distance = Mathf.Sqrt(NearestSquared(passRuns[p.x < 0f ? 0 : 1], p, float.MaxValue)), floor = MountainPassFloorWidth(p);
+            float distance = PassDistance(p, mountainLines[p.x < 0f ? 0 : 1]), floor = MountainPassFloorWidth(p);
             return 12f * outside * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(floor, floor + 9f, distance))
                 * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(floor + 28f, floor + 40f, distance)));
         }

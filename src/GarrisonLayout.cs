@@ -1,11 +1,11 @@
 namespace Pritanor {
     /// <summary>
-    /// The six garrison sites, by id, in valley coordinates. Each stands 7 m outward of its spur
-    /// (CanyonTerrain.DefineGarrisonRoutes), off the main roads: 0/1 Westwatch and Eastwatch on the
-    /// mountain-pass tails where they meet the roads, within reach of the backline traverse that
-    /// the wave 5 Bridgebreaker crosses between them (CanyonTerrain.BridgebreakerPath), 2/3 Riverwatch above the river crossings, 4/5 the Ashfang and
-    /// Blightscar watches on the mine trails. They open in pairs with the outpost expansion at
-    /// wave 4 and the outpost steps at waves 7 and 10.
+    /// The six garrison sites, by id, in valley coordinates, off the main roads: 0/1 Westwatch and
+    /// Eastwatch on the mountain-pass tails, at either end of the backline traverse that the wave 5
+    /// Bridgebreaker crosses (CanyonTerrain.BridgebreakerPath); 2/3 Riverwatch north of the river
+    /// crossings, by the river-side loops of their spurs; 4/5 the Ashfang and Blightscar watches 7 m
+    /// off their mine trails. They open in pairs with the outpost expansion at wave 4 and the
+    /// outpost steps at waves 7 and 10.
     /// </summary>
     public static class GarrisonLayout {
         public const int SiteCount = 6;

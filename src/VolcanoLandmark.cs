@@ -46,7 +46,7 @@ namespace Pritanor {
             var mesh = new Mesh { name = name };
             mesh.SetVertices(vertices); mesh.SetTriangles(triangles, 0); mesh.RecalculateNormals();
             part.AddComponent<MeshFilter>().sharedMesh = mesh;
-            part.AddComponent<MeshRenderer>().sharedMaterial = new Material((Shader)null) { name = name, color = colour };
+            part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Resources.Load<Material>("Art/PaletteShader")) { name = name, color = colour };
             return part;
         }
 

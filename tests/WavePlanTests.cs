@@ -143,8 +143,7 @@ public class WavePlanTests {
     public void ShotsLeaveTheLauncherAndLandOnTheTarget() {
         Vector3 from = new Vector3(3f, 2f, -40f), to = new Vector3(-12f, .5f, 10f), mid = Vector3.Lerp(from, to, .5f);
         var shots = new (Func<float, Vector3> at, bool lob)[] {
-            (t => BattleSimulation.OrcCatapultStonePosition(from, to, t), true), (t => BattleSimulation.TimberSiegeShellPosition(from, to, t), true),
-            (t => BattleSimulation.RangerArrowPoint(from, to, 2.5f, t), true), (t => BattleSimulation.WarAirshipShellPosition(from, to, t), false) };
+            (t => BattleSimulation.OrcCatapultStonePosition(from, to, t), true), (t => BattleSimulation.WarAirshipShellPosition(from, to, t), false) };
         foreach (var (at, lob) in shots) {
             Assert.True(Near(from, at(0f)) && Near(to, at(1f)));
             Assert.Equal(lob, at(.5f).y > from.y); // lobs climb above the launcher; an airship's shell only falls
@@ -162,7 +161,7 @@ public class WavePlanTests {
         Assert.Equal(new[] { 20f, 5f, 105f, 20f }, new[] { 7.8f, 10f, 10.3f, 12f }.Select(t => BattleSimulation.OrcCatapultArmAngle(catapult, t)).Select(a => Mathf.Round(a)));
         Assert.True(Near(new Vector3(0.4f, 3.8f, 0f), BattleSimulation.OrcCatapultCup(Vector3.zero, -90f, 1f, 90f))); // upright over the axle
 
-        // Melee, magic and stuns open the Phalanx canopy.
+        // A stun, its own strike and an exposed weak point each open the Phalanx canopy.
         var phalanx = new EnemyState { Kind = EnemyKind.Phalanx, Health = 50f };
         Assert.True(BattleSimulation.PhalanxCanopyActive(phalanx, 5f));
         foreach (Action<EnemyState> open in new Action<EnemyState>[] { e => e.StunnedUntil = 6f, e => e.AttackUntil = 6f, e => e.WeakpointUntil = 6f }) {

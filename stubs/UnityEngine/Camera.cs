@@ -17,7 +17,6 @@ namespace UnityEngine {
         public float fieldOfView { get; set; } = 60f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public int pixelWidth => ScreenWidth;
         public int pixelHeight => ScreenHeight;
         public Rect pixelRect => new Rect(0f, 0f, ScreenWidth, ScreenHeight);
         internal float aspect => (float)ScreenWidth / ScreenHeight;
@@ -31,7 +30,7 @@ namespace UnityEngine {
 
         public Vector3 WorldToScreenPoint(Vector3 position) {
             Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
+            return new Vector3(v.x * ScreenWidth, v.y * ScreenHeight, v.z);
         }
     }
 

@@ -89,12 +89,12 @@ namespace UnityEngine {
 
     /// <summary>
     /// Draw submissions are checked as the engine checks them and counted; nothing is drawn.
-    /// StandInDrawCalls and StandInInstances count since the last StandInReset (StandInEngine.Reset resets them).
+    /// StandInDrawCalls and StandInInstances count since the last StandInEngine.Reset.
     /// </summary>
     public static class Graphics {
         public static int StandInDrawCalls { get; private set; }
         public static long StandInInstances { get; private set; }
-        public static void StandInReset() { StandInDrawCalls = 0; StandInInstances = 0; }
+        internal static void StandInReset() { StandInDrawCalls = 0; StandInInstances = 0; }
 
         public static void DrawMeshInstanced(Mesh mesh, int submeshIndex, Material material, Matrix4x4[] matrices, int count,
             MaterialPropertyBlock properties, ShadowCastingMode castShadows, bool receiveShadows) {

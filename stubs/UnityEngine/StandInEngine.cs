@@ -42,7 +42,7 @@ namespace UnityEngine {
         }
 
         /// <summary>Runs the continuations posted to the main thread so far.</summary>
-        public static void RunPosted() { context?.Run(); }
+        static void RunPosted() { context?.Run(); }
 
         static List<MonoBehaviour> Behaviours() {
             var list = new List<MonoBehaviour>();

@@ -49,7 +49,7 @@ namespace Pritanor {
 
         static bool Artillery(BattleEffect effect) {
             int enemy = effect.SourceKind - BattlePresentation.FriendlyCount;
-            return effect.Type == 1 && ((effect.Explosion && (effect.SourceKind == (int)UnitKind.BombardCannon || effect.SourceKind == (int)UnitKind.MortarBattery)) ||
+            return effect.Type == 1 && effect.Explosion && (effect.SourceKind == (int)UnitKind.BombardCannon || effect.SourceKind == (int)UnitKind.MortarBattery ||
                 enemy == (int)EnemyKind.TimberSiegeTank || enemy == (int)EnemyKind.OrcCatapult || enemy == (int)EnemyKind.OrcWarAirship);
         }
 

@@ -106,14 +106,18 @@ namespace Pritanor.Tests {
             Assert.True(checks > 100);
 
             // The host stops right after a send; the client's replica then holds that state and moves, spawns and resolves nothing,
-            // and its presentation comes to rest on the host's positions.
+            // and its presentation comes to rest on the host's positions. An enemy it saw fall stays, fallen, for its body to be drawn.
+            int fallen = client.Battle.Enemies.First(e => e.Alive).Id;
+            host.Battle.Enemies.Single(e => e.Id == fallen).Health = 0f;
+            GameHarness.Frames(4);
             Assert.True(GameHarness.RunUntil(() => client.Battle.Elapsed == host.Battle.Elapsed, 10));
             host.enabled = false;
             string held = Held(client.Battle), heldCouncil = State(client.Council);
             GameHarness.Frames(15);
             Assert.Equal(held, Held(client.Battle));
             Assert.Equal(heldCouncil, State(client.Council));
-            Assert.Equal(host.Battle.Enemies.Where(e => e.Alive).Select(e => e.Id), client.Battle.Enemies.Select(e => e.Id));
+            Assert.Equal(host.Battle.Enemies.Where(e => e.Alive).Select(e => e.Id), client.Battle.Enemies.Where(e => e.Alive).Select(e => e.Id));
+            Assert.False(client.Battle.Enemies.Single(e => e.Id == fallen).Alive);
             foreach (EnemyState enemy in host.Battle.Enemies.Where(e => e.Alive))
                 Assert.Equal(enemy.Position, client.Presentation.PresentationPosition(-enemy.Id - 1, Vector3.zero));
             foreach (MemberCombatState member in host.Battle.Defenders[0].Members)

@@ -4,7 +4,8 @@ using UnityEngine;
 namespace Pritanor {
     /// <summary>
     /// A visual event of the battle. Type 0 is a shot or trail from From to To, 1 an impact or burst
-    /// at To; SourceKind is a UnitKind index, or FriendlyCount + EnemyKind for enemy sources.
+    /// at To, 2 an enemy's death (the Victim fields); SourceKind is a UnitKind index, or FriendlyCount
+    /// + EnemyKind for enemy sources.
     /// </summary>
     [Serializable]
     public sealed class BattleEffect {

@@ -27,7 +27,7 @@ public sealed partial class BattleSimulation {
     // Basic attack damage and interval by EnemyKind; siege engines and airships fire on their own cycles.
     static readonly float[] EnemyHitDamage = { 7, 5, 24, 40, 3, 5, 9, 3, 8, 14, 18, 11, 30, 22, 5, 18, 7, 16, 30, 22, 6, 30, 0, 0, 0 };
     static readonly float[] EnemyHitInterval = { 1.1f, .9f, 1.8f, 2.2f, .7f, 1f, 1.4f, .8f, 1.3f, 1.4f, 1.5f, 2.2f, 1.6f, 1.8f, 1.1f, 1.6f, 1.6f, .9f, 2.5f, 1.5f, 1.6f, 2f, 1f, 1f, 1f };
-    static readonly Color Blood = new Color(1f, .3f, .15f), Frost = new Color(.7f, .9f, 1f);
+    static readonly Color Blood = new Color(1f, .3f, .15f);
     const float ChaseLeash = 14f;
 
     void ResetEncounterState() {
@@ -68,7 +68,6 @@ public sealed partial class BattleSimulation {
     }
     /// <summary>Harpies and drakes fly their corridors; critters picked for a flank take the valley trail and rejoin their road.</summary>
     void InitializeTraversalEnemy(EnemyState enemy, int index) {
-        if (treks.ContainsKey(enemy.Id)) return;
         if (enemy.Kind == EnemyKind.Harpy) SetTrek(enemy, map.HarpyCorridorPath(enemy.Route, WaveNumber, (index % 3 - 1) * CanyonTerrain.HarpyCorridorHalfWidth), true);
         else if (enemy.Kind == EnemyKind.FrostDrake) SetTrek(enemy, map.IngressPath(enemy.Route, WaveNumber, enemy.Kind), true);
         else if (flankPlan != null && index < flankPlan.Length && flankPlan[index] && enemy.Route < 4) {
@@ -103,7 +102,6 @@ public sealed partial class BattleSimulation {
         var plots = map.CemeteryPlots;
         if (plots.Count == 0) return;
         var plot = plots[cemeteryCursor++ % plots.Count];
-        treks.Remove(enemy.Id);
         enemy.Position = enemy.GraveRisePosition = plot.Origin;
         enemy.GraveRiseStartedAt = Elapsed; enemy.GraveRiseUntil = Elapsed + 1.6f;
         enemy.GraveWalkout = plot.Walkout; enemy.GraveWalkoutIndex = 0; enemy.Segment = plot.JoinSegment;
@@ -191,7 +189,7 @@ public sealed partial class BattleSimulation {
         end = false;
         if (e.GraveWalkout != null && e.GraveWalkoutIndex < e.GraveWalkout.Length) return e.GraveWalkout[e.GraveWalkoutIndex];
         treks.TryGetValue(e.Id, out Trek trek);
-        if (trek != null && e.Segment >= trek.Points.Length && trek.Rejoin >= 0 && e.Kind != EnemyKind.OrcAirship) { treks.Remove(e.Id); e.Segment = trek.Rejoin; trek = null; }
+        if (trek != null && e.Segment >= trek.Points.Length && trek.Rejoin >= 0) { treks.Remove(e.Id); e.Segment = trek.Rejoin; trek = null; }
         Vector3[] path = trek != null ? trek.Points : map.Routes[e.Route];
         if (e.Segment >= path.Length) { end = true; return path[path.Length - 1]; }
         Vector3 point = path[Mathf.Max(0, e.Segment)];
@@ -295,9 +293,8 @@ public sealed partial class BattleSimulation {
                 e.AbilityClock = Elapsed + (e.Kind == EnemyKind.OrcBrute ? 6f : e.Kind == EnemyKind.Troll ? 7f : 8f);
                 break;
             case EnemyKind.OrcShaman:
-                bool wounded = false;
-                foreach (var ally in Enemies) if (ally.Alive && ally.Health < ally.MaxHealth * .8f && FlatSqr(ally.Position, e.Position) < 49f) { wounded = true; break; }
-                if (!wounded) return false;
+                Collect(e.Position, 7f, scan);
+                if (!scan.Exists(ally => ally.Health < ally.MaxHealth * .8f)) return false;
                 e.ChannelUntil = Elapsed + 1.5f; e.TelegraphPosition = e.Position; e.AbilityClock = Elapsed + 6f;
                 break;
             case EnemyKind.FrostDrake:
@@ -348,15 +345,15 @@ public sealed partial class BattleSimulation {
     void ResolveChannel(EnemyState e) {
         switch (e.Kind) {
             case EnemyKind.OrcShaman:
-                foreach (var ally in Enemies)
-                    if (ally.Alive && FlatSqr(ally.Position, e.Position) < 49f)
-                        ally.Health = Mathf.Min(ally.MaxHealth, ally.Health + ally.MaxHealth * .12f * (ally.AntiHealUntil > Elapsed ? 1f - ally.AntiHealAmount : 1f));
+                Collect(e.Position, 7f, scan);
+                foreach (var ally in scan)
+                    ally.Health = Mathf.Min(ally.MaxHealth, ally.Health + ally.MaxHealth * .12f * (ally.AntiHealUntil > Elapsed ? 1f - ally.AntiHealAmount : 1f));
                 AddEffect(e.Position, e.Position, Corrosion, .8f, 7f, 1, false, -1, default, e.Star, BattlePresentation.FriendlyCount + (int)e.Kind, true);
                 return;
             case EnemyKind.FrostDrake:
                 FrozenAreas.Add(new FrozenArea { Center = e.TelegraphPosition, HalfExtents = new Vector3(3f, 0f, 3f), CreatedAt = Elapsed, SourceEnemy = e.Id });
                 DamageMembersNear(e.TelegraphPosition, 3.2f, HitDamage(e) * 1.5f, 2f, false);
-                AddEffect(e.Position, e.TelegraphPosition, Frost, .6f, 3.2f, 1, false, -1, default, e.Star, BattlePresentation.FriendlyCount + (int)e.Kind);
+                AddEffect(e.Position, e.TelegraphPosition, Ice, .6f, 3.2f, 1, false, -1, default, e.Star, BattlePresentation.FriendlyCount + (int)e.Kind);
                 return;
             default:
                 float radius = e.Kind == EnemyKind.SkeletonGiant ? 3.6f : e.Kind == EnemyKind.Troll ? 2.8f : 2.3f;
@@ -366,12 +363,13 @@ public sealed partial class BattleSimulation {
         }
     }
 
+    /// <summary>How long a leap or charge travels: a charger runs at three times its pace.</summary>
+    float LeapSeconds(EnemyState e) => e.Kind == EnemyKind.Charger ? FlatDistance(e.CreatureFrom, e.CreatureTo) / (e.Speed * 3f) : e.Kind == EnemyKind.Wolf ? .4f : e.Kind == EnemyKind.Skitterer ? .42f : .3f;
     /// <summary>Phase 1 is the wind-up; leaps and charges travel in phase 2; a wolf holds its bite in phase 3; the Warboss recovers in phase 2.</summary>
     bool TickCreaturePhase(EnemyState e, float dt) {
         bool leaper = e.Kind == EnemyKind.Wolf || e.Kind == EnemyKind.Skitterer || e.Kind == EnemyKind.Parasite;
         if (e.CreaturePhase == 2 && (leaper || e.Kind == EnemyKind.Charger)) {
-            float total = e.Kind == EnemyKind.Charger ? FlatDistance(e.CreatureFrom, e.CreatureTo) / (e.Speed * 3f) : e.Kind == EnemyKind.Wolf ? .4f : e.Kind == EnemyKind.Skitterer ? .42f : .3f;
-            e.Position = Ground(Vector3.Lerp(e.CreatureFrom, e.CreatureTo, 1f - (e.CreaturePhaseUntil - Elapsed) / Mathf.Max(.05f, total)));
+            e.Position = Ground(Vector3.Lerp(e.CreatureFrom, e.CreatureTo, 1f - (e.CreaturePhaseUntil - Elapsed) / Mathf.Max(.05f, LeapSeconds(e))));
             if (Elapsed < e.CreaturePhaseUntil) return true;
             if (e.Kind == EnemyKind.Charger) DamageMembersAlong(e.CreatureFrom, e.CreatureTo, 1.6f, HitDamage(e) * 2f, .8f);
             else if (e.Kind == EnemyKind.Parasite) {
@@ -387,7 +385,7 @@ public sealed partial class BattleSimulation {
         if (e.CreaturePhase != 1) { e.CreaturePhase = 0; return false; }
         if (leaper || e.Kind == EnemyKind.Charger) {
             e.CreaturePhase = 2;
-            e.CreaturePhaseUntil = Elapsed + (e.Kind == EnemyKind.Charger ? FlatDistance(e.CreatureFrom, e.CreatureTo) / (e.Speed * 3f) : e.Kind == EnemyKind.Wolf ? .4f : e.Kind == EnemyKind.Skitterer ? .42f : .3f);
+            e.CreaturePhaseUntil = Elapsed + LeapSeconds(e);
             return true;
         }
         if (e.Kind == EnemyKind.HuskCarrier) {
@@ -528,7 +526,7 @@ public sealed partial class BattleSimulation {
         }
         if (c.Wave == 15) foreach (var at in new[] { c.BossAim, c.BossSideA, c.BossSideB }) FrozenAreas.Add(new FrozenArea { Center = at, HalfExtents = new Vector3(radius, 0f, radius), CreatedAt = Elapsed, SourceEnemy = boss.Id });
         if (c.Wave == 10) foreach (var ally in Enemies) if (ally.Alive && FlatSqr(ally.Position, boss.Position) < 196f) ally.HasteUntil = Elapsed + 5f;
-        AddEffect(c.BossOrigin, c.BossAim, c.Wave == 15 ? Frost : Blood, 1f, radius, 1, true, -1, default, boss.Star, BattlePresentation.FriendlyCount + (int)boss.Kind, true);
+        AddEffect(c.BossOrigin, c.BossAim, c.Wave == 15 ? Ice : Blood, 1f, radius, 1, true, -1, default, boss.Star, BattlePresentation.FriendlyCount + (int)boss.Kind, true);
     }
 }
 }

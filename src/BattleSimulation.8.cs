@@ -286,9 +286,9 @@ public sealed partial class BattleSimulation {
     /// <summary>
     /// Applies one friendly hit under the CombatMatchups rules and returns whether it landed. Phalanx
     /// shield walls stop physical shots from the front, and shield canopies (and the cover they give
-    /// their neighbours) blunt blasts and light bombs; cannon and mortar fire ignores both and enemy
-    /// shield HP. Armour, less shred, is pierced by the unit's armour pierce; an exposed weakpoint
-    /// adds its bonus. An empowered Dawn Knight's blade strikes as magic and heals its squad.
+    /// their neighbours) blunt blasts and light bombs; cannon and mortar fire ignores both. Armour,
+    /// less shred, is pierced by the unit's armour pierce; an exposed weakpoint adds its bonus. An
+    /// empowered Dawn Knight's blade strikes as magic and heals its squad.
     /// </summary>
     bool Hit(EnemyState enemy, float damage, DefenderState d, MemberCombatState m, bool splash = false, bool ranged = false, bool stun = false, float stunSeconds = 1) {
         if (!enemy.Alive || enemy.Burrowed || damage <= 0f) return false;
@@ -306,9 +306,6 @@ public sealed partial class BattleSimulation {
         float armor = CombatMatchups.BaseArmor(enemy.Kind) - (enemy.ShredUntil > Elapsed ? enemy.ArmorShred : 0f);
         damage *= CombatMatchups.DamageMultiplier(school, CombatMatchups.EnemyDefense(enemy.Kind), armor, d != null ? def.ArmorPierce : 0f);
         if (enemy.WeakpointUntil > Elapsed) damage *= 1f + enemy.WeakpointDamageBonus;
-        if (!heavy && enemy.EnemyShieldUntil > Elapsed && enemy.EnemyShieldHealth > 0f) {
-            float absorbed = Mathf.Min(enemy.EnemyShieldHealth, damage); enemy.EnemyShieldHealth -= absorbed; damage -= absorbed;
-        }
         float dealt = Mathf.Min(enemy.Health, damage);
         enemy.Health -= dealt;
         enemy.LastAttackerMemberId = m != null ? m.Id : -1; enemy.LastAttackedAt = Elapsed;
@@ -363,7 +360,7 @@ public sealed partial class BattleSimulation {
     }
 
     bool QueueHunterBolt(DefenderState d, MemberCombatState m, EnemyState target, float damage, bool ability) {
-        if (target == null || !CanHit(CouncilModel.Definitions[(int)d.Squad.Kind], target)) return false;
+        if (!CanHit(CouncilModel.Definitions[(int)d.Squad.Kind], target)) return false;
         Vector3 from = m.Position + Vector3.up * 1.4f, to = target.Position + Vector3.up;
         float flight = 0.15f + Vector3.Distance(from, to) / 34f;
         siegeRounds.Add(new Shot { From = from, To = to, ImpactAt = Elapsed + flight, Damage = damage, Target = target, Source = d, Member = m, Ability = ability, Bolt = true });
@@ -374,7 +371,7 @@ public sealed partial class BattleSimulation {
     /// <summary>Five arrows at the target and the enemies around it.</summary>
     bool QueueRangerVolley(DefenderState d, MemberCombatState m, EnemyState target, float damage) {
         UnitDef def = CouncilModel.Definitions[(int)d.Squad.Kind];
-        if (target == null || !CanHit(def, target)) return false;
+        if (!CanHit(def, target)) return false;
         Collect(target.Position, 3.5f, splashTargets);
         splashTargets.RemoveAll(e => e == target || !CanHit(def, e));
         splashTargets.Insert(0, target);
@@ -385,7 +382,7 @@ public sealed partial class BattleSimulation {
     /// <summary>A cannonball, or three shells in a staggered line (mortar volley, gyrocopter bombing run) sharing the damage.</summary>
     bool QueueSiege(DefenderState d, MemberCombatState m, EnemyState target, float damage, bool ability) {
         UnitKind kind = d.Squad.Kind; UnitDef def = CouncilModel.Definitions[(int)kind];
-        if (target == null || !CanHit(def, target)) return false;
+        if (!CanHit(def, target)) return false;
         int shells = kind == UnitKind.BombardCannon ? 1 : 3;
         Vector3 from = m.Position + Vector3.up * 1.4f, lane = target.Position - m.Position; lane.y = 0f;
         lane = lane.sqrMagnitude > 0.01f ? lane.normalized : Vector3.forward;
@@ -420,7 +417,6 @@ public sealed partial class BattleSimulation {
 
     /// <summary>A storm over the target: six lightning pulses at 80% damage through 4.5 m.</summary>
     bool CastTempestStorm(DefenderState d, MemberCombatState m, EnemyState target, float damage) {
-        if (target == null) return false;
         Vector3 at = target.Position; at.y = map.GroundHeight(at) + 0.04f;
         QueueArea(d, m, at, 4.5f, damage * 0.8f, 0f, Elapsed + 0.3f, 0.6f, 6, 0f, 0f);
         Fx(d, at, at, Ice, 0.8f, 4.5f, 1, false, true);
@@ -456,7 +452,7 @@ public sealed partial class BattleSimulation {
     /// <summary>Under Auto, a squad answers the closest enemy that is attacking it.</summary>
     EnemyState AutoResponseTarget(DefenderState d, Vector3 p, float range, bool groundOnly) {
         if (d.Squad.Priority != TargetPriority.Auto) return null;
-        return Closest(d, p, range, groundOnly, e => e.OrcTargetSquad == d || e.CreatureTargetSquad == d);
+        return Closest(d, p, range, groundOnly, e => e.OrcTargetSquad == d);
     }
 
     /// <summary>Every squad focuses an enemy whose weakpoint a Wyrm Bane has exposed.</summary>

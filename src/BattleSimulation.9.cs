@@ -157,9 +157,11 @@ public sealed partial class BattleSimulation {
             if (!site.Built || site.Destroyed || Elapsed < garrisonReadyAt[site.Id]) continue;
             int level = site.UpgradeLevel;
             Collect(site.Position, 16f + 3f * level, nearby);
-            EnemyState target = null;
-            foreach (var e in nearby)
-                if (!e.Burrowed && !e.ShadowConcealed && e.Alive && (target == null || (e.GarrisonSiteId == site.Id && garrisonAttackers[site.Id] > 0 ? -1000f : 0f) + FlatSqr(e.Position, site.Position) < FlatSqr(target.Position, site.Position))) target = e;
+            EnemyState target = null; float best = float.MaxValue;
+            foreach (var e in nearby) {
+                float score = FlatSqr(e.Position, site.Position) - (e.GarrisonSiteId == site.Id && garrisonAttackers[site.Id] > 0 ? 1000f : 0f);
+                if (!e.Burrowed && !e.ShadowConcealed && score < best) { best = score; target = e; }
+            }
             if (target == null) continue;
             float damage = (level == 0 ? 6f : level == 1 ? 30f : 36f) * (1f + .08f * (WaveNumber - 1));
             garrisonReadyAt[site.Id] = Elapsed + (level == 0 ? 1.5f : level == 1 ? 2.2f : 3f);

@@ -31,7 +31,7 @@ public sealed partial class BattleSimulation {
         PendingBirths = snapshot.PendingBirths; WaveSpawnRate = snapshot.WaveSpawnRate; PacketPlan = snapshot.PacketPlan; CurrentPacket = snapshot.CurrentPacket;
         InPacketBreak = snapshot.InPacketBreak; NextPacketAt = snapshot.NextPacketAt; Elapsed = snapshot.Elapsed; Running = snapshot.Running;
         EventMessage = snapshot.EventMessage; Outposts.States = snapshot.Outposts; Contract = snapshot.Contract; Recap = snapshot.Recap;
-        Exploration.Apply(snapshot.Exploration);
+        Exploration.Apply(map, snapshot.Exploration);
         if (snapshot.BarrierBroken) map.BreakBarrier();
         Replace(Enemies, snapshot.Enemies); Enemies.AddRange(fallen); Replace(Defenders, snapshot.Defenders); Replace(Effects, snapshot.Effects);
         Replace(FrozenAreas, snapshot.FrozenAreas); Replace(Mines, snapshot.Mines); Replace(Areas, snapshot.Areas);

@@ -207,6 +207,7 @@ public sealed partial class BattleSimulation {
 
     /// <summary>Standing squads and forts scout the cave mouths around them.</summary>
     void RefreshExploration() {
+        Exploration.Locate(map);
         foreach (var d in Defenders) if (d.Alive) Exploration.RevealAround(map, d.Position, 30f);
         foreach (var site in Outposts.States) if (site.Built && !site.Destroyed) Exploration.RevealAround(map, site.Position, 30f);
     }

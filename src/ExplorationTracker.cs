@@ -28,10 +28,12 @@ namespace Pritanor {
             return true;
         }
         public ExplorationSnapshot Export() => new ExplorationSnapshot { RevealedRoutes = (bool[])revealed.Clone() };
-        public void Apply(ExplorationSnapshot snapshot) {
+        public void Apply(CanyonTerrain map, ExplorationSnapshot snapshot) {
+            Locate(map);
             if (snapshot?.RevealedRoutes != null) Array.Copy(snapshot.RevealedRoutes, revealed, Math.Min(revealed.Length, snapshot.RevealedRoutes.Length));
         }
-        void Locate(CanyonTerrain map) {
+        /// <summary>Finds the side-route mouths on the built map, once.</summary>
+        public void Locate(CanyonTerrain map) {
             if (mouths != null || map.Routes == null) return;
             mouths = new Vector3[Math.Min(revealed.Length, map.Routes.Length)];
             for (int route = 4; route < mouths.Length; route++) mouths[route] = map.Routes[route][0];

@@ -123,6 +123,10 @@ namespace Pritanor.Tests {
             foreach (MemberCombatState member in host.Battle.Defenders[0].Members)
                 Assert.Equal(member.Position, client.Presentation.PresentationPosition(member.Id, Vector3.zero));
             Assert.Equal(Vector3.one, client.Presentation.PresentationPosition(-100000, Vector3.one));
+            // The client's fog hides the side-route mouths the host's defenders have not seen.
+            Vector3 mouth = host.Map.Routes[8][0];
+            Assert.False(host.Battle.Exploration.IsVisible(mouth));
+            Assert.False(client.Battle.Exploration.IsVisible(mouth));
         });
     }
 }

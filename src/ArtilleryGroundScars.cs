@@ -85,7 +85,7 @@ namespace Pritanor {
         /// <summary>Returns the draw calls made: one while any scar lies on the ground.</summary>
         public int Draw() {
             if (TriangleCount == 0) return 0;
-            if (material == null) material = new Material(Resources.Load<Shader>("Art/GroundScar")) { name = "Artillery ground scars" };
+            if (material == null) material = new Material(Resources.Load<Material>("Art/Range")) { name = "Artillery ground scars" };
             var scarParams = new RenderParams(material) { shadowCastingMode = ShadowCastingMode.Off, receiveShadows = true };
             Graphics.RenderMesh(in scarParams, mesh, 0, Matrix4x4.Translate(Vector3.zero));
             return 1;

@@ -92,7 +92,7 @@ namespace Pritanor {
             if (pools.Count == 0) return 0;
             if (disc == null) {
                 disc = BuildDisc();
-                material = new Material(Resources.Load<Shader>("Art/NightLight")) { name = "Night light pools", enableInstancing = true };
+                material = new Material(Resources.Load<Material>("Art/Range")) { name = "Night light pools", color = new Color(1f, 0.72f, 0.38f, 0.35f), enableInstancing = true };
             }
             int calls = 0;
             for (int start = 0; start < pools.Count; start += 1023) {

@@ -1,0 +1,2 @@
+Blank placeholder for the Art/VoxelMotion asset.
+No art ships with the project; the stand-in engine loads this as a blank object.

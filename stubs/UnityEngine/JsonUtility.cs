@@ -23,7 +23,7 @@ namespace UnityEngine {
         static void FieldsOnly(JsonTypeInfo info) {
             if (info.Kind != JsonTypeInfoKind.Object) return;
             for (int i = info.Properties.Count - 1; i >= 0; i--)
-                if (!(info.Properties[i].AttributeProvider is FieldInfo field) || field.IsNotSerialized) info.Properties.RemoveAt(i);
+                if (!(info.Properties[i].AttributeProvider is FieldInfo field) || field.IsDefined(typeof(System.NonSerializedAttribute))) info.Properties.RemoveAt(i);
             // Types without a parameterless constructor are made without running one.
             if (info.CreateObject == null && !info.Type.IsValueType) info.CreateObject = () => RuntimeHelpers.GetUninitializedObject(info.Type);
         }

@@ -45,6 +45,7 @@ namespace Pritanor {
             FogOfWarPresentation.Exploration = Battle.Exploration;
             Zones.Initialize(Map, OwnerColors);
             Online = new OnlineCoordinator(Relay, Council, Battle);
+            Online.Seated += commander => LocalCommander = commander;
             Presentation.SetSnapshotView(Online);
         }
 

@@ -22,6 +22,7 @@ namespace Pritanor.Tests {
                 string code = Finish(host.Relay.StartHostAsync("Aria"));
                 Finish(client.Relay.JoinAsync(code, "Bren"));
                 Assert.True(host.Online.Started && host.Online.IsHost && client.Online.Started && !client.Online.IsHost);
+                Assert.True(GameHarness.RunUntil(() => client.LocalCommander == 1, 30), "the client was not seated");
                 body(host, client);
             } finally { StandInEngine.Reset(); SynchronizationContext.SetSynchronizationContext(previous); }
         }
@@ -127,6 +128,55 @@ namespace Pritanor.Tests {
             Vector3 mouth = host.Map.Routes[8][0];
             Assert.False(host.Battle.Exploration.IsVisible(mouth));
             Assert.False(client.Battle.Exploration.IsVisible(mouth));
+        });
+
+        [Fact]
+        public void AJoinedCommanderIsSeatedGivesItsOwnOrdersAndLeavingFreesItsSeat() => InScene((host, client) => {
+            CouncilModel council = host.Council;
+            CommanderState bren = council.Players[1];
+            Assert.Equal("Bren", bren.Name);
+            Assert.Equal("Bren", client.Council.Players[1].Name);
+
+            // Orders run on the host for the sender's own commander; each is answered with its result and the council.
+            int card = Enumerable.Range(0, 5).First(c => council.ShopPrice(1, c) <= bren.Gold);
+            float x = bren.HomeX + 6f, z = bren.HomeZ - 4f;
+            Assert.True(client.Online.Order("Buy", 1, card));
+            Assert.True(client.Online.Order("PlaceFlag", 1, bren.HomeX, bren.HomeZ));
+            Assert.True(GameHarness.RunUntil(() => client.Online.LastAnswer.Name == "PlaceFlag", 30));
+            Assert.True(client.Online.Order("DeployAt", 1, bren.Squads[0].Id, x, host.Map.GroundHeight(new Vector3(x, 0f, z)), z));
+            Assert.True(GameHarness.RunUntil(() => client.Online.LastAnswer.Name == "DeployAt", 30));
+            Assert.Equal(1, client.Online.LastAnswer.Result);
+            Assert.True(bren.Squads[0].FreePlaced && bren.HasRally);
+
+            // A refused order comes back with the council's message and changes nothing; an order for another commander,
+            // and an unknown one, are refused with a warning.
+            string before = State(council);
+            var log = new StringWriter(); TextWriter console = Console.Out; Console.SetOut(log);
+            try {
+                Assert.True(client.Online.Order("Buy", 1, card));
+                Assert.True(client.Online.Order("Reroll", 0));
+                Assert.True(client.Online.Order("Reset", 1));
+                Assert.True(GameHarness.RunUntil(() => client.Online.LastAnswer.Name == "Buy", 30));
+                GameHarness.Frames(3);
+            } finally { Console.SetOut(console); }
+            Assert.Equal(0, client.Online.LastAnswer.Result);
+            Assert.Equal("That shop card has already been recruited.", client.Online.LastAnswer.Message);
+            Assert.Equal(client.Online.LastAnswer.Message, client.Council.LastMessage);
+            Assert.Equal(before, State(council));
+            Assert.Equal(2, log.ToString().Split("refused a malformed message from commander 1").Length - 1);
+
+            Assert.True(council.ToggleReady(0));
+            Assert.True(client.Online.Order("ToggleReady", 1));
+            Assert.True(GameHarness.RunUntil(() => host.Battle.Running && client.Battle.Enemies.Count > 0, 300, .1f));
+            Assert.Equal(Phase.Combat, client.Council.Phase);
+
+            // A seat is freed at the next council.
+            client.Relay.Leave();
+            GameHarness.Frames(2);
+            Assert.True(bren.IsActive);
+            Assert.True(GameHarness.RunUntil(() => council.Phase != Phase.Combat, 3000, .1f));
+            GameHarness.Frames(1);
+            Assert.False(bren.IsActive);
         });
     }
 }

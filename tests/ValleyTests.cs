@@ -7,7 +7,8 @@ using Xunit;
 
 public class ValleyTests : IClassFixture<GameFixture> {
     readonly CanyonTerrain map;
-    public ValleyTests(GameFixture fixture) { map = fixture.Game.Map; }
+    readonly CouncilModel council;
+    public ValleyTests(GameFixture fixture) { map = fixture.Game.Map; council = fixture.Game.Council; }
 
     static Ray Down(Vector3 p) => new Ray(new Vector3(p.x, 115f, p.z), Vector3.down);
     static string Refusal(CanyonTerrain map, Vector3 at) {
@@ -126,16 +127,16 @@ public class ValleyTests : IClassFixture<GameFixture> {
 
     [Fact]
     public void LateUpdateTurnsThePlanningLabelsToTheCamera() {
-        map.SetWave(3);
-        map.SetPlanning(true);
+        // The council shows the planning labels from the start, forecasting its wave for its party.
+        Assert.True(council.DebugFreshSetup(2, 50, 9));
+        Assert.True(council.SetPlayerActive(2, true));
         GameHarness.Frames(1);
         Transform view = Camera.main.transform;
         TextMesh[] labels = map.GetComponentsInChildren<TextMesh>().Where(t => t.name.StartsWith("Ingress forecast")).ToArray();
-        Assert.NotEmpty(labels);
+        Assert.Equal(new[] { "48 ground", "44 ground", "44 ground", "44 ground" }, labels.Select(t => t.text.Split('\n')[1]));
         foreach (TextMesh label in labels) {
             Assert.True((label.transform.rotation * Vector3.forward - view.rotation * Vector3.forward).magnitude < 1e-4f);
             Assert.NotEqual(Vector3.one, label.transform.localScale);
         }
-        map.SetPlanning(false);
     }
 }

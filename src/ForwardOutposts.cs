@@ -31,7 +31,7 @@ namespace Pritanor {
             foreach (ForwardOutpostState site in States) {
                 site.Position = map.GarrisonPosition(site.Id);
                 if (wave < site.UnlockWave) { site.Built = site.Destroyed = false; site.UpgradeLevel = 0; site.Health = site.MaxHealth = 0f; }
-                else if (!site.Built || site.Destroyed) { site.Built = true; site.Destroyed = false; site.MaxHealth = site.Health = HealthForSite(site.Id, players, site.UpgradeLevel); }
+                else { site.Built = true; site.Destroyed = false; site.MaxHealth = site.Health = HealthForSite(site.Id, players, site.UpgradeLevel); }
             }
             map.GunshipForecastForts = States;
         }

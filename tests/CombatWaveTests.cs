@@ -202,5 +202,10 @@ public class CombatWaveTests : IClassFixture<Pritanor.Tests.GameFixture> {
         Assert.Equal(1, sites[0].UpgradeLevel); Assert.Equal(ForwardOutposts.HealthForSite(0, 1, 1), sites[0].Health);
         Assert.False(Council.UpgradeGarrison(0, Battle.Outposts, 1, 0));
         Assert.Equal("Complete and defend the watchtower before upgrading it.", Council.LastMessage);
+        // A second commander joins: at the next wave the held watch stands at full health for the party.
+        Assert.True(Council.SetPlayerActive(1, true));
+        Ready();
+        Assert.Equal(ForwardOutposts.HealthForSite(0, 2, 1), sites[0].MaxHealth); Assert.Equal(sites[0].MaxHealth, sites[0].Health);
+        RunWave();
     }
 }

@@ -40,7 +40,6 @@ namespace Pritanor {
 
         private void Start() {
             Map.Build();
-            Map.SetPlanning(true);
             Battle = new BattleSimulation(Council, Map);
             Presentation = new BattlePresentation();
             FogOfWarPresentation.Exploration = Battle.Exploration;
@@ -51,7 +50,8 @@ namespace Pritanor {
         }
 
         private void Update() {
-            // During the War Council the valley forecasts the council's wave for its party.
+            // During the War Council the valley shows its planning layer, forecasting the council's wave for its party.
+            Map.SetPlanning(Council.Phase == Phase.Council);
             if (Council.Phase == Phase.Council) { Map.SetWave(Council.Wave); Map.SetForecastParty(Council.ActivePlayerCount); }
             // The wave begins once each time the council enters combat: a battle that is not running has ended its last wave.
             // A replica's wave comes from the host.

@@ -374,73 +374,25 @@ namespace Pritanor
         /// <summary>Distance to the four main roads (routes 0-3) only.</summary>
         private float MainRoadDistance(Vector3 p) { return RouteDistance(p, true); }
 
-        private Vector3[][] segmentRoutes, segmentPaths;
-        private float[] mainRoadRuns, branchRuns;
         /// <summary>
         /// Flat distance to the nearest segment of the main roads, or (unless mainRoads) of any route
         /// and, once CompleteGarrisonRoutes has joined them, the garrison approaches, so that scenery
-        /// keeps off those too. The runs are rebuilt whenever either array is replaced; while DefineMap
-        /// picks the posts (only the four main roads in Routes) an earlier build's approaches don't count.
+        /// keeps off those too. While DefineMap picks the posts (only the four main roads in Routes)
+        /// an earlier build's approaches don't count.
         /// </summary>
         private float RouteDistance(Vector3 p, bool mainRoads)
         {
-            if (segmentRoutes != Routes || segmentPaths != garrisonPaths)
-            {
-                segmentRoutes = Routes; segmentPaths = garrisonPaths;
-                var seen = new HashSet<(float, float, float, float)>();
-                mainRoadRuns = Runs(Routes.Take(4), seen);
-                branchRuns = Runs(Routes.Skip(4).Concat(garrisonPaths != null && Routes.Length == RouteCount ? garrisonPaths : Array.Empty<Vector3[]>()), seen);
-            }
-            float best = NearestSquared(mainRoadRuns, p, float.MaxValue);
-            return Mathf.Sqrt(mainRoads ? best : NearestSquared(branchRuns, p, best));
-        }
-        /// <summary>
-        /// The flat segments of lines not yet seen, in runs of eight: a box (min x, min z, max x, max z),
-        /// then per segment its start x, z and its step x, z; the last run repeats its last segment.
-        /// </summary>
-        private static float[] Runs(IEnumerable<Vector3[]> lines, HashSet<(float, float, float, float)> seen)
-        {
-            var segments = new List<float>();
-            foreach (Vector3[] line in lines)
+            float best = float.MaxValue;
+            foreach (Vector3[] line in mainRoads ? Routes.Take(4) : Routes.Concat(garrisonPaths != null && Routes.Length == RouteCount ? garrisonPaths : Array.Empty<Vector3[]>()))
                 for (int i = 1; i < line.Length; i++)
                 {
                     Vector3 a = line[i - 1], b = line[i];
-                    if (seen.Add((a.x, a.z, b.x, b.z))) segments.AddRange(new[] { a.x, a.z, b.x - a.x, b.z - a.z });
-                }
-            var runs = new List<float>();
-            for (int run = 0; run < segments.Count; run += 32)
-            {
-                runs.AddRange(new[] { float.MaxValue, float.MaxValue, float.MinValue, float.MinValue });
-                int box = runs.Count - 4;
-                for (int i = run; i < run + 32; i += 4)
-                {
-                    int at = Mathf.Min(i, segments.Count - 4);
-                    float x = segments[at], z = segments[at + 1], x2 = x + segments[at + 2], z2 = z + segments[at + 3];
-                    runs[box] = Mathf.Min(runs[box], Mathf.Min(x, x2)); runs[box + 1] = Mathf.Min(runs[box + 1], Mathf.Min(z, z2));
-                    runs[box + 2] = Mathf.Max(runs[box + 2], Mathf.Max(x, x2)); runs[box + 3] = Mathf.Max(runs[box + 3], Mathf.Max(z, z2));
-                    runs.AddRange(new[] { x, z, segments[at + 2], segments[at + 3] });
-                }
-            }
-            return runs.ToArray();
-        }
-        /// <summary>The smaller of best and the squared flat distance from p to the runs' segments; runs whose box is no nearer are skipped.</summary>
-        private static float NearestSquared(float[] runs, Vector3 p, float best)
-        {
-            for (int run = 0; run < runs.Length; run += 36)
-            {
-                float outX = runs[run] - p.x > 0f ? runs[run] - p.x : p.x - runs[run + 2] > 0f ? p.x - runs[run + 2] : 0f;
-                float outZ = runs[run + 1] - p.z > 0f ? runs[run + 1] - p.z : p.z - runs[run + 3] > 0f ? p.z - runs[run + 3] : 0f;
-                if (outX * outX + outZ * outZ >= best) continue;
-                for (int i = run + 4; i < run + 36; i += 4)
-                {
-                    float x = p.x - runs[i], z = p.z - runs[i + 1], dx = runs[i + 2], dz = runs[i + 3];
-                    float length = dx * dx + dz * dz, t = length > 1e-8f ? (x * dx + z * dz) / length : 0f;
-                    if (t > 1f) t = 1f; else if (t < 0f) t = 0f;
+                    float x = p.x - a.x, z = p.z - a.z, dx = b.x - a.x, dz = b.z - a.z;
+                    float length = dx * dx + dz * dz, t = length > 1e-8f ? Mathf.Clamp01((x * dx + z * dz) / length) : 0f;
                     x -= dx * t; z -= dz * t;
-                    if (x * x + z * z < best) best = x * x + z * z;
+                    best = Mathf.Min(x * x + z * z, best);
                 }
-            }
-            return best;
+            return Mathf.Sqrt(best);
         }
 
         /// <summary>

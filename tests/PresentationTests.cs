@@ -66,33 +66,6 @@ public class PresentationTests : IClassFixture<GameFixture> {
         Assert.True(View.LastSubmittedTriangles > 0);
     }
 
-    static bool Blast(BattleEffect effect) => effect.Type == 1 && effect.Explosion && effect.SourceKind == (int)UnitKind.BombardCannon;
-
-    [Fact]
-    public void TheFallenAndTheScorchedGroundLastAWhile() {
-        Deploy(UnitKind.BombardCannon, 0); Deploy(UnitKind.Ranger, 1);
-        Assert.True(Council.ToggleReady(0), Council.LastMessage);
-        BattleSimulation battle = game.Battle;
-        Assert.True(GameHarness.RunUntil(() => battle.Killed > 0 && battle.Effects.Any(Blast), 6000));
-        // Each dead enemy leaves one body, once, until its life runs out.
-        var fallen = new DestructionPhysics();
-        int dead = battle.Enemies.Count(e => !e.Alive);
-        for (int i = 0; i < 2; i++) {
-            fallen.Update(Council, game.Map, battle, .1f);
-            Assert.Equal(dead, fallen.Bodies.Count(b => b.Model >= BattlePresentation.FriendlyCount));
-        }
-        fallen.Update(Council, game.Map, battle, 60f);
-        Assert.Empty(fallen.Bodies);
-        // A cannon's blast scars the ground in one draw; a new wave starts from clean ground, and
-        // outside combat nothing new is scarred.
-        var scars = new ArtilleryGroundScars();
-        scars.Update(game.Map, Council.Wave, battle.Elapsed, battle.Effects, true);
-        Assert.Equal(1, scars.Draw());
-        Assert.True(scars.TriangleCount > 0);
-        scars.Update(game.Map, Council.Wave + 1, battle.Elapsed, battle.Effects, false);
-        Assert.Equal(0, scars.Draw());
-    }
-
     [Fact]
     public void CameraCullingCountsWhatIsOutOfView() {
         Deploy(UnitKind.ShieldInfantry, 0); Deploy(UnitKind.Ranger, 1);

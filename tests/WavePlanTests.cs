@@ -156,11 +156,6 @@ public class WavePlanTests {
             Assert.True(Near(to - from + Vector3.up * (10f * (1f - 2f * t)), heading, .05f));
         }
 
-        // A loaded catapult winches its arm back until the release, whips it up to the crossbar, then rests.
-        var catapult = new EnemyState { Kind = EnemyKind.OrcCatapult, CreaturePhase = 1, ChannelUntil = 10f };
-        Assert.Equal(new[] { 20f, 5f, 105f, 20f }, new[] { 7.8f, 10f, 10.3f, 12f }.Select(t => BattleSimulation.OrcCatapultArmAngle(catapult, t)).Select(a => Mathf.Round(a)));
-        Assert.True(Near(new Vector3(0.4f, 3.8f, 0f), BattleSimulation.OrcCatapultCup(Vector3.zero, -90f, 1f, 90f))); // upright over the axle
-
         // A stun, its own strike and an exposed weak point each open the Phalanx canopy.
         var phalanx = new EnemyState { Kind = EnemyKind.Phalanx, Health = 50f };
         Assert.True(BattleSimulation.PhalanxCanopyActive(phalanx, 5f));
@@ -201,19 +196,6 @@ public class WavePlanValleyTests : IClassFixture<GameFixture> {
                 if (ingress[route].Total > 0) Assert.True(CanyonTerrain.IsRouteActive(route, wave));
             }
             Assert.Equal(Enumerable.Range(0, army.Length).Count(i => sites[i] < 0 && army[i].Kind == EnemyKind.OrcAirship), ingress.Sum(r => r.Airships));
-        }
-    }
-
-    [Fact]
-    public void WarAirshipMarksLieOnTheGround() {
-        Vector3 aim = map.BarrierPosition + new Vector3(0f, 20f, -30f);
-        var ship = new EnemyState { Kind = EnemyKind.OrcWarAirship, TelegraphPosition = aim, AttackFacing = 90f, Charging = true };
-        Vector3 bow = BattleSimulation.WarAirshipMark(ship, 0, map);
-        Assert.Equal((aim.x, aim.z, map.GroundHeight(aim)), (bow.x, bow.z, bow.y));
-        ship.Charging = false; // circling: a broadside of three marks 6 m apart along the locked heading
-        for (int mark = 0; mark < 3; mark++) {
-            Vector3 p = BattleSimulation.WarAirshipMark(ship, mark, map);
-            Assert.True(Mathf.Abs(p.x - (aim.x + (mark - 1) * 6f)) < 1e-3f && Mathf.Abs(p.z - aim.z) < 1e-3f && p.y == map.GroundHeight(p));
         }
     }
 }

@@ -6,10 +6,8 @@ using System.Threading.Tasks;
 using Unity.Services.Core;
 
 namespace Unity.Services.Authentication {
-    public class SignInOptions { }
-
     public interface IAuthenticationService {
-        Task SignInAnonymouslyAsync(SignInOptions options = null);
+        Task SignInAnonymouslyAsync();
         bool IsAuthorized { get; }
         string PlayerId { get; }
     }
@@ -34,7 +32,7 @@ namespace Unity.Services.Authentication {
         public bool IsAuthorized { get; private set; }
         public string PlayerId { get; private set; }
 
-        public async Task SignInAnonymouslyAsync(SignInOptions options = null) {
+        public async Task SignInAnonymouslyAsync() {
             await Task.Yield();
             string profile = UnityServices.Options?.Profile ?? "default";
             if (!playerIds.TryGetValue(profile, out string id))

@@ -10,7 +10,7 @@ namespace Unity.Services.Relay {
     using Unity.Services.Relay.Models;
 
     public interface IRelayService {
-        Task<Allocation> CreateAllocationAsync(int maxConnections, string region = null);
+        Task<Allocation> CreateAllocationAsync(int maxConnections);
         Task<string> GetJoinCodeAsync(Guid allocationId);
         Task<JoinAllocation> JoinAllocationAsync(string joinCode);
     }
@@ -29,7 +29,7 @@ namespace Unity.Services.Relay {
         readonly Dictionary<string, Allocation> joinCodes = new Dictionary<string, Allocation>();
         readonly Random random = new Random();
 
-        public async Task<Allocation> CreateAllocationAsync(int maxConnections, string region = null) {
+        public async Task<Allocation> CreateAllocationAsync(int maxConnections) {
             await Task.Yield();
             var allocation = new Allocation(new RelayRoom(maxConnections));
             allocations.Add(allocation.AllocationId, allocation);
@@ -76,6 +76,5 @@ namespace Unity.Services.Relay.Models {
 
     public static class AllocationUtils {
         public static RelayServerData ToRelayServerData(this Allocation allocation, string connectionType) => new RelayServerData(allocation.Room);
-        public static RelayServerData ToRelayServerData(this JoinAllocation allocation, string connectionType) => new RelayServerData(allocation.Room);
     }
 }

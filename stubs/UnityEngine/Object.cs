@@ -60,7 +60,6 @@ namespace UnityEngine {
         internal readonly List<Component> components = new List<Component>();
         bool activeSelfValue = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) {
             this.name = name;
             var t = new Transform { gameObject = this, name = name };

@@ -37,7 +37,6 @@ namespace UnityEngine {
             }
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays) {
             if (parent == newParent) return;
             Vector3 worldPosition = position, worldScale = lossyScale;

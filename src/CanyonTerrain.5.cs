@@ -37,9 +37,10 @@ namespace Pritanor
             // Formations more than 2.5 m apart vertically are on different levels and never
             // collide.
             if (Mathf.Abs(first.y - second.y) > 2.5f) return false;
-            // This is the broad phase: if the bounding circles do not touch, no member pair can.
+            // This is the broad phase: if the bounding circles are the 0.12 m gap apart or more, no
+            // member pair can be closer than the clearance below.
             if (FlatDistance(first, second) >=
-                FootprintRadius(firstKind, firstStar) + FootprintRadius(secondKind, secondStar))
+                FootprintRadius(firstKind, firstStar) + FootprintRadius(secondKind, secondStar) + 0.12f)
                 return false;
             int firstCount = CouncilModel.MemberCount(firstKind, firstStar);
             int secondCount = CouncilModel.MemberCount(secondKind, secondStar);

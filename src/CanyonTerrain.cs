@@ -359,7 +359,7 @@ namespace Pritanor {
         static float BossSkullSize(Camera camera, float depth) {
             // The skull aims at 38 px on screens up to 600 px tall and scales with taller screens.
             // The world size is clamped to between 2.8 and 12 units.
-            return Mathf.Clamp(38f * BossWorldPerPixel(camera, depth) * camera.pixelHeight / Mathf.Max(600, camera.pixelHeight), 2.8f, 12f);
+            return Mathf.Clamp(38f * BossWorldPerPixel(camera, depth) * Mathf.Max(600, camera.pixelHeight) / 600f, 2.8f, 12f);
         }
 
         Transform BuildBossSpawnSkull(BossApproach boss) {

@@ -79,10 +79,9 @@ namespace Pritanor
             for (int mound = 0; mound < 7; mound++)
             {
                 float distance = mound * 0.45f;
-                // GyrocopterCrashFallSeconds serves here only as the per-mound phase step, so the
-                // mounds heave out of step.
+                // A phase step of 1.7 per mound keeps the mounds heaving out of step.
                 float heave = Mathf.Sin(Time.time * 8 + enemy.Id +
-                    mound * GyrocopterCrashFallSeconds);
+                    mound * 1.7f);
                 Vector3 p = enemy.Position - along * distance +
                     side * heave * 0.12f;
                 p.y = map.GroundHeight(p) + 0.055f;
@@ -153,7 +152,7 @@ namespace Pritanor
             Vector3 halo = e.To + Vector3.up * 0.25f;
             // Angles step by π/6, so twelve motes close the circle. Motes circle in the vertical
             // XY plane around the target.
-            for (int mote = 0; mote < MaxDetailedGyrocopterCrashes; mote++)
+            for (int mote = 0; mote < 12; mote++)
             {
                 float angle = mote * Mathf.PI / 6f + t * 2;
                 Particle((mote % 3) == 0 ? 4 : 10, halo + new Vector3(
@@ -482,7 +481,7 @@ namespace Pritanor
                         Mathf.Sin(burst * 2.4f));
                     Particle(burst % 2 == 0 ? 6 : 11,
                         effect.From + direction * (0.15f + landing * 0.72f) +
-                        Vector3.up * (landing * AlliedOpacity) + sideways *
+                        Vector3.up * (landing * 0.38f) + sideways *
                         (0.1f + landing * 0.18f),
                         Vector3.one * (0.16f + landing * 0.36f) * (1 - landing * 0.8f),
                         Quaternion.Euler(burst * 39, landing * 100, burst * 27));

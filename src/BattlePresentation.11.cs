@@ -42,9 +42,9 @@ namespace Pritanor
             // fast early and slow near the top.
             float mushroom=Mathf.Sin(Mathf.Min(1,t/.62f)*Mathf.PI*.5f);
             if(blast>0)for(int i=0;i<6;i++){float a=i*Mathf.PI/3+.24f;Vector3 dir=new Vector3(Mathf.Cos(a),0,Mathf.Sin(a));
-                Vector3 at=center+dir*(size*(.1f+mushroom*AlliedOpacity))+Vector3.up*(.34f+mushroom*(i%2==0?1.2f:.83f))*scale;
+                Vector3 at=center+dir*(size*(.1f+mushroom*.38f))+Vector3.up*(.34f+mushroom*(i%2==0?1.2f:.83f))*scale;
                 float s=(.66f+mushroom*.74f)*scale*blast;Quaternion rot=Quaternion.Euler(i*17+t*75,i*61,t*83);
-                Particle(5,at,new Vector3(s,s*1.3f,s),rot);Particle(10,at-dir*s*.18f+Vector3.up*s*AlliedOpacity,Vector3.one*s*.58f,rot);}
+                Particle(5,at,new Vector3(s,s*1.3f,s),rot);Particle(10,at-dir*s*.18f+Vector3.up*s*.38f,Vector3.one*s*.58f,rot);}
             // Ease-out growth: radius = size*Lerp(.12,1,1-(1-ash)^2). At t=.32, ash=.5, the eased
             // value is .75 and the radius is size*.78.
             float ash=Mathf.Clamp01(t/.64f),radius=size*Mathf.Lerp(.12f,1,1-(1-ash)*(1-ash));
@@ -65,7 +65,7 @@ namespace Pritanor
                 // Sqrt(fade) keeps the puffs large longer than a linear fade would.
                 float puff=(.5f+t*1.35f)*scale*cloudEntrance*Mathf.Sqrt(fade);
                 Particle(i%3==0?6:11,at,new Vector3(puff,puff*(1.05f+(i%2)*.25f),puff),Quaternion.Euler(i*31+t*78,i*53,-t*62));}
-            for(int i=0;i<MaxDetailedGyrocopterCrashes;i++){
+            for(int i=0;i<12;i++){
                 float a=i*2.39996f;Vector3 dir=new Vector3(Mathf.Cos(a),0,Mathf.Sin(a));
                 Vector3 at=center+dir*size*t*(.65f+(i%3)*.16f);
                 float ground=lightingTerrain?lightingTerrain.GroundHeight(at):center.y;
@@ -112,7 +112,7 @@ namespace Pritanor
                     Quaternion.Euler(t*300,t*180,45));
                 // Eight particles spiral behind the head, each .13 further back along the travel
                 // axis.
-                for(int i=0;i<8;i++){float a=t*AirshipCrashLifetime+i*.86f;
+                for(int i=0;i<8;i++){float a=t*14f+i*.86f;
                     Vector3 img=rot*new Vector3(Mathf.Cos(a)*.18f,Mathf.Sin(a)*.18f,-i*.13f);
                     Particle(poison?13:9,
                         at+img,Vector3.one*(.14f-i*.012f));
@@ -129,7 +129,7 @@ namespace Pritanor
                         :new Vector3(Mathf.Sin(a)*1.25f,.2f,Mathf.Cos(a)*1.25f);
                     Particle(7,effect.To+rot*wake,new Vector3(.14f,.10f,.36f)*(1-t),rot);
                 }
-                if(effect.IsAbility)for(int i=0;i<MaxDetailedGyrocopterCrashes;i++){float a=i*2.4f;
+                if(effect.IsAbility)for(int i=0;i<12;i++){float a=i*2.4f;
                     Particle(6,
                         effect.To+new Vector3(Mathf.Cos(a)*t*2.5f,Mathf.Sin(t*Mathf.PI)*.7f-.45f,Mathf.Sin(a)*t*2.5f),
                         Vector3.one*.13f*(1-t));
@@ -221,7 +221,7 @@ namespace Pritanor
                 }
                 return;
             } else if(cannon){
-                float scale=kind==UnitKind.MortarBattery?AlliedOpacity:kind==UnitKind.BombardCannon?.30f:.24f;
+                float scale=kind==UnitKind.MortarBattery?.38f:kind==UnitKind.BombardCannon?.30f:.24f;
                 Particle(11,at2,Vector3.one*scale,Quaternion.Euler(t*600,t*180,15));
                 Particle(8,at2,new Vector3(scale*1.08f,scale*.2f,scale*1.08f),rot2);
                 Particle(10,at2+Vector3.up*scale*.65f,Vector3.one*.09f);

@@ -169,7 +169,7 @@ namespace Pritanor
                 for (int head = 0; head < 5; head++)
                 {
                     float angle = head * 2.4f, spread = head == 0 ? 0f : radius * .5f;
-                    float age = Mathf.Sin(t * Mathf.PI) * (head == 0 ? 2.7f : GyrocopterCrashFallSeconds);
+                    float age = Mathf.Sin(t * Mathf.PI) * (head == 0 ? 2.7f : 1.7f);
                     Vector3 p = center + new Vector3(Mathf.Cos(angle) * spread, age * .5f, Mathf.Sin(angle) * spread);
                     Particle(6, p, new Vector3(.42f, age, .48f), Quaternion.Euler(0f, head * 42f, 5f));
                     Particle(4, p + Vector3.up * age * .36f, new Vector3(.45f, .07f, .5f), Quaternion.Euler(0f, head * 42f, 5f));
@@ -240,7 +240,7 @@ namespace Pritanor
                 // cut off there.
                 if (!FogOfWarPresentation.IsVisible(q)) continue;
                 float s = (.14f - trail * .015f) * fade;
-                Particle(trail % 2 == 0 ? 9 : 11, q, new Vector3(s, s * .75f, AlliedOpacity) * fade, forward);
+                Particle(trail % 2 == 0 ? 9 : 11, q, new Vector3(s, s * .75f, .38f) * fade, forward);
             }
         }
         void DrawSapperBomb(BattleEffect effect, float t)

@@ -632,7 +632,7 @@ namespace Pritanor
             {
                 float angle = i * 2.39996f + time * 2f;
                 var pos = center + new Vector3(Mathf.Cos(angle) * size * .55f,
-                    Mathf.Sin(angle * GyrocopterCrashFallSeconds) * size * .35f,
+                    Mathf.Sin(angle * 1.7f) * size * .35f,
                     Mathf.Sin(angle) * size * .55f);
                 Particle(i % 2 == 0 ? 13 : 11, pos, new Vector3(.11f, .09f, .32f),
                          Quaternion.Euler(20f, angle * Mathf.Rad2Deg,

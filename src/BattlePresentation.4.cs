@@ -381,9 +381,9 @@ namespace Pritanor
                 float blast = impactAge / 0.6f;
                 Particle(10, impact + Vector3.up * 0.55f, Vector3.one * (1.4f * (1f - blast)) * scale,
                          null);
-                // The debris count follows MaxDetailedGyrocopterCrashes. The 2.39996 rad step
-                // spreads the pieces around the impact without repeating a direction.
-                for (int i = 0; i < MaxDetailedGyrocopterCrashes; i++)
+                // The 2.39996 rad step spreads the twelve pieces around the impact without
+                // repeating a direction.
+                for (int i = 0; i < 12; i++)
                 {
                     float angle = i * 2.39996f;
                     Vector3 outward = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) *

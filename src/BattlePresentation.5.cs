@@ -145,7 +145,7 @@ namespace Pritanor
                     Vector3 direction = (effect.To - effect.From).normalized;
                     Particle(10, effect.From + direction * .4f, new Vector3(1.1f, 1.1f, 2.4f) * flash, Quaternion.LookRotation(direction));
                     Particle(5, effect.From + direction * .8f, Vector3.one * 2f * flash);
-                    Particle(MaxDetailedGyrocopterCrashes, effect.From, Vector3.one * .85f * flash);
+                    Particle(12, effect.From, Vector3.one * .85f * flash);
                 }
                 GroundThreat(effect.To, effect.Size, 5, 32);
                 return;
@@ -153,7 +153,7 @@ namespace Pritanor
             DrawTimberSiegeProjectile(effect, t);
             if (effect.Type != 1) return;
 
-            for (int i = 0; i < MaxDetailedGyrocopterCrashes; i++)
+            for (int i = 0; i < 12; i++)
             {
                 float a = i * 2.39996f;
                 Vector3 outward = new Vector3(Mathf.Cos(a), .35f + (i % 3) * .3f, Mathf.Sin(a));
@@ -207,14 +207,14 @@ namespace Pritanor
             Vector3 hand = point + turn * new Vector3(longbow ? -.58f : -.68f, longbow ? .94f : 1.13f, .4f) * scale;
             float t = Mathf.Clamp01(remaining / .16f);
             Particle(longbow ? 5 : 4, hand, new Vector3(.065f, .08f, .33f) * scale * t, turn);
-            Particle(longbow ? 10 : MaxDetailedGyrocopterCrashes, hand + turn * new Vector3(0, .055f, .18f) * scale, new Vector3(.04f, .12f, .2f) * scale * t, turn * Quaternion.Euler(-18, 0, 0));
+            Particle(longbow ? 10 : 12, hand + turn * new Vector3(0, .055f, .18f) * scale, new Vector3(.04f, .12f, .2f) * scale * t, turn * Quaternion.Euler(-18, 0, 0));
         }
         private void RangerArrowModel(Vector3 point, Quaternion turn, float scale)
         {
             Particle(6, point, new Vector3(.037f, .037f, 1.05f) * scale, turn);
             Particle(8, point + turn * Vector3.forward * .55f, new Vector3(.1f, .06f, .22f) * scale, turn);
-            Particle(MaxDetailedGyrocopterCrashes, point - turn * Vector3.forward * .41f, new Vector3(.19f, .025f, .22f) * scale, turn);
-            Particle(MaxDetailedGyrocopterCrashes, point - turn * Vector3.forward * .41f, new Vector3(.025f, .19f, .22f) * scale, turn);
+            Particle(12, point - turn * Vector3.forward * .41f, new Vector3(.19f, .025f, .22f) * scale, turn);
+            Particle(12, point - turn * Vector3.forward * .41f, new Vector3(.025f, .19f, .22f) * scale, turn);
         }
         private void EnsureShieldArrowFace()
         {
@@ -291,8 +291,8 @@ namespace Pritanor
                 Vector3 center = bodyPosition + bodyTurn * poseLocal * scale;
                 Particle(6, center, new Vector3(0.036f, 0.036f, length) * scale, orientation);
                 Vector3 head = center + orientation * Vector3.forward * (length * 0.5f - 0.07f) * scale;
-                Particle(MaxDetailedGyrocopterCrashes, head, new Vector3(0.15f, 0.027f, 0.18f) * scale, orientation);
-                Particle(MaxDetailedGyrocopterCrashes, head, new Vector3(0.027f, 0.15f, 0.18f) * scale, orientation);
+                Particle(12, head, new Vector3(0.15f, 0.027f, 0.18f) * scale, orientation);
+                Particle(12, head, new Vector3(0.027f, 0.15f, 0.18f) * scale, orientation);
                 shieldArrowShafts++;
             }
         }

@@ -146,7 +146,7 @@ public sealed partial class BattlePresentation
             * Mathf.Max(1f, tank.ContractScale);
         Vector3 origin = tank.Position
             + Vector3.up * (2.66f * visualScale)
-            + direction * (GyrocopterCrashFallSeconds * visualScale);
+            + direction * (1.7f * visualScale);
         Vector3 forward = tank.TelegraphPosition - origin;
         // Indices 1..8 over 9 leave out both ends, so no marker sits on the origin or the target.
         for (int index = 1; index < 9; index++)

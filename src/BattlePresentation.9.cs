@@ -7,9 +7,9 @@ namespace Pritanor {
 public sealed partial class BattlePresentation
 {
     void BossFallingChunk(Vector3 ground, float progress, bool ice) {
-        // The chunk falls linearly from AirshipCrashLifetime + 0.6 above the ground at progress 0
+        // The chunk falls linearly from 14.6 above the ground at progress 0
         // to 0.6 at progress 1.
-        var at = ground + Vector3.up * ((1f - progress) * AirshipCrashLifetime + 0.6f);
+        var at = ground + Vector3.up * ((1f - progress) * 14f + 0.6f);
         if (!Visible(at, 3f)) return;
         var chunk = Quaternion.Euler(progress * 180f, progress * 240f, 25f);
         Particle(ice ? 4 : 11, at, new Vector3(ice ? 0.65f : 1.05f, ice ? 1.55f : 1.15f, ice ? 0.65f : 1.05f), chunk);
@@ -46,7 +46,7 @@ public sealed partial class BattlePresentation
         bool wardstones = area.SourceKind == 7, murkUnguent = area.SourceKind == 10, stormGrove = area.SourceKind == 8;
         bool verdant = area.SourceKind == 3 && area.Interval > 0f;
         int ring = stormGrove ? 5 : wardstones ? 13 : murkUnguent ? 9 : 4; float pulse = 0.85f + 0.15f * Mathf.Sin(Time.time * 4f + area.Id);
-        for (int i = 0; i < 16; i++) { float a = i * Mathf.PI / 8f; var point = area.Position + new Vector3(Mathf.Cos(a) * area.Radius, 0.11f, Mathf.Sin(a) * area.Radius); point.y = map.GroundHeight(point) + 0.11f; Particle(ring, point, new Vector3(0.13f, 0.035f, AlliedOpacity) * pulse, Quaternion.Euler(0f, -a * Mathf.Rad2Deg, 0f)); }
+        for (int i = 0; i < 16; i++) { float a = i * Mathf.PI / 8f; var point = area.Position + new Vector3(Mathf.Cos(a) * area.Radius, 0.11f, Mathf.Sin(a) * area.Radius); point.y = map.GroundHeight(point) + 0.11f; Particle(ring, point, new Vector3(0.13f, 0.035f, 0.38f) * pulse, Quaternion.Euler(0f, -a * Mathf.Rad2Deg, 0f)); }
         if (stormGrove) {
             for (int i = 0; i < 18; i++) {
                 // Golden-angle spacing with radius proportional to sqrt((i + 0.5) / n) spreads the
@@ -58,7 +58,7 @@ public sealed partial class BattlePresentation
                 // Each stalk cycles its height between 0.16 and 0.5 every 2/3 s. The per-index
                 // offset keeps the stalks out of step.
                 float rise = 0.16f + Mathf.Repeat(Time.time * 1.5f + i * 0.317f, 1f) * 0.34f;
-                Particle(11, ground, new Vector3(AlliedOpacity, 0.035f, 0.33f));
+                Particle(11, ground, new Vector3(0.38f, 0.035f, 0.33f));
                 Particle(i % 3 == 0 ? 10 : 5, ground + Vector3.up * rise * 0.5f, new Vector3(0.16f, rise, 0.13f) * pulse);
             }
         } else if (verdant) {
@@ -163,14 +163,14 @@ public sealed partial class BattlePresentation
         if (health <= 0f) {
             if (s.Kind == UnitKind.DwarfGyrocopter) return;
             Particle(flag, position + Vector3.up * 0.12f, new Vector3(1.8f, 0.07f, 0.08f), Quaternion.Euler(0f, 35f, 0f));
-            Particle(flag, position + new Vector3(0.65f, 0.12f, 0.12f), new Vector3(0.6f, 0.05f, AlliedOpacity));
+            Particle(flag, position + new Vector3(0.65f, 0.12f, 0.12f), new Vector3(0.6f, 0.05f, 0.38f));
             return;
         }
         Particle(flag, position + new Vector3(-1.1f, 1.05f, 0f), new Vector3(0.055f, 2.1f, 0.055f));
-        Particle(flag, position + new Vector3(-0.8f, 1.83f, 0f), new Vector3(0.6f, AlliedOpacity, 0.06f));
+        Particle(flag, position + new Vector3(-0.8f, 1.83f, 0f), new Vector3(0.6f, 0.38f, 0.06f));
         // Badges are centred on the banner. For three stars the offsets are -0.18, 0 and 0.18.
         if (showRank) for (int i = 0; i < s.Star; i++) Particle(s.Star == 1 ? 7 : s.Star == 2 ? 8 : 10, position + new Vector3((i - (s.Star - 1) * 0.5f) * 0.18f, 3.1f, 0f), Vector3.one * 0.12f, Quaternion.Euler(0f, 0f, 45f));
-        if (s.Star >= 2) { int gem = s.Star == 2 ? 8 : 10; Particle(gem, position + new Vector3(-0.36f, GyrocopterCrashFallSeconds, 0f), new Vector3(0.22f, 0.14f, 0.24f)); Particle(gem, position + new Vector3(0.36f, GyrocopterCrashFallSeconds, 0f), new Vector3(0.22f, 0.14f, 0.24f)); }
+        if (s.Star >= 2) { int gem = s.Star == 2 ? 8 : 10; Particle(gem, position + new Vector3(-0.36f, 1.7f, 0f), new Vector3(0.22f, 0.14f, 0.24f)); Particle(gem, position + new Vector3(0.36f, 1.7f, 0f), new Vector3(0.22f, 0.14f, 0.24f)); }
         if (s.Star == 3 && showRank) for (int i = 0; i < 36; i++) { float a = i * Mathf.PI / 18f; Particle(10, position + new Vector3(Mathf.Cos(a) * 3.5f, 0.12f, Mathf.Sin(a) * 3.5f), new Vector3(0.22f,0.04f,0.22f)); }
     }
     public static float FriendlyScale(int star) => star >= 3 ? 1.34f : star == 2 ? 1.08f : 0.88f;

@@ -304,7 +304,7 @@ namespace Pritanor
             // Id parity picks which side a damaged ship lists to.
             float side = ship.Id % 2 == 0 ? 1 : -1;
             return Quaternion.Euler(0, facing, 0) * Quaternion.Euler(
-                Mathf.Sin(clock * GyrocopterCrashFallSeconds + ship.Id) * damage * 3, 0, side * damage * (5 + Mathf.Sin(clock * 2.2f) * 2));
+                Mathf.Sin(clock * 1.7f + ship.Id) * damage * 3, 0, side * damage * (5 + Mathf.Sin(clock * 2.2f) * 2));
         }
 
         static float AirshipPropellerAngle(EnemyState ship, float clock, float speed)
@@ -410,7 +410,7 @@ namespace Pritanor
                 if (effect.Type != 2 || !IsAirship((EnemyKind)effect.VictimKind) ||
                     !seenAirshipDeaths.Add(effect.Id)) continue;
                 recentAirshipDeaths.Enqueue(effect.Id);
-                if (recentAirshipDeaths.Count > MaxFriendlyTorchBearers)
+                if (recentAirshipDeaths.Count > 128)
                     seenAirshipDeaths.Remove(recentAirshipDeaths.Dequeue());
                 // At most MaxAirshipCrashes at once; the oldest crash gives way.
                 if (airshipCrashes.Count >= MaxAirshipCrashes) airshipCrashes.RemoveAt(0);
@@ -480,13 +480,13 @@ namespace Pritanor
                     Particle(8, wingTip, new Vector3(.15f, 2, .18f) * scale, turn * Quaternion.Euler(0, 0, fallDistance));
                 }
                 // Twelve smoke puffs, staggered by 1/12 of a cycle.
-                for (int smoke = 0; smoke < MaxDetailedGyrocopterCrashes; smoke++)
+                for (int smoke = 0; smoke < 12; smoke++)
                 {
                     float age01 = Mathf.Repeat(age * .4f + smoke / 12f, 1);
                     Vector3 p = center + new Vector3(Mathf.Sin(smoke * 2.4f) * 3, 2 + age01 * 8, Mathf.Cos(smoke * 2.4f) * 3);
                     Particle(smoke < 3 ? 5 : 11, p, Vector3.one * (.8f + age01 * 2) * (1 - age01) * fade, Quaternion.Euler(smoke * 31, age * 19, 20));
                 }
-                for (int spark = 0; spark < MaxDetailedGyrocopterCrashes; spark++)
+                for (int spark = 0; spark < 12; spark++)
                 {
                     float angle = spark * 2.39996f;
                     Vector3 ground = crash.End + new Vector3(Mathf.Sin(angle), 0, Mathf.Cos(angle)) * Mathf.Clamp01(age / 5) * (2 + spark % 4);

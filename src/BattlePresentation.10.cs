@@ -24,7 +24,7 @@ namespace Pritanor
         {
             // Registration stops when torch light is almost gone (the same 0.005 cutoff
             // DrawCarriedTorch uses) or once 32 bearers are counted.
-            if (!enemy.Alive || nightLights.TorchStrength <= 0.005f || enemyTorchBearers >= 32 ||
+            if (!enemy.Alive || nightLights.TorchStrength <= 0.005f || enemyTorchBearers >= MaxEnemyTorchBearers ||
                 !CanCarryEnemyTorch(enemy.Kind)) return false;
             // The cohort key puts the route in the high 32 bits and (Id - 1) / 24 in the low 32.
             // Ids 1 to 24 share cohort 0 and ids 25 to 48 share cohort 1, so each route gets at

@@ -316,8 +316,8 @@ namespace Pritanor
                         if (viewport.z < 0f || viewport.x < -.1f || viewport.x > 1.1f || viewport.y < -.1f || viewport.y > 1.1f) continue;
                     }
                     // Burners are counted only after the visibility and viewport filters. Once 192
-                    // (8 * 24) have been decorated, the whole pass stops for this frame.
-                    if (budget++ >= 8 * 24) return;
+                    // have been decorated, the whole pass stops for this frame.
+                    if (budget++ >= MaxBurnVisualEnemies) return;
                     float visual = EnemyBodyScale(enemy.Kind) * BattleSimulation.EnemyVisualScale(enemy.Star) * Mathf.Max(1f, enemy.ContractScale);
                     // The mesh table holds friendly kinds first, so an enemy kind is offset by
                     // FriendlyCount.

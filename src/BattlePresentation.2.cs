@@ -460,7 +460,7 @@ namespace Pritanor
             }
             // At most 96 acid members per frame. The post-increment also counts rejected calls,
             // which are already over the cap.
-            if (acidStatusMembers++ >= 96) return;
+            if (acidStatusMembers++ >= MaxAcidStatusMembers) return;
             // Fades out over the final 0.4 s of the acid.
             float life = Mathf.Clamp01((member.AcidUntil - elapsed) / .4f);
             for (int i = 0; i < 6; i++)

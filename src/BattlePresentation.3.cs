@@ -14,7 +14,7 @@ namespace Pritanor
             if (WarbossCombatEffect(fx)) { DrawWarbossCombatEffect(fx, t); return; }
             if (fx.SourceKind == FriendlyCount + 1 || fx.SourceKind == FriendlyCount + 7) { DrawPredatorEffect(fx, t); return; }
 
-            bool gyrocopter = fx.SourceKind == FriendlyCount + 19;
+            bool deathKnight = fx.SourceKind == FriendlyCount + 19;
             bool brood = fx.SourceKind == FriendlyCount + 6;
             if (fx.Type == 0)
             {
@@ -25,7 +25,7 @@ namespace Pritanor
                     point.y += Mathf.Sin(t * Mathf.PI) * 3f;
                     DrawBroodBundle(point, 0.85f, t * fx.MaxLife);
                 }
-                else if (gyrocopter && fx.SequenceIndex == 2)
+                else if (deathKnight && fx.SequenceIndex == 2)
                 {
                     for (int i = 0; i < 4; i++)
                     {
@@ -57,7 +57,7 @@ namespace Pritanor
             }
             if (fx.Type != 1) return;
 
-            int fireball = gyrocopter ? 9 : 13;
+            int fireball = deathKnight ? 9 : 13;
             const int count = 16;
             for (int i = 0; i < count; i++)
             {
@@ -71,7 +71,7 @@ namespace Pritanor
                 Particle(fireball, fx.To + offset, Vector3.one * (0.15f * (1f - t) + 0.025f), Quaternion.Euler(t * 300f, i * 30f, 20f));
             }
             // The ground warning stops for the last fifth of the blast.
-            if (!gyrocopter && t < 0.8f) GroundThreat(fx.To, fx.Size, 13, 16);
+            if (!deathKnight && t < 0.8f) GroundThreat(fx.To, fx.Size, 13, 16);
         }
 
         private void DrawFear(MemberCombatState member, Vector3 point, float scale, float elapsed)
@@ -103,7 +103,7 @@ namespace Pritanor
         private void DrawEnemyFrost(EnemyState enemy, Vector3 shown, float scale, float elapsed)
         {
             // At most 192 enemies get frost per frame. The counter is reset in BeginFrostFrame.
-            if (!enemy.Alive || enemy.Burrowed || enemy.SlowUntil <= elapsed || LastFrostEnemies >= 192 || !Visible(shown, 3f)) return;
+            if (!enemy.Alive || enemy.Burrowed || enemy.SlowUntil <= elapsed || LastFrostEnemies >= MaxFrostStatusEnemies || !Visible(shown, 3f)) return;
             LastFrostEnemies++;
             bool deep = enemy.SlowFraction >= 0.6f || enemy.StunnedUntil > elapsed;
             // Crystals shrink over the last 0.4 seconds of the slow. With 0.2 seconds left, fill
@@ -117,7 +117,7 @@ namespace Pritanor
 
         private void DrawFriendlyFrost(MemberCombatState member, Vector3 point, float scale)
         {
-            if (!member.Alive || !member.FrozenForWave || LastFrostFriendlies >= 192 || !Visible(point, 3f)) return;
+            if (!member.Alive || !member.FrozenForWave || LastFrostFriendlies >= MaxFrostStatusFriendlies || !Visible(point, 3f)) return;
             LastFrostFriendlies++;
             AddFrost(1, point + Vector3.up * 0.075f, Quaternion.Euler(0f, member.Id * 137.508f % 360f, 0f), new Vector3(scale, scale * 1.45f, scale));
         }
@@ -126,7 +126,7 @@ namespace Pritanor
         {
             // Ground frost also needs the patch centre out of fog. At most 24 areas a frame are
             // drawn, each as nine decals.
-            if (LastFrostGroundAreas >= 24 || !Visible(patch.Center, patch.HalfExtents.magnitude + 1f) || !FogOfWarPresentation.IsVisible(patch.Center)) return;
+            if (LastFrostGroundAreas >= MaxFrostGroundAreas || !Visible(patch.Center, patch.HalfExtents.magnitude + 1f) || !FogOfWarPresentation.IsVisible(patch.Center)) return;
             LastFrostGroundAreas++;
             for (int x = -1; x <= 1; x++)
                 for (int z = -1; z <= 1; z++)
@@ -289,7 +289,7 @@ namespace Pritanor
             Quaternion rotation = Quaternion.Euler(0f, enemy.Facing, 0f);
             // Beyond 32 detailed rises a frame, the whole model sinks from 1.55 below the ground
             // and rises into place instead.
-            if (LastDetailedGraveRises >= 32)
+            if (LastDetailedGraveRises >= MaxDetailedGraveRises)
             {
                 AddModel(FriendlyCount + 14, enemy.Star, point + Vector3.up * Mathf.Lerp(-1.55f, 0f, t) * scale,
                     rotation, scale, new Vector4(0f, 0f, 0f, 1f), default(Vector4), true);

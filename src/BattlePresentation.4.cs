@@ -302,18 +302,18 @@ namespace Pritanor
                 downedPoses[member.Id] = pose;
                 // At most 32 crashes are tracked. Later ones get no record and use the static
                 // tipped fallback below.
-                if (gyrocopterCrashes.Count < 32)
+                if (gyrocopterCrashes.Count < MaxGyrocopterCrashes)
                     gyrocopterCrashes[member.Id] = CreateGyrocopterCrash(pose, member.Id, scale);
             }
             float since = Mathf.Max(0f, elapsed - pose.Time);
             // After 7 s the crash record is dropped and nothing is drawn. The fade shrinks the
             // model to zero over the last second, from 6 to 7 s.
-            if (since >= 7f)
+            if (since >= GyrocopterCrashLifetime)
             {
                 gyrocopterCrashes.Remove(member.Id);
                 return;
             }
-            float fade = Mathf.Clamp01(7f - since);
+            float fade = Mathf.Clamp01(GyrocopterCrashLifetime - since);
             float crashScale = scale * fade;
             GyrocopterCrash crash;
             if (!gyrocopterCrashes.TryGetValue(member.Id, out crash))

@@ -352,7 +352,7 @@ namespace Pritanor
             if (shieldwallFrame != Time.frameCount) { shieldwallFrame = Time.frameCount; shieldwallDetails = shieldwallCrests = 0; }
 
             // Cap the number of shield walls drawn per frame.
-            if (shieldwallDetails >= 96) return;
+            if (shieldwallDetails >= MaxShieldwallDetails) return;
             shieldwallDetails++;
             EnsureVanguardShieldFace();
             float mh = rigInfo[0].x;
@@ -372,7 +372,7 @@ namespace Pritanor
                     ShieldwallLine((casting && corner % 2 == 0) ? 8 : 4, a, b, width);
                 }
             }
-            if (!casting || shieldwallCrests >= 32) return;
+            if (!casting || shieldwallCrests >= MaxShieldwallCastCrests) return;
             shieldwallCrests++;
             Vector3 center = position + Vector3.up * (mh + 0.31f) * scale;
             Quaternion camera = Camera.main ? Camera.main.transform.rotation : turn;

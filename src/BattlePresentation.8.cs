@@ -24,7 +24,7 @@ public sealed partial class BattlePresentation
             if (frustumReady) GeometryUtility.CalculateFrustumPlanes(camera, viewPlanes);
             lightingTerrain = map;
             nightLights.BeginFrame(model.Wave, Time.unscaledDeltaTime);
-            int displayedGyrocopterCrashes = 0;
+            int whirlwindRings = 0;
             torchCohorts.Clear();
             friendlyTorchBearers = enemyTorchBearers = 0;
             // The instance buckets are refilled from scratch each frame. Skipping a Clear would
@@ -51,9 +51,9 @@ public sealed partial class BattlePresentation
             // squads at their map positions.
             bool tactical = model.Phase == Phase.Combat || model.Phase == Phase.Defeat;
             groundScars.Update(map, model.Wave, elapsed, battle.Effects, model.Phase == Phase.Combat);
-            int siegeInkEffects = 0;
+            int shadowStepEffects = 0;
             int burrowEffects = 0;
-            int shamanAuraEffects = 0;
+            int darkArmyAccents = 0;
             if (tactical)
             {
                 foreach (DefenderState defender in battle.Defenders)
@@ -149,19 +149,19 @@ public sealed partial class BattlePresentation
                             enemyMotion = Vector4.zero;
                             DrawAirDropRopes(enemy, enemyBody, elapsed);
                         }
-                        // shamanAuraEffects is one shared budget of 96 for both the giant windup
+                        // darkArmyAccents is one shared budget of 96 for both the giant windup
                         // and the dark army actor pass. Once it runs out, those enemies draw with
                         // their plain motion.
-                        if (enemy.Kind == EnemyKind.SkeletonGiant && enemy.ChannelUntil > elapsed && shamanAuraEffects < 96)
+                        if (enemy.Kind == EnemyKind.SkeletonGiant && enemy.ChannelUntil > elapsed && darkArmyAccents < MaxDarkArmyAccents)
                         {
-                            ++shamanAuraEffects;
+                            ++darkArmyAccents;
                             DrawUndeadWindup(enemy, elapsed);
                             enemyMotion.x = 0f;
                         }
-                        if (shamanAuraEffects < 96 && (enemy.Kind == EnemyKind.DeathKnight || enemy.Kind == EnemyKind.Warboss || (enemy.Kind == EnemyKind.Troll && enemy.ChannelUntil > elapsed && enemy.Mana < .5f) ||
+                        if (darkArmyAccents < MaxDarkArmyAccents && (enemy.Kind == EnemyKind.DeathKnight || enemy.Kind == EnemyKind.Warboss || (enemy.Kind == EnemyKind.Troll && enemy.ChannelUntil > elapsed && enemy.Mana < .5f) ||
                             BattleSimulation.PhalanxCanopyActive(enemy, elapsed) || enemy.CreaturePhase > 0))
                         {
-                            ++shamanAuraEffects;
+                            ++darkArmyAccents;
                             DrawDarkArmyActor(enemy, enemyBody, elapsed, ref drawOrigin, ref enemyMotion);
                         }
                         if (enemy.Kind == EnemyKind.Wurm)
@@ -222,7 +222,7 @@ public sealed partial class BattlePresentation
                         {
                             // This counter limits whirlwind rings to 32 enemies per frame. The
                             // enemies past the limit still spin but draw no ground marks.
-                            if (displayedGyrocopterCrashes++ < 32)
+                            if (whirlwindRings++ < 32)
                             {
                                 float radius = 2.35f;
                                 // 16 marks spaced 22.5 degrees apart close a full circle of radius
@@ -291,15 +291,14 @@ public sealed partial class BattlePresentation
             if (tactical)
                 DrawBurns(battle, camera);
             int sapperEffects = 0;
-            int undeadEffects = 0;
-            int overclockEffects = 0;
+            int siegeEffects = 0;
+            int supportEffects = 0;
             int darkSiegeEffects = 0;
             int darkProjectileEffects = 0;
-            int darkShamanEffects = 0;
+            int legendaryEffects = 0;
             int arrowTrajectoryEffects = 0;
-            foreach (BattleEffect item in battle.Effects)
+            foreach (BattleEffect effect in battle.Effects)
             {
-                BattleEffect effect = item;
                 // Type 2 effects are never drawn here.
                 if (effect.Type == 2)
                     continue;
@@ -326,14 +325,14 @@ public sealed partial class BattlePresentation
                 if (effect.SourceKind == FriendlyCount + 17 && effect.Type == 0 && effect.IsAbility)
                 {
                     // Shadow steps are drawn before the fog check and capped at 24 per frame.
-                    if (siegeInkEffects++ < 24) DrawShadowStep(effect, t);
+                    if (shadowStepEffects++ < MaxShadowStepEffects) DrawShadowStep(effect, t);
                     continue;
                 }
                 Vector3 visiblePoint = effect.Type == 0 ? Vector3.Lerp(effect.From, effect.To, t) : effect.To;
                 if (!FogOfWarPresentation.IsVisible(visiblePoint)) continue;
                 if (effect.SourceKind == 21 || effect.SourceKind == 22)
                 {
-                    if (darkShamanEffects++ < 72) DrawLegendaryEffect(effect, t, map);
+                    if (legendaryEffects++ < 72) DrawLegendaryEffect(effect, t, map);
                     continue;
                 }
                 if (DarkArmyEffect(effect))
@@ -353,48 +352,48 @@ public sealed partial class BattlePresentation
                 else if (effect.SourceKind == FriendlyCount + 22) DrawOrcCatapultProjectile(effect, t);
                 else if (effect.SourceKind == FriendlyCount + 20 || effect.SourceKind == FriendlyCount + 21)
                 {
-                    if (undeadEffects++ < 96) DrawUndeadEffect(effect, t);
+                    if (siegeEffects++ < MaxDetailedSiegeEffects) DrawUndeadEffect(effect, t);
                 }
                 else if (effect.SourceKind == 11 && (effect.Type == 0 || effect.Type == 1))
                 {
-                    if (undeadEffects++ < 96) DrawWyrmBolt(effect, t);
+                    if (siegeEffects++ < MaxDetailedSiegeEffects) DrawWyrmBolt(effect, t);
                 }
                 else if ((effect.SourceKind == 2 || effect.SourceKind == 8 || (effect.SourceKind == 20 && effect.IsAbility)) &&
                     (effect.Type == 0 || (effect.Type == 1 && effect.Explosion)))
                 {
-                    // Several effect families share the undeadEffects budget of 96. Any one of
+                    // Several effect families share the siegeEffects budget of 96. Any one of
                     // them can use it up for the others.
-                    if (undeadEffects++ >= 96) continue;
+                    if (siegeEffects++ >= MaxDetailedSiegeEffects) continue;
                     if (effect.Type == 0) DrawSiegeFlight(effect, t);
                     else DrawSiegeImpact(effect, t);
                 }
                 else if (effect.SourceKind == 4 && effect.IsAbility)
                 {
-                    if (overclockEffects++ < 96) DrawOverclock(effect, t);
+                    if (supportEffects++ < MaxDetailedSupportEffects) DrawOverclock(effect, t);
                 }
                 else if (effect.SourceKind == FriendlyCount &&
                     (effect.Type == 0 || effect.Type == 1))
                 {
-                    if (undeadEffects++ >= 96) continue;
+                    if (siegeEffects++ >= MaxDetailedSiegeEffects) continue;
                     DrawEnemyMissile(effect, t, EnemyKind.Orc);
                 }
                 else if ((effect.SourceKind == FriendlyCount + 11 ||
                     (effect.SourceKind == FriendlyCount + 16 && !effect.IsAbility)) &&
                     (effect.Type == 0 || effect.Type == 1))
                 {
-                    if (undeadEffects++ >= 96) continue;
+                    if (siegeEffects++ >= MaxDetailedSiegeEffects) continue;
                     // The missile kind is recovered by subtracting FriendlyCount from the source
                     // index, the same offset the enemy meshes use.
                     DrawEnemyMissile(effect, t, (EnemyKind)(effect.SourceKind - FriendlyCount));
                 }
                 else if (IsHealingEffect(effect))
                 {
-                    if (overclockEffects++ < 96) DrawHealing(effect, t);
+                    if (supportEffects++ < MaxDetailedSupportEffects) DrawHealing(effect, t);
                 }
                 else if (effect.SourceKind == 14 &&
                     (effect.Type == 0 || (effect.Type == 1 && effect.Explosion)))
                 {
-                    if (sapperEffects++ >= 96) continue;
+                    if (sapperEffects++ >= MaxDetailedSapperEffects) continue;
                     if (effect.Type == 0) DrawSapperBomb(effect, t);
                     else DrawSapperImpact(effect, t);
                 }

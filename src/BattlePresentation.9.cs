@@ -140,11 +140,11 @@ public sealed partial class BattlePresentation
             if (state != null && state.OverclockUntil > elapsed && state.OverclockShield > 0f) { var core = memberPoint + Vector3.up * 0.8f * scale; for (int ring = 0; ring < 8; ring++) { float angle = ring * Mathf.PI / 4f + Time.time; Particle(ring % 2 == 0 ? 10 : 4, core + itemRotation * new Vector3(Mathf.Cos(angle) * 0.46f, Mathf.Sin(angle) * 0.46f, -0.18f), new Vector3(0.11f, 0.16f, 0.07f), itemRotation * Quaternion.Euler(0f, 0f, angle * Mathf.Rad2Deg)); } }
             // Later pose codes in w override earlier ones, so these lines must keep their order.
             // The shield adds 2 to whatever code was set above.
-            if (state != null && (int)s.Kind == 0 && state.ShieldHealth > 0f && state.ShieldUntil > elapsed) motion.w += 2f;
+            if (state != null && s.Kind == UnitKind.ShieldInfantry && state.ShieldHealth > 0f && state.ShieldUntil > elapsed) motion.w += 2f;
             if (state != null && (s.Kind == UnitKind.IronrootAncient || s.Kind == UnitKind.TempestArchon) && state.CastUntil > elapsed) motion.w = 40f;
             if (state != null && s.Kind == UnitKind.Oathblade && state.ParryUntil > elapsed) motion.w = 5f + Mathf.Clamp01((state.ParryUntil - elapsed) / 0.32f);
             AddModel((int)s.Kind, s.Star, memberPoint, itemRotation, scale, motion, owner, true);
-            if (state != null && (int)s.Kind == 0) DrawVanguardShieldwall(state, memberPoint, itemRotation, scale, motion, elapsed);
+            if (state != null && s.Kind == UnitKind.ShieldInfantry) DrawVanguardShieldwall(state, memberPoint, itemRotation, scale, motion, elapsed);
             if (s.Kind == UnitKind.IronrootAncient || s.Kind == UnitKind.TempestArchon) DrawLegendaryPresence(s, state, memberPoint, itemRotation, scale, elapsed);
             if (state != null) DrawFear(state, memberPoint, scale, elapsed);
             if (s.Owner == localOwner) { var marker = memberPoint; marker.y = lightingTerrain != null ? lightingTerrain.GroundHeight(memberPoint) + 0.08f : memberPoint.y + 0.08f; Particle(Mathf.Clamp(s.Owner, 0, 3), marker + new Vector3(-0.18f, 0f, -0.28f), new Vector3(0.085f,0.025f,0.4f), Quaternion.Euler(0,-40,0)); Particle(Mathf.Clamp(s.Owner, 0, 3), marker + new Vector3(0.18f, 0f, -0.28f), new Vector3(0.085f,0.025f,0.4f), Quaternion.Euler(0,40,0)); }
@@ -153,7 +153,7 @@ public sealed partial class BattlePresentation
             if (i == torchMember && nightLights.TorchStrength > 0.005f && friendlyTorchBearers < MaxFriendlyTorchBearers) { friendlyTorchBearers++; DrawCarriedTorch(memberPoint, itemRotation, meshes[(int)s.Kind].bounds.max.y, scale, s.Id * 10 + i); nightLights.AddPool(lightingTerrain, memberPoint, support ? 3.1f : 2.7f); }
             if (s.Star >= 2) { int gem = s.Star == 3 ? 10 : 8; Particle(gem, memberPoint + itemRotation * new Vector3(-0.35f, 1.03f, 0f) * scale, new Vector3(0.22f, 0.11f, 0.2f) * scale, itemRotation); Particle(gem, memberPoint + itemRotation * new Vector3(0.35f, 1.03f, 0f) * scale, new Vector3(0.22f, 0.11f, 0.2f) * scale, itemRotation); if (s.Star == 3) Particle(10, memberPoint + itemRotation * new Vector3(0f, 1.48f, 0.01f) * scale, new Vector3(0.16f, 0.19f, 0.31f), itemRotation); }
             if (state != null && state.CastUntil > elapsed && (s.Kind == UnitKind.Ranger || s.Kind == UnitKind.WindrunnerSentinel)) DrawArcherCast(s.Kind, memberPoint, itemRotation, scale, state.CastUntil - elapsed);
-            else if (state != null && state.CastUntil > elapsed && (int)s.Kind != 0) for (int ring = 0; ring < 6; ring++) { float angle = ring * Mathf.PI / 3f + Time.time * 3f; int color = s.Kind == UnitKind.Ranger || s.Kind == UnitKind.Oathblade || s.Kind == UnitKind.DawnKnight ? 10 : (int)s.Kind == 0 || s.Kind == UnitKind.FrostMage ? 4 : s.Kind == UnitKind.Alchemist ? 13 : 9; Particle(color, memberPoint + new Vector3(Mathf.Cos(angle)*0.55f,0.3f,Mathf.Sin(angle)*0.55f), Vector3.one*0.12f); }
+            else if (state != null && state.CastUntil > elapsed && s.Kind != UnitKind.ShieldInfantry) for (int ring = 0; ring < 6; ring++) { float angle = ring * Mathf.PI / 3f + Time.time * 3f; int color = s.Kind == UnitKind.Ranger || s.Kind == UnitKind.Oathblade || s.Kind == UnitKind.DawnKnight ? 10 : s.Kind == UnitKind.ShieldInfantry || s.Kind == UnitKind.FrostMage ? 4 : s.Kind == UnitKind.Alchemist ? 13 : 9; Particle(color, memberPoint + new Vector3(Mathf.Cos(angle)*0.55f,0.3f,Mathf.Sin(angle)*0.55f), Vector3.one*0.12f); }
             if (state != null) DrawFriendlyFrost(state, memberPoint, scale);
         }
 
@@ -199,7 +199,7 @@ public sealed partial class BattlePresentation
     /// 0.6 s after the last hit, then fades to 0 over 0.35 s. For example, 0.775 s after a hit
     /// gives (0.95 - 0.775) / 0.35 = 0.5.
     /// </summary>
-    public float DamageVisibility(int id) { if (!motionTracks.TryGetValue(id, out var track) || track.Health <= 0f || track.Health >= 0.999f) return 0f; const float window = 0.35f; return Mathf.Clamp01((0.35f + 0.6f - (Time.time - track.LastDamage)) / window); }
+    public float DamageVisibility(int id) { if (!motionTracks.TryGetValue(id, out var track) || track.Health <= 0f || track.Health >= 0.999f) return 0f; const float window = 0.35f; return Mathf.Clamp01((window + 0.6f - (Time.time - track.LastDamage)) / window); }
     public bool RecentlyDamaged(int id) { return DamageVisibility(id) > 0f; }
     /// <summary>
     /// Specific friendly kinds are matched first, then melee, class and ranged fallbacks apply.

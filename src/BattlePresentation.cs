@@ -36,7 +36,6 @@ namespace Pritanor
 
         public const int MaxShieldwallDetails = 96;
         public const int MaxShieldwallCastCrests = 32;
-        const float VanguardGuardAngle = -1.13f;
         bool vanguardShieldReady;
         Bounds vanguardShieldFace;
         int shieldwallDetails, shieldwallCrests;
@@ -203,40 +202,40 @@ namespace Pritanor
             }
             if (!visible) return;
             Vector3 impactCenter = crash.End; impactCenter.y = (lightingTerrain != null ? lightingTerrain.GroundHeight(impactCenter) : 0f) + .14f;
-            float snaga = crash.Model == FriendlyCount + (int)EnemyKind.OrcWarAirship ? 1f : .65f;
+            float impactScale = crash.Model == FriendlyCount + (int)EnemyKind.OrcWarAirship ? 1f : .65f;
             // The flash lasts 0.55 s and grows while it fades.
             float flash = Mathf.Clamp01(1f - impact / .55f);
-            Particle(12, impactCenter + Vector3.up * 4f, Vector3.one * (8f + impact * 12f) * flash * snaga, null);
+            Particle(12, impactCenter + Vector3.up * 4f, Vector3.one * (8f + impact * 12f) * flash * impactScale, null);
             for (int spark = 0; spark < 24; spark++)
             {
                 float radial = spark * 2.39996f; Vector3 direction = new Vector3(Mathf.Sin(radial), 0, Mathf.Cos(radial));
                 // Glow reaches full strength in 1/8 s, then dies as expand reaches 1 at 2.8 s.
                 float expand = Mathf.Clamp01(impact / 2.8f), glow = Mathf.Clamp01(impact * 8f) * (1f - expand), smoke = Mathf.Clamp01(impact / .9f);
-                Vector3 p = impactCenter + direction * (3f + smoke * 8f) * snaga + Vector3.up * (3f + smoke * (6 + spark % 4)) * snaga;
-                Particle(impact < 1.15f ? spark % 3 == 0 ? 10 : 5 : 11, p, Vector3.one * (3f + glow * 4.5f) * glow * snaga,
+                Vector3 p = impactCenter + direction * (3f + smoke * 8f) * impactScale + Vector3.up * (3f + smoke * (6 + spark % 4)) * impactScale;
+                Particle(impact < 1.15f ? spark % 3 == 0 ? 10 : 5 : 11, p, Vector3.one * (3f + glow * 4.5f) * glow * impactScale,
                     Quaternion.Euler(spark * 37, expand * 70, 15f));
                 if (impact < 1.5f)
                 {
-                    // The shock ring spreads to 15 units (times snaga) over 1.5 s, hugging the
+                    // The shock ring spreads to 15 units (times impactScale) over 1.5 s, hugging the
                     // terrain.
-                    float ring = impact / 1.5f; Vector3 shock = impactCenter + direction * ring * 15 * snaga;
+                    float ring = impact / 1.5f; Vector3 shock = impactCenter + direction * ring * 15 * impactScale;
                     shock.y = (lightingTerrain != null ? lightingTerrain.GroundHeight(shock) : 0f) + .3f;
-                    Particle(spark % 3 == 0 ? 6 : 11, shock, new Vector3(2.2f, .9f, 2.2f) * (1 - ring) * snaga, Quaternion.Euler(0, radial * Mathf.Rad2Deg, 0));
+                    Particle(spark % 3 == 0 ? 6 : 11, shock, new Vector3(2.2f, .9f, 2.2f) * (1 - ring) * impactScale, Quaternion.Euler(0, radial * Mathf.Rad2Deg, 0));
                 }
                 if (impact < 3f)
                 {
                     // Embers follow a ballistic arc, impact*(8..11) - 4*impact², held at least 0.2
                     // up, for 3 s.
-                    Vector3 ember = impactCenter + direction * impact * (3 + spark % 5) * snaga + Vector3.up * Mathf.Max(.2f, impact * (8 + spark % 4) - 4 * impact * impact);
-                    Particle(spark % 3 == 0 ? 8 : 10, ember, Vector3.one * .22f * (1 - impact / 3) * snaga, null);
+                    Vector3 ember = impactCenter + direction * impact * (3 + spark % 5) * impactScale + Vector3.up * Mathf.Max(.2f, impact * (8 + spark % 4) - 4 * impact * impact);
+                    Particle(spark % 3 == 0 ? 8 : 10, ember, Vector3.one * .22f * (1 - impact / 3) * impactScale, null);
                 }
             }
             // A 3x3 grid of flat scorch patches, 2.8 units apart, fading with the wreck.
             for (int cap = 0; cap < 9; cap++)
             {
-                Vector3 p = impactCenter + new Vector3((cap % 3 - 1) * 2.8f, 0, (cap / 3 - 1) * 2.8f) * snaga;
+                Vector3 p = impactCenter + new Vector3((cap % 3 - 1) * 2.8f, 0, (cap / 3 - 1) * 2.8f) * impactScale;
                 p.y = (lightingTerrain != null ? lightingTerrain.GroundHeight(p) : 0) + .07f;
-                Particle(11, p, new Vector3(3.5f, .05f, 3.5f) * snaga * fade, Quaternion.Euler(0, cap * 23, 0));
+                Particle(11, p, new Vector3(3.5f, .05f, 3.5f) * impactScale * fade, Quaternion.Euler(0, cap * 23, 0));
             }
         }
 
@@ -469,15 +468,15 @@ namespace Pritanor
                 AddModel(crash.Model, crash.Star, drawCenter, turn, scale, Vector4.zero, Vector4.zero, false);
                 for (int side = -1; side <= 1; side += 2)
                 {
-                    bool warChariot = crash.Model == FriendlyCount + (int)EnemyKind.OrcWarAirship;
-                    Vector3 wingTip = drawCenter + turn * new Vector3(side * 3.05f, warChariot ? 2.2f : 1.45f,
-                        warChariot ? -3.3f : 0f) * scale;
+                    bool warAirship = crash.Model == FriendlyCount + (int)EnemyKind.OrcWarAirship;
+                    Vector3 wingTip = drawCenter + turn * new Vector3(side * 3.05f, warAirship ? 2.2f : 1.45f,
+                        warAirship ? -3.3f : 0f) * scale;
                     // Roll angle whose rate falls linearly from 400°/s to zero at Fall, giving
                     // 400*(t - t²/(2*Fall)). With Fall = 4 and t = 4 that is 800 degrees. Age is
                     // capped at Fall, so the spin stops at impact.
-                    float visuallyFalling = Mathf.Min(age, crash.Fall), fallDistance = 400f * (visuallyFalling - .5f * visuallyFalling * visuallyFalling / crash.Fall);
-                    Particle(8, wingTip, new Vector3(2, .15f, .18f) * scale, turn * Quaternion.Euler(0, 0, fallDistance));
-                    Particle(8, wingTip, new Vector3(.15f, 2, .18f) * scale, turn * Quaternion.Euler(0, 0, fallDistance));
+                    float visuallyFalling = Mathf.Min(age, crash.Fall), roll = 400f * (visuallyFalling - .5f * visuallyFalling * visuallyFalling / crash.Fall);
+                    Particle(8, wingTip, new Vector3(2, .15f, .18f) * scale, turn * Quaternion.Euler(0, 0, roll));
+                    Particle(8, wingTip, new Vector3(.15f, 2, .18f) * scale, turn * Quaternion.Euler(0, 0, roll));
                 }
                 // Twelve smoke puffs, staggered by 1/12 of a cycle.
                 for (int smoke = 0; smoke < 12; smoke++)
@@ -503,7 +502,7 @@ namespace Pritanor
         void DrawBodyArrows(EnemyState enemy, Vector3 position, Quaternion turn, float scale, float elapsed, Vector4 motion)
         {
             if (!enemy.Alive || enemy.EmbeddedBodyArrowCount <= 0) return;
-            DrawBodyArrowPins((EnemyKind)enemy.Kind, enemy.EmbeddedBodyArrowCount, enemy.BodyArrowYaw0, enemy.BodyArrowYaw1, position,
+            DrawBodyArrowPins(enemy.Kind, enemy.EmbeddedBodyArrowCount, enemy.BodyArrowYaw0, enemy.BodyArrowYaw1, position,
                 turn, scale, motion, Time.time);
         }
 

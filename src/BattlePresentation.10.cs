@@ -404,15 +404,15 @@ namespace Pritanor
         {
             float t = Mathf.Clamp01(progress);
             float distance = Vector3.Distance(effect.From, effect.To);
-            bool watchtower = effect.SourceKind == 8;
-            // SourceKind 20 flies flat. Watchtower peaks at a quarter of the distance, clamped to
+            bool mortar = effect.SourceKind == 8;
+            // SourceKind 20 flies flat. The mortar peaks at a quarter of the distance, clamped to
             // 4.5..10, and the rest peak at 0.18 of it, clamped to 2.2..8. For a distance of 20
             // that is 5 versus 3.6. Both shapes equal 1 at t = 0.5 and 0 at the ends.
             float peak = effect.SourceKind == 20 ? 0 :
-                watchtower ? Mathf.Clamp(distance * 0.25f, 4.5f, 10f) :
+                mortar ? Mathf.Clamp(distance * 0.25f, 4.5f, 10f) :
                 Mathf.Clamp(distance * 0.18f, 2.2f, 8f);
             return Vector3.Lerp(effect.From, effect.To, t) + Vector3.up * (
-                watchtower ? Mathf.Sin(t * Mathf.PI) : 4f * t * (1 - t)) * peak;
+                mortar ? Mathf.Sin(t * Mathf.PI) : 4f * t * (1 - t)) * peak;
         }
 
         /// <summary>
@@ -424,8 +424,8 @@ namespace Pritanor
 
         private void DrawSiegeFlight(BattleEffect effect, float t)
         {
-            bool watchtower = effect.SourceKind == 8;
-            bool mage = effect.SourceKind == 20;
+            bool mortar = effect.SourceKind == 8;
+            bool gyrocopter = effect.SourceKind == 20;
             Vector3 position = SiegeProjectilePosition(effect, t);
             // A central difference of progress ±0.025 gives the flight direction. At either end
             // the clamp makes it one-sided, so the heading still follows the arc.
@@ -436,9 +436,9 @@ namespace Pritanor
                 ? Quaternion.LookRotation(motion) : Quaternion.identity;
             int accent = SiegeStarAccent(effect.SourceStar);
             float age = effect.MaxLife - effect.Life;
-            // Warmachine round / watchtower arrow launch bursts.
-            float launch = mage ? 0 : Mathf.Clamp01(
-                1f - age / (watchtower ? 0.34f : 0.36f));
+            // Warmachine round / mortar launch bursts.
+            float launch = gyrocopter ? 0 : Mathf.Clamp01(
+                1f - age / (mortar ? 0.34f : 0.36f));
             if (launch > 0)
             {
                 Vector3 horizontal = effect.To - effect.From;
@@ -446,15 +446,15 @@ namespace Pritanor
                 Quaternion aim = horizontal.sqrMagnitude > 0.001f
                     ? Quaternion.LookRotation(horizontal) : Quaternion.identity;
                 Vector3 launchVector = SiegeProjectilePosition(effect, 0.02f) - effect.From;
-                // The watchtower flash always points steeply up at -82° pitch whatever the target.
+                // The mortar flash always points steeply up at -82° pitch whatever the target.
                 // Other launches follow the arc's first 2% of travel, and fall back to the flat
                 // aim if that is zero.
-                Quaternion launchRotation = watchtower
+                Quaternion launchRotation = mortar
                     ? Quaternion.Euler(-82, 0, 0) : launchVector.sqrMagnitude > 0.001f
                         ? Quaternion.LookRotation(launchVector) : aim;
                 Particle(accent, effect.From + launchRotation * Vector3.forward * 0.22f,
-                    new Vector3(watchtower ? 0.52f : 0.78f,
-                        watchtower ? 0.52f : 0.7f, watchtower ? 0.9f : 1.5f) * launch,
+                    new Vector3(mortar ? 0.52f : 0.78f,
+                        mortar ? 0.52f : 0.7f, mortar ? 0.9f : 1.5f) * launch,
                     launchRotation);
                 Particle(12, effect.From + launchRotation * Vector3.forward * 0.18f,
                     new Vector3(0.26f, 0.26f, 0.64f) * launch, launchRotation);
@@ -464,9 +464,9 @@ namespace Pritanor
                         Mathf.Cos(bead * 2.4f) * 0.28f, 0.35f),
                         new Vector3(0.09f, 0.09f, 0.58f) * launch, launchRotation);
             }
-            // Launch dust lasts 0.48 s of age, rising straight up for a watchtower and along the
+            // Launch dust lasts 0.48 s of age, rising straight up for a mortar and along the
             // ground toward the target otherwise.
-            if (!mage && age < 0.48f)
+            if (!gyrocopter && age < 0.48f)
             {
                 float landing = age / 0.48f;
                 Vector3 horizontal = effect.To - effect.From;
@@ -475,7 +475,7 @@ namespace Pritanor
                     ? horizontal.normalized : Vector3.forward;
                 for (int burst = 0; burst < 4; burst++)
                 {
-                    Vector3 direction = watchtower ? Vector3.up : horizontal;
+                    Vector3 direction = mortar ? Vector3.up : horizontal;
                     Vector3 sideways = new Vector3(
                         Mathf.Cos(burst * 2.4f), burst * 0.13f,
                         Mathf.Sin(burst * 2.4f));
@@ -487,12 +487,12 @@ namespace Pritanor
                         Quaternion.Euler(burst * 39, landing * 100, burst * 27));
                 }
             }
-            float scale = mage || watchtower ? 0.3f : 0.42f;
+            float scale = gyrocopter || mortar ? 0.3f : 0.42f;
             Particle(11, position, Vector3.one * scale, flightRotation *
                 Quaternion.Euler(t * 360, t * 200, 45));
             Particle(8, position,
                 new Vector3(scale * 0.86f, scale * 0.86f, scale * 0.32f), flightRotation);
-            if (watchtower)
+            if (mortar)
             {
                 Particle(accent, position - motion.normalized * 0.2f,
                     Vector3.one * 0.11f);
@@ -502,7 +502,7 @@ namespace Pritanor
             {
                 // Older progress is clamped at 0, so right after launch the tail pieces bunch up
                 // at From. Sizes shrink from 0.178 to 0.09.
-                float older = Mathf.Max(0, t - trail * (watchtower ? 0.035f : 0.025f));
+                float older = Mathf.Max(0, t - trail * (mortar ? 0.035f : 0.025f));
                 Vector3 olderPosition = SiegeProjectilePosition(effect, older);
                 Particle(trail < 2 ? accent : 6, olderPosition,
                     Vector3.one * (0.2f - trail * 0.022f),

@@ -19,24 +19,24 @@ namespace Pritanor
                 case EnemyKind.Skitterer: health = 9; speed = 3.5f; break;
                 case EnemyKind.Parasite: health = 7; speed = 4.4f; break;
                 case EnemyKind.Harpy: health = 24; speed = 3.25f; break;
-                case EnemyKind.HuskCarrier: health = 135; speed = OrcMeleeRange; break;
+                case EnemyKind.HuskCarrier: health = 135; speed = 1.8f; break;
                 case EnemyKind.Phalanx: health = 145; speed = 1.65f; break;
                 case EnemyKind.Charger: health = 180; speed = 3.1f; break;
                 case EnemyKind.Troll: health = 420; speed = 1.7f; break;
-                case EnemyKind.Ram: health = 850; speed = HuskBurstRadius; break;
+                case EnemyKind.Ram: health = 850; speed = 1.5f; break;
                 case EnemyKind.TimberSiegeTank: health = 1100; speed = 1.05f; break;
                 case EnemyKind.OrcCatapult: health = 720; speed = 0.95f; break;
                 case EnemyKind.OrcWarAirship: health = 950; speed = 2.1f; break;
                 case EnemyKind.OrcAirship: health = WaveNumber <= 6 ? 420 : 900; speed = WaveNumber <= 6 ? 5.4f : 7.2f; break;
                 case EnemyKind.Wurm: health = 500; speed = 2.6f; break;
                 case EnemyKind.BlightHurler: health = 185; speed = 1.8f; break;
-                case EnemyKind.Warboss: health = 1400; speed = WolfBiteRange; break;
+                case EnemyKind.Warboss: health = 1400; speed = 1.5f; break;
                 case EnemyKind.FrostDrake: health = 1800; speed = 2.3f; break;
                 case EnemyKind.Skeleton: health = 20; speed = 2.35f; break;
-                case EnemyKind.OrcBrute: health = 330; speed = OrcMeleeRange; break;
-                case EnemyKind.OrcShaman: health = 150; speed = SkeletonGiantAttackDuration; break;
-                case EnemyKind.ShadowAssassin: health = 80; speed = ShadowDetectionRadius; break;
-                case EnemyKind.DeathKnight: health = 540; speed = SkeletonGiantAttackDuration; break;
+                case EnemyKind.OrcBrute: health = 330; speed = 1.8f; break;
+                case EnemyKind.OrcShaman: health = 150; speed = 2f; break;
+                case EnemyKind.ShadowAssassin: health = 80; speed = 3.4f; break;
+                case EnemyKind.DeathKnight: health = 540; speed = 2f; break;
                 case EnemyKind.SkeletonArcher: health = 46; speed = 2.05f; break;
                 case EnemyKind.SkeletonGiant: health = 620; speed = 1.55f; break;
             }
@@ -65,7 +65,7 @@ namespace Pritanor
                 Health = health,
                 MaxHealth = health,
                 Speed = speed,
-                Lane = ((float)random.NextDouble() - 0.5f) * MarchRowSpacing,
+                Lane = ((float)random.NextDouble() - 0.5f) * 2.5f,
                 ThrowsAxes = kind == EnemyKind.Orc && nextEnemyId % 7 == 4,
                 Burrowed = kind == EnemyKind.Wurm,
                 ParasiteExpiresAt = kind == EnemyKind.Parasite ? Elapsed + 7f : 0f,
@@ -75,7 +75,7 @@ namespace Pritanor
             // Phalanx units are laid out in a 3×3 block, cycling every 9 spawns. The lane column
             // is (n % 3 − 1), giving -1, 0 or 1. The row pushed back along z is (n / 3 % 3). For
             // example, n = 4 gives column 0 and row 1.
-            if (kind == EnemyKind.Phalanx) { shielded.Lane = (Mathf.Max(0, phalanxesSpawned - 1) % 3 - 1) * ParasiteContactRange; shielded.Position.z -= Mathf.Max(0, phalanxesSpawned - 1) / 3 % 3 * ParasiteContactRange; }
+            if (kind == EnemyKind.Phalanx) { shielded.Lane = (Mathf.Max(0, phalanxesSpawned - 1) % 3 - 1) * 1.2f; shielded.Position.z -= Mathf.Max(0, phalanxesSpawned - 1) / 3 % 3 * 1.2f; }
             if (shielded.Flying) shielded.Position.y = kind == EnemyKind.FrostDrake ? 10f : map.HarpyCruiseHeight(route, WaveNumber);
             if (kind == EnemyKind.OrcAirship) InitializeOrcAirship(shielded);
             if (kind == EnemyKind.OrcWarAirship) InitializeWarAirship(shielded);
@@ -537,9 +537,9 @@ namespace Pritanor
             if (livingById.TryGetValue(m.TargetEnemyId, out var current) && InsideMeleeLeash(d, current) && (current.Id != m.AvoidMeleeEnemyId || !(m.AvoidMeleeUntil > Elapsed)) && Mathf.Abs(current.Position.y - m.Position.y) <= 1.6f)
             {
                 float curDist = FlatSqr(current.Position, m.Position);
-                // A claimed contact slot extends the hold range by MarchRowSpacing, so a soldier
+                // A claimed contact slot extends the hold range by 2.5, so a soldier
                 // doesn't drop its target while it is still moving into its slot.
-                if ((curDist <= range * range || m.ContactEnemyId == current.Id && m.ContactSlot >= 0 && curDist <= (range + MarchRowSpacing) * (range + MarchRowSpacing)) && map.CombatGroundSegment(m.BodyPosition, current.Position, 0.25f)) return current;
+                if ((curDist <= range * range || m.ContactEnemyId == current.Id && m.ContactSlot >= 0 && curDist <= (range + 2.5f) * (range + 2.5f)) && map.CombatGroundSegment(m.BodyPosition, current.Position, 0.25f)) return current;
             }
             EnemyState best = null, alternate = null;
             float bestScore = float.MaxValue, alternateScore = float.MaxValue;

@@ -86,7 +86,7 @@ namespace Pritanor
             {
                 m.Mana = 0f;
                 m.Casts++;
-                m.CastUntil = Elapsed + ParasiteContactRange;
+                m.CastUntil = Elapsed + 1.2f;
                 m.AttackUntil = Elapsed + 0.6f;
                 m.AttackTimer = Mathf.Max(0.6f, m.AttackTimer);
                 return;
@@ -117,9 +117,9 @@ namespace Pritanor
             // An attack that healed nothing still counts when the target was routed, because it
             // may have advanced rally progress without any health change.
             if (HealFrom(d, target, amount, true) <= 0f && !wasRouted) return;
-            // While overclocked, the attack interval is divided by DeathFearSeconds, so the next
+            // While overclocked, the attack interval is divided by 1.5, so the next
             // heal comes sooner.
-            m.AttackTimer = CouncilModel.Definitions[(int)UnitKind.BattleCleric].AttackInterval / (m.OverclockUntil > Elapsed ? DeathFearSeconds : 1f);
+            m.AttackTimer = CouncilModel.Definitions[(int)UnitKind.BattleCleric].AttackInterval / (m.OverclockUntil > Elapsed ? 1.5f : 1f);
             m.AttackUntil = Elapsed + 0.6f;
             m.Attacks++;
             GrantBasicMana(d, m);
@@ -194,7 +194,7 @@ namespace Pritanor
                     AddEffect(aim, aim, new Color(0.65f, 0.95f, 0.58f), 0.9f, 7f, 1, false, -1, default, 1, (int)kind);
                     break;
                 case UnitKind.Paladin:
-                    HealFormation(d, m.MaxHealth * DawnKnightMeleeReduction, 7f, true);
+                    HealFormation(d, m.MaxHealth * 0.15f, 7f, true);
                     foreach (var ally in Defenders)
                     {
                         // 49 is 7 squared, matching the 7-unit heal radius above.
@@ -204,7 +204,7 @@ namespace Pritanor
                             // Expired shields are removed first so the difference added below is
                             // measured against live values.
                             ExpireShield(member);
-                            var ward = Mathf.Max(member.ShieldwallHealth, member.MaxHealth * DawnKnightMeleeReduction);
+                            var ward = Mathf.Max(member.ShieldwallHealth, member.MaxHealth * 0.15f);
                             member.ShieldHealth += ward - member.ShieldwallHealth; member.ShieldwallHealth = ward; member.ShieldUntil = Mathf.Max(member.ShieldUntil, Elapsed + 4f);
                         }
                     }
@@ -243,18 +243,18 @@ namespace Pritanor
                     {
                         // 64 is 8 squared, the engineer's radius.
                         if (FlatSqr(ally.Alive ? ally.Position : ally.Anchor, m.Position) > 64f) continue;
-                        if (IsSiege(ally.Squad.Kind)) HealFrom(d, ally, d.MaxHealth * ShamanBoltSpacing / d.Members.Length, true);
+                        if (IsSiege(ally.Squad.Kind)) HealFrom(d, ally, d.MaxHealth * 0.35f / d.Members.Length, true);
                         foreach (var member in ally.Members) if (member.Alive && !member.FrozenForWave)
                         {
                             ExpireShield(member);
-                            var overclock = Mathf.Max(member.OverclockShield, member.MaxHealth * HarpyLaunchStagger);
+                            var overclock = Mathf.Max(member.OverclockShield, member.MaxHealth * 0.25f);
                             member.ShieldHealth += overclock - member.OverclockShield; member.OverclockShield = overclock; member.OverclockUntil = Elapsed + 6f;
                         }
                         if (ally.Alive) AddEffect(m.Position + Vector3.up, ally.Position + Vector3.up, Amber, 0.65f, 0.3f, 0, false, -1, default, 1, (int)kind);
                     }
                     break;
                 case UnitKind.Pikeman:
-                    PikeThrust(d, m, target, damage * OrcCatapultWindup);
+                    PikeThrust(d, m, target, damage * 2.4f);
                     break;
                 case UnitKind.Arbalest:
                     Hit(target, damage * 4.5f, d, m, false, true, true, 1f);
@@ -283,8 +283,8 @@ namespace Pritanor
                         // Three patches are spaced along the aim direction, centred on the aim, at
                         // offsets of -1, 0 and +1 steps, and each lands 0.25 s after the one
                         // before.
-                        var part = aim + direction * ((i - 1) * OrcCatapultWindup); part.y = map.GroundHeight(part) + 0.04f;
-                        QueueArea(d, m, part, WarbossCleaveCooldown * d.Bonuses.SplashMultiplier, damage * 0.7f, 1.2f, Elapsed + DawnKnightMeleeReduction + i * 0.25f, 0f, 1, 0f, 0.35f);
+                        var part = aim + direction * ((i - 1) * 2.4f); part.y = map.GroundHeight(part) + 0.04f;
+                        QueueArea(d, m, part, 2.8f * d.Bonuses.SplashMultiplier, damage * 0.7f, 1.2f, Elapsed + 0.15f + i * 0.25f, 0f, 1, 0f, 0.35f);
                     }
                     break;
                 case UnitKind.WyrmBane:
@@ -292,7 +292,7 @@ namespace Pritanor
                     break;
                 case UnitKind.AetherColossus:
                     tint = Ice;
-                    DamageArea(d, m, aim, 5.8f * d.Bonuses.SplashMultiplier, damage * WarbossCleaveCooldown, true, 1.2f);
+                    DamageArea(d, m, aim, 5.8f * d.Bonuses.SplashMultiplier, damage * 2.8f, true, 1.2f);
                     break;
                 case UnitKind.IronrootAncient:
                     if (!CastIronrootBastion(d, m)) return false;
@@ -313,7 +313,7 @@ namespace Pritanor
                     break;
             }
             // These kinds draw their own visuals, so the generic burst is left out for them.
-            if (kind != UnitKind.Geomancer && kind != UnitKind.FrostMage && kind != UnitKind.Alchemist && kind != UnitKind.MortarBattery && kind != UnitKind.BombardCannon && kind != UnitKind.WindrunnerSentinel && kind != UnitKind.DawnKnight && kind != UnitKind.BattleCleric && kind != UnitKind.DwarfGyrocopter && kind != UnitKind.WyrmBane && kind != UnitKind.Ranger && kind != UnitKind.IronrootAncient && kind != UnitKind.TempestArchon) AddEffect(aim, aim, tint, ParasiteContactRange, ColumnCoverReplanInterval, 1, false, -1, default, 1, (int)kind);
+            if (kind != UnitKind.Geomancer && kind != UnitKind.FrostMage && kind != UnitKind.Alchemist && kind != UnitKind.MortarBattery && kind != UnitKind.BombardCannon && kind != UnitKind.WindrunnerSentinel && kind != UnitKind.DawnKnight && kind != UnitKind.BattleCleric && kind != UnitKind.DwarfGyrocopter && kind != UnitKind.WyrmBane && kind != UnitKind.Ranger && kind != UnitKind.IronrootAncient && kind != UnitKind.TempestArchon) AddEffect(aim, aim, tint, 1.2f, 1.5f, 1, false, -1, default, 1, (int)kind);
             // The Blizzard name must use the same test as the FrostMage case above, or the message
             // would not match the cast.
             EventMessage = def.Name + " — " + (kind == UnitKind.FrostMage && d.Squad.Star >= 2 && m.Casts % 2 == 0 ? "Blizzard" : def.AbilityName);
@@ -366,10 +366,10 @@ namespace Pritanor
                 if (along < -0.3f || along > 4.2f) continue;
                 var side = offset - lane * along;
                 if (side.sqrMagnitude > 0.7225f) continue;
-                Hit(enemy, damage * (LargeEnemy(enemy) ? WolfBiteRange : 1f), d, m);
+                Hit(enemy, damage * (LargeEnemy(enemy) ? 1.5f : 1f), d, m);
                 if (enemy.Alive && LargeEnemy(enemy)) ApplyControl(enemy, 0.65f, 0f);
             }
-            AddEffect(m.Position + Vector3.up, m.Position + lane * 4.2f + Vector3.up, Amber, 0.6f, ParasiteContactRange, 0, false, -1, default, 1, (int)d.Squad.Kind);
+            AddEffect(m.Position + Vector3.up, m.Position + lane * 4.2f + Vector3.up, Amber, 0.6f, 1.2f, 0, false, -1, default, 1, (int)d.Squad.Kind);
         }
 
         private bool ScoutFlank(DefenderState d, MemberCombatState m, EnemyState target, float damage)
@@ -397,13 +397,13 @@ namespace Pritanor
             }
             m.LungeFrom = start;
             m.LungeTo = finish;
-            m.LungeUntil = Elapsed + SkittererLeapSeconds;
+            m.LungeUntil = Elapsed + 0.45f;
             m.BodyPosition = m.Position = finish;
             m.Displacement = Vector3.zero;
             m.Facing = Mathf.Atan2(target.Position.x - finish.x, target.Position.z - finish.z) * Mathf.Rad2Deg;
             // Damage lands only if the scout ends within 4 units and 1.6 height of the target.
             if (FlatSqr(finish, target.Position) <= 16f && Mathf.Abs(finish.y - target.Position.y) <= 1.6f) Hit(target, damage, d, m);
-            AddEffect(start + Vector3.up, finish + Vector3.up, Ice, SkittererLeapSeconds, WarbossCleaveWindup, 0, false, -1, default, 1, (int)d.Squad.Kind);
+            AddEffect(start + Vector3.up, finish + Vector3.up, Ice, 0.45f, 0.8f, 0, false, -1, default, 1, (int)d.Squad.Kind);
             return true;
         }
 
@@ -424,7 +424,7 @@ namespace Pritanor
             }
             m.LungeFrom = start;
             m.LungeTo = finish;
-            m.LungeUntil = Elapsed + ShamanBoltSpacing;
+            m.LungeUntil = Elapsed + 0.35f;
             m.BodyPosition = m.Position = finish;
             m.Displacement = Vector3.zero;
             m.Facing = Mathf.Atan2(lane.x, lane.z) * Mathf.Rad2Deg;
@@ -441,7 +441,7 @@ namespace Pritanor
                 if (along < 0f || along > 6f || side.sqrMagnitude > 1.3225f || Mathf.Abs(offset.y) > 1.6f) continue;
                 Hit(enemy, damage, d, m);
             }
-            AddEffect(start + Vector3.up * 0.7f, start + lane * 6f + Vector3.up * 0.7f, Amber, ShamanBoltSpacing, 1.15f, 0, false, -1, default, 1, (int)d.Squad.Kind);
+            AddEffect(start + Vector3.up * 0.7f, start + lane * 6f + Vector3.up * 0.7f, Amber, 0.35f, 1.15f, 0, false, -1, default, 1, (int)d.Squad.Kind);
         }
 
         private bool RoyalCharge(DefenderState d, MemberCombatState m, EnemyState target, float damage)
@@ -486,7 +486,7 @@ namespace Pritanor
                 if (along < 0f || along > traveled || side.sqrMagnitude > 1.3225f || Mathf.Abs(offset.y) > 1.6f) continue;
                 if (Hit(enemy, damage, d, m) && enemy.Alive) ApplyControl(enemy, 0.7f, 0f);
             }
-            AddEffect(start + Vector3.up * WurmEruptionStun, start + lane * traveled + Vector3.up * WurmEruptionStun, Amber, 0.4f, 1.15f, 0, false, -1, default, 1, (int)d.Squad.Kind);
+            AddEffect(start + Vector3.up * 0.7f, start + lane * traveled + Vector3.up * 0.7f, Amber, 0.4f, 1.15f, 0, false, -1, default, 1, (int)d.Squad.Kind);
             return true;
         }
 

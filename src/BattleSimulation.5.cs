@@ -4,12 +4,8 @@ namespace Pritanor {
 /// <summary>The battle's state, links and tuning constants.</summary>
 public sealed partial class BattleSimulation {
     public const int MaxConcurrentEnemies = 160;
-    // Several constants below are shared by unrelated uses of the same value; each value is chosen
-    // so that every use reads right (speeds, radii, multipliers and durations alike).
-    const float OrcMeleeRange = 1.8f, HuskBurstRadius = 1.5f, WolfBiteRange = 1.5f, SkeletonGiantAttackDuration = 2f, ShadowDetectionRadius = 3.4f,
-        MarchRowSpacing = 2.5f, ParasiteContactRange = 1.2f, OrcCatapultWindup = 2.4f, DawnKnightMeleeReduction = 0.15f, DeathFearSeconds = 1.5f,
-        HarpyLaunchStagger = 0.25f, ShamanBoltSpacing = 0.35f, SkittererLeapSeconds = 0.45f, WarbossCleaveCooldown = 2.8f, WarbossCleaveWindup = 0.8f,
-        WurmEruptionStun = 0.7f, ColumnCoverReplanInterval = 1.5f;
+    const float OrcMeleeRange = 1.8f, MarchRowSpacing = 2.5f, ParasiteContactRange = 1.2f, DawnKnightMeleeReduction = 0.15f, DeathFearSeconds = 1.5f,
+        WarbossCleaveCooldown = 2.8f, WarbossCleaveWindup = 0.8f, WurmEruptionStun = 0.7f;
     static readonly float OrcCatapultDamage = 36f, OrcCatapultFortDamage = 150f, OrcCatapultReload = 8f;
     static readonly Color Amber = new Color(1f, 0.72f, 0.25f), Corrosion = new Color(0.55f, 0.85f, 0.2f), Ice = new Color(0.62f, 0.86f, 1f);
 

@@ -68,13 +68,13 @@ public sealed partial class BattleSimulation {
     /// <summary>A full mana bar is spent on the ability when the cast succeeds; otherwise a ready member makes its basic attack.</summary>
     void Act(DefenderState d, MemberCombatState m, UnitDef def, EnemyState target, bool near, bool ready) {
         if (m.Mana >= m.MaxMana && m.MaxMana > 0f && (target == null || near) && CastAbility(d, m, target)) {
-            m.Mana = 0f; m.Casts++; m.CastUntil = Elapsed + ParasiteContactRange; m.AttackUntil = Elapsed + 0.6f; m.AttackTimer = Mathf.Max(0.6f, m.AttackTimer);
+            m.Mana = 0f; m.Casts++; m.CastUntil = Elapsed + 1.2f; m.AttackUntil = Elapsed + 0.6f; m.AttackTimer = Mathf.Max(0.6f, m.AttackTimer);
             return;
         }
         if (!ready || m.AttackTimer > 0f) return;
         Attack(d, m, def, target);
         // Overclocked members attack faster, as TickCleric heals faster.
-        m.AttackTimer = def.AttackInterval / (m.OverclockUntil > Elapsed ? DeathFearSeconds : 1f);
+        m.AttackTimer = def.AttackInterval / (m.OverclockUntil > Elapsed ? 1.5f : 1f);
         m.AttackUntil = Elapsed + Mathf.Min(0.45f, def.AttackInterval * 0.5f);
         m.EngagementHoldUntil = Elapsed + 1.5f;
         m.Attacks++;
@@ -123,7 +123,7 @@ public sealed partial class BattleSimulation {
                 // Rivet fire weakens armour, 5 points a hit up to 20, for four seconds.
                 target.ArmorShred = Mathf.Min(0.2f, (target.ShredUntil > Elapsed ? target.ArmorShred : 0f) + 0.05f); target.ShredUntil = Elapsed + 4f;
                 break;
-            case UnitKind.Pikeman: if (LargeEnemy(target)) damage *= WolfBiteRange; break;
+            case UnitKind.Pikeman: if (LargeEnemy(target)) damage *= 1.5f; break;
         }
         Hit(target, damage, d, m, false, !def.IsMelee);
         if (!def.IsMelee || splash <= 0f) return;

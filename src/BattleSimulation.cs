@@ -71,8 +71,8 @@ public sealed partial class BattleSimulation {
     public static float PacketBreather(int wave) => wave == 2 ? 8f : wave <= 3 ? 10f : wave <= 15 ? 9f : 12f;
     public static float PacketSpawnSpan(int wave) {
         // Wave 1–3 spans are 80/90/100s, waves 4–15 rise from 105s to 130s, and waves 16–25 rise
-        // from 135s toward OrcCatapultFortDamage. Inputs are clamped to 1–25.
-        wave = Mathf.Clamp(wave, 1, 25); if (wave <= 3) return 70f + wave * 10f; if (wave <= 15) return Mathf.Lerp(105f, 130f, (wave - 4) / 11f); return Mathf.Lerp(135f, OrcCatapultFortDamage, (wave - 16) / 9f);
+        // from 135s toward 150s. Inputs are clamped to 1–25.
+        wave = Mathf.Clamp(wave, 1, 25); if (wave <= 3) return 70f + wave * 10f; if (wave <= 15) return Mathf.Lerp(105f, 130f, (wave - 4) / 11f); return Mathf.Lerp(135f, 150f, (wave - 16) / 9f);
     }
     public static WavePacket[] BuildPacketPlan(int wave, int players = 2) {
         wave = Mathf.Clamp(wave, 1, 25);
@@ -231,8 +231,8 @@ public sealed partial class BattleSimulation {
     public static float EnemyVisualScale(int star) => star >= 3 ? 1.38f : star == 2 ? 1.18f : 1f;
     public static int BountyUnits(EnemyKind kind) => kind == EnemyKind.Troll || kind == EnemyKind.HuskCarrier || kind == EnemyKind.Phalanx || kind == EnemyKind.Charger || kind == EnemyKind.Wurm || kind == EnemyKind.OrcBrute || kind == EnemyKind.OrcShaman || kind == EnemyKind.ShadowAssassin ? 120 : kind == EnemyKind.BlightHurler ? 600 : kind == EnemyKind.DeathKnight ? 480 : kind == EnemyKind.SkeletonArcher ? 36 : kind == EnemyKind.SkeletonGiant ? 240 : kind == EnemyKind.OrcWarAirship ? 1200 : kind == EnemyKind.OrcCatapult || kind == EnemyKind.OrcAirship ? 600 : kind == EnemyKind.Ram || kind == EnemyKind.TimberSiegeTank ? 960 : kind == EnemyKind.Warboss ? 1200 : kind == EnemyKind.FrostDrake ? 1800 : 12;
     public static bool IsMelee(UnitKind kind) => CouncilModel.Definitions[(int)kind].IsMelee;
-    public static float AggroRadius(UnitKind kind, int wave = 1) => IsMelee(kind) ? Mathf.Max(OrcCatapultReload, CouncilModel.Definitions[(int)kind].AggroRadius + 3f) : (IsFriendlyFlying(kind) ? 32f : CouncilModel.Definitions[(int)kind].Range) * WaveCatalog.FriendlyRangeMultiplier(wave);
-    public static float LeashRadius(UnitKind kind) => kind == UnitKind.DwarfGyrocopter ? 40f : kind == UnitKind.ScoutBrigade ? OrcCatapultDamage : AggroRadius(kind) + 5f;
+    public static float AggroRadius(UnitKind kind, int wave = 1) => IsMelee(kind) ? Mathf.Max(8f, CouncilModel.Definitions[(int)kind].AggroRadius + 3f) : (IsFriendlyFlying(kind) ? 32f : CouncilModel.Definitions[(int)kind].Range) * WaveCatalog.FriendlyRangeMultiplier(wave);
+    public static float LeashRadius(UnitKind kind) => kind == UnitKind.DwarfGyrocopter ? 40f : kind == UnitKind.ScoutBrigade ? 36f : AggroRadius(kind) + 5f;
     /// <summary>A Gyrocopter flies above terrain.</summary>
     public static bool IsFriendlyFlying(UnitKind kind) => kind == UnitKind.DwarfGyrocopter;
     public static float EffectiveRange(UnitKind kind, int wave, bool highGround = false, float bonus = 0f) {
@@ -243,10 +243,10 @@ public sealed partial class BattleSimulation {
     public static float FlatDistance(Vector3 a, Vector3 b) => Mathf.Sqrt(FlatSqr(a, b));
     static float FlatSqr(Vector3 a, Vector3 b) { float dx=a.x-b.x, dz=a.z-b.z; return dx*dx+dz*dz; }
     /// <summary>
-    /// High ground counts only above HuskBurstRadius in height, and it adds +8 range to ranged
+    /// High ground counts only above 1.5 in height, and it adds +8 range to ranged
     /// squads only.
     /// </summary>
-    public float Range(DefenderState d) => EffectiveRange(d.Squad.Kind, council.Wave, map.GroundHeight(d.Position) > HuskBurstRadius, d.RangeBonus);
+    public float Range(DefenderState d) => EffectiveRange(d.Squad.Kind, council.Wave, map.GroundHeight(d.Position) > 1.5f, d.RangeBonus);
     /// <summary>Start combat for the council's current wave.</summary>
     public void Begin() {
         ResetEncounterState();

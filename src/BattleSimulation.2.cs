@@ -71,20 +71,19 @@ namespace Pritanor
                 ParasiteExpiresAt = kind == EnemyKind.Parasite ? Elapsed + 7f : 0f,
                 AbilityClock = Elapsed + (kind == EnemyKind.FrostDrake ? 3f : kind == EnemyKind.Wurm ? 0.4f + nextEnemyId % 7 * 0.17f : 0f),
             };
-            var shielded = enemy;
             // Phalanx units are laid out in a 3×3 block, cycling every 9 spawns. The lane column
             // is (n % 3 − 1), giving -1, 0 or 1. The row pushed back along z is (n / 3 % 3). For
             // example, n = 4 gives column 0 and row 1.
-            if (kind == EnemyKind.Phalanx) { shielded.Lane = (Mathf.Max(0, phalanxesSpawned - 1) % 3 - 1) * 1.2f; shielded.Position.z -= Mathf.Max(0, phalanxesSpawned - 1) / 3 % 3 * 1.2f; }
-            if (shielded.Flying) shielded.Position.y = kind == EnemyKind.FrostDrake ? 10f : map.HarpyCruiseHeight(route, WaveNumber);
-            if (kind == EnemyKind.OrcAirship) InitializeOrcAirship(shielded);
-            if (kind == EnemyKind.OrcWarAirship) InitializeWarAirship(shielded);
-            Enemies.Add(shielded);
+            if (kind == EnemyKind.Phalanx) { enemy.Lane = (Mathf.Max(0, phalanxesSpawned - 1) % 3 - 1) * 1.2f; enemy.Position.z -= Mathf.Max(0, phalanxesSpawned - 1) / 3 % 3 * 1.2f; }
+            if (enemy.Flying) enemy.Position.y = kind == EnemyKind.FrostDrake ? 10f : map.HarpyCruiseHeight(route, WaveNumber);
+            if (kind == EnemyKind.OrcAirship) InitializeOrcAirship(enemy);
+            if (kind == EnemyKind.OrcWarAirship) InitializeWarAirship(enemy);
+            Enemies.Add(enemy);
             Spawned++;
             // Child spawns also raise Total, so spawns created mid-wave still count toward the
             // wave's total.
             if (child) Total++;
-            return shielded;
+            return enemy;
         }
 
         /// <summary>
@@ -250,8 +249,8 @@ namespace Pritanor
             var def = CouncilModel.Definitions[(int)d.Squad.Kind];
             var preferred = PreferredCombatTarget(d, p, range, false);
             if (preferred != null) return preferred;
-            var shielded = AutoResponseTarget(d, p, range, false);
-            if (shielded != null) return shielded;
+            var attacker = AutoResponseTarget(d, p, range, false);
+            if (attacker != null) return attacker;
             Collect(p, range, nearby);
             EnemyState best = null;
             float bestScore = float.MaxValue;
@@ -550,11 +549,11 @@ namespace Pritanor
                 bool heldTarget = m.EngagementHoldUntil > Elapsed && FlatSqr(e.Position, m.Position) <= aggro * aggro;
                 if (!isGroupTarget && groupTarget == null && !heldTarget && FlatSqr(e.Position, AutoStation(d)) > aggro * aggro) continue;
                 float score = FlatSqr(e.Position, m.Position);
-                int reserved = AvailableContactMask(d, m, e.Id), openSlots = 0;
+                int reserved = AvailableContactMask(d, m, e.Id), takenSlots = 0;
                 // Counts the set bits of the reserved mask, which here means slots already taken
                 // by others. Each taken slot adds 2.4 to the score.
-                for (int z = reserved; z != 0; z &= z - 1) openSlots++;
-                score += openSlots * 2.4f;
+                for (int z = reserved; z != 0; z &= z - 1) takenSlots++;
+                score += takenSlots * 2.4f;
                 if (isGroupTarget) score -= 0.7f;
                 if (d.Squad.Priority == TargetPriority.Strongest) score -= e.MaxHealth * 100f;
                 // Enemies with all eight slots taken, or ones this member is avoiding, are kept

@@ -140,19 +140,18 @@ namespace Pritanor
         private bool CastAbility(DefenderState d, MemberCombatState m, EnemyState target)
         {
             if (!d.Alive || !m.Alive || m.FrozenForWave || m.StunnedUntil > Elapsed) return false;
-            // Holy healers have an 8-second cooldown per member. Despite its name, holyReady is
-            // true while that cooldown is still running.
-            var holyReady = HolyHealer(d.Squad.Kind) && holyHealingReadyAt.TryGetValue(m, out var readyAt) && Elapsed < readyAt;
-            if (holyReady) return false;
+            // Holy healers have an 8-second cooldown per member.
+            var onHolyCooldown = HolyHealer(d.Squad.Kind) && holyHealingReadyAt.TryGetValue(m, out var readyAt) && Elapsed < readyAt;
+            if (onHolyCooldown) return false;
             // The ability flag and source kind are saved and restored in finally, so nested or
             // throwing casts do not leave them set for later effects.
             var previousFlag = abilityEffects; var previousKind = abilitySourceKind; abilityEffects = true; abilitySourceKind = (int)d.Squad.Kind;
             try
             {
-                var ready = ResolveAbility(d, m, target);
+                var resolved = ResolveAbility(d, m, target);
                 // The cooldown only starts after a cast that actually resolved.
-                if (ready && HolyHealer(d.Squad.Kind)) holyHealingReadyAt[m] = Elapsed + 8f;
-                return ready;
+                if (resolved && HolyHealer(d.Squad.Kind)) holyHealingReadyAt[m] = Elapsed + 8f;
+                return resolved;
             }
             finally { abilityEffects = previousFlag; abilitySourceKind = previousKind; }
         }

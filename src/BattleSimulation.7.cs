@@ -216,7 +216,7 @@ public sealed partial class BattleSimulation {
     void ReachEnd(EnemyState e) {
         if (e.ContractWave > 0) { if (e.ContractWave == 5 && !BridgebreakerAtObjective) { BridgebreakerAtObjective = true; map.BreakBarrier(); } return; }
         e.Health = 0f; Leaked++;
-        council.DamageFortress(Mathf.Max(1, BountyUnits(e.Kind) / 120));
+        council.DamageFortress(Mathf.Max(1, BountyUnits(e.Kind) / CouncilModel.GoldUnitsPerCoin));
         AddEffect(e.Position, e.Position, Blood, .8f, 2f, 1, false, -1, default, e.Star, BattlePresentation.FriendlyCount + (int)e.Kind);
     }
 

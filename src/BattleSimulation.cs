@@ -165,11 +165,11 @@ public sealed partial class BattleSimulation {
             bool armored = CombatMatchups.EnemyDefense(entry.Kind) == DefenseClass.Armored || entry.Kind == EnemyKind.ShadowAssassin || entry.Kind == EnemyKind.OrcShaman || entry.Kind == EnemyKind.BlightHurler;
             // With three or more players from wave 7, some armored-class 1★ spawns are promoted to
             // 2★. The count is capped at the number of 1★ spawns of that entry.
-            int mixedTroll = wave >= 7 && players >= 3 && armored ? Mathf.Min(solo * players - (champions + veterans) * players, Mathf.CeilToInt(solo * players * 0.06f * PartyPressure(wave, players))) : 0;
+            int promotions = wave >= 7 && players >= 3 && armored ? Mathf.Min(solo * players - (champions + veterans) * players, Mathf.CeilToInt(solo * players * 0.06f * PartyPressure(wave, players))) : 0;
             for (int player = 0; player < players; player++)
             for (int j = 0; j < solo; j++) {
                 int star = j < champions ? 3 : j < champions + veterans ? 2 : 1;
-                if (star == 1 && mixedTroll > 0) { star = 2; mixedTroll--; }
+                if (star == 1 && promotions > 0) { star = 2; promotions--; }
                 army.Add(new EnemySpawn(entry.Kind, star));
             }
         }
@@ -204,13 +204,13 @@ public sealed partial class BattleSimulation {
             // end of the schedule. j only moves downward, so no unit from the final packet is
             // swapped twice.
             int first = BuildPacketPlan(wave, players)[PacketCount(wave)-1].FirstSpawn;
-            System.Predicate<EnemySpawn> assistTime;
-            if (wave == 4) assistTime = spawn => spawn.Kind == EnemyKind.BlightHurler;
-            else if (wave == 3) assistTime = spawn => spawn.Star == 2;
-            else assistTime = spawn => spawn.Kind == EnemyKind.Wurm;
+            System.Predicate<EnemySpawn> introduced;
+            if (wave == 4) introduced = spawn => spawn.Kind == EnemyKind.BlightHurler;
+            else if (wave == 3) introduced = spawn => spawn.Star == 2;
+            else introduced = spawn => spawn.Kind == EnemyKind.Wurm;
             for (int i = 0, j = army.Count - 1; i < first; i++) {
-                if (!assistTime(army[i])) continue;
-                while (j >= first && assistTime(army[j])) j--;
+                if (!introduced(army[i])) continue;
+                while (j >= first && introduced(army[j])) j--;
                 EnemySpawn temp = army[i]; army[i] = army[j]; army[j--] = temp;
             }
         }
@@ -392,7 +392,7 @@ public sealed partial class BattleSimulation {
             // Remove the boss and count it as a leak.
             foreach (EnemyState enemy in Enemies)
                 if (enemy.Id == Contract.EnemyId && enemy.Alive) { enemy.Health = 0f; Leaked++; break; }
-            council.DamageFortress(15f);
+            council.DamageFortress(BountyContracts.FailureGateDamage);
             AddEffect(Contract.ObjectivePosition, Contract.ObjectivePosition, new Color(1f, .30f, .15f), 1.2f, 4f, 1);
         }
         EventMessage = success ? "BOSS DEFEATED — " + Contract.Name + ". " + Contract.Reward

@@ -36,7 +36,7 @@ namespace Pritanor {
                     DistanceToRoutes(stone) < size + 10 || NearMountainPass(stone, size + 10)) continue;
                 stone.y = GroundHeight(stone);
                 if (stone.y > 5) continue; // Never bury Heartbreak's platform or its approach rise inside terrain.
-                Rock(terrain, "stoneDark", stone, size, Range(BossApproachLineWidth, 2.5f), 7);
+                Rock(terrain, "stoneDark", stone, size, Range(1.1f, 2.5f), 7);
                 Rock(terrain, "stone", stone + Vector3.up * 0.55f, size * 0.66f, Range(.7f, 1.4f), 6);
                 // Only the main stones are recorded. The small child rocks are not.
                 ashlandBoulders.Add(stone);
@@ -127,7 +127,7 @@ namespace Pritanor {
         public bool TryCreatureGroundPath(Vector3 start, Vector3 goal, out Vector3[] path) {
             path = null;
             start.y = GroundHeight(start); goal.y = GroundHeight(goal);
-            if (FlatDistance(start, goal) > ChunkSize || !CreatureGroundClear(start) || !CreatureGroundClear(goal)) return false;
+            if (FlatDistance(start, goal) > 110 || !CreatureGroundClear(start) || !CreatureGroundClear(goal)) return false;
             if (CreatureGroundSegment(start, goal)) { path = SampleCreaturePath(new[] { start, goal }); return true; }
             const float cell = 2;
             int startKey = CreatureCell(Mathf.RoundToInt(start.x / cell), Mathf.RoundToInt(start.z / cell));
@@ -394,7 +394,7 @@ namespace Pritanor {
                 // Every third segment is skipped to draw a dashed line. Arrows go on the centre
                 // lane only.
                 for (int i = 1; i < points.Length; i++) { if (i % 3 == 0) continue;
-                    Ribbon(group["airRoute"], new[] { points[i - 1], points[i] }, lane == 0 ? .19f : .09f, .12f); if (lane == 0 && i % 3 == 1) FlowArrow(group["airRoute"], points[i] + Vector3.up * .12f, (points[i] - points[i - 1]).normalized, CreatureMaximumGrade); } }
+                    Ribbon(group["airRoute"], new[] { points[i - 1], points[i] }, lane == 0 ? .19f : .09f, .12f); if (lane == 0 && i % 3 == 1) FlowArrow(group["airRoute"], points[i] + Vector3.up * .12f, (points[i] - points[i - 1]).normalized, .85f); } }
             var safetyStart = AirCorridorPoint(route, currentWave, 0, -5.5f); var safetyEnd = AirCorridorPoint(route, currentWave, 0, 5.5f);
             Ribbon(group["airRoute"], new[] { safetyStart, safetyEnd }, .19f, .12f); Ring(group["airRoute"], SpawnPosition(route, currentWave, EnemyKind.Harpy) + Vector3.up * .12f, 6, 5.75f, 36);
         }

@@ -22,8 +22,8 @@ namespace Pritanor
                 MountainPassControls(0), MountainPassControls(1),
                 new[] { CaveForecourt(-156f, -166f), P(-146f, -148f), P(-141f, -133f), P(-142f, -113f), P(-132f, -98f), P(-120f, -75f) },
                 new[] { CaveForecourt(156f, -176f), P(149f, -153f), P(148f, -133f), P(142f, -113f), P(132f, -98f), P(120f, -75f) },
-                new[] { P(-94f, -248.5f), P(-96f, -233f), P(-94f, HeightMinZ), P(-84f, -194f), P(-91f, -175f), P(-106f, -157f), P(-119f, -142f) },
-                new[] { P(94f, -249.5f), P(96f, -234f), P(94f, HeightMinZ), P(84f, -194f), P(91f, -175f), P(106f, -157f), P(120f, -141f) }
+                new[] { P(-94f, -248.5f), P(-96f, -233f), P(-94f, -216f), P(-84f, -194f), P(-91f, -175f), P(-106f, -157f), P(-119f, -142f) },
+                new[] { P(94f, -249.5f), P(96f, -234f), P(94f, -216f), P(84f, -194f), P(91f, -175f), P(106f, -157f), P(120f, -141f) }
             };
             garrisonSpurs = new Vector3[6][];
             // Cleared here and rebuilt by CompleteGarrisonRoutes, which must run after ground
@@ -201,7 +201,7 @@ namespace Pritanor
             {
                 Rock(terrain, "stone", mouth + new Vector3(side * 5.3f, 0f, -1f), 2.8f, 6.4f, 7);
                 Box(terrain, "wood", mouth + new Vector3(side * 3.3f, 2.4f, 0f),
-                    new Vector3(0.7f, 4.8f, BossApproachLineWidth), 0f);
+                    new Vector3(0.7f, 4.8f, 1.1f), 0f);
                 Box(terrain, "oldBone", mouth + new Vector3(side * 4.2f, 1.8f, 1.4f),
                     new Vector3(0.25f, 1.5f, 0.25f), side * 18);
             }
@@ -248,14 +248,14 @@ namespace Pritanor
                 // tails appended below are per side and are not mirrored.
                 foreach (Vector3 p in new[] {
                         P(154f, -204f), P(176f, -200f), P(192f, -183f), P(204f, -156f),
-                        P(211f, -130f), P(213f, -103f), P(210f, -78f), P(211f, RiverCrossingZ),
+                        P(211f, -130f), P(213f, -103f), P(210f, -78f), P(211f, -51f),
                         P(214f, -23f), P(207f, 7f), P(194f, 28f), P(180f, 43f), P(164f, 39f) })
                     points.Add(new Vector3(direction * p.x, p.y, p.z));
                 points.AddRange(side == 0 ? new[] {
                     P(-149f,45f),P(-145f,56f),P(-135f,66f),P(-117f,75f),P(-104f,73f),P(-94f,63f),
                     P(-81f,60f),P(-77f,68f),P(-75f,78f),P(-64f,90f),P(-48f,93f)} : new[] {
-                    P(148f,47f),P(145f,59f),P(132f,73f),P(114f,CritterMinimumLongitudinalTravel),P(103f,73f),P(95f,53f),
-                    P(85f,55f),P(84f,64f),P(CritterMinimumLongitudinalTravel,CritterMinimumLongitudinalTravel),P(68f,90f),P(47f,94f)});
+                    P(148f,47f),P(145f,59f),P(132f,73f),P(114f,80f),P(103f,73f),P(95f,53f),
+                    P(85f,55f),P(84f,64f),P(80f,80f),P(68f,90f),P(47f,94f)});
                 passes[side] = points.ToArray();
             }
             return passes;
@@ -339,7 +339,7 @@ namespace Pritanor
                             DistanceToRoutes(point) < 8f || NearGarrisonClearance(point, 1f)) continue;
                         // Pines north of z = -100 and dead trees south of it follow Corruption,
                         // which rises as z falls.
-                        if (i % 3 == 0) Rock(g, "stone", point, BossApproachLineWidth, 1.4f, 6);
+                        if (i % 3 == 0) Rock(g, "stone", point, 1.1f, 1.4f, 6);
                         else if (point.z > -100f) Pine(g, point, Range(4.5f, 6f));
                         else DeadTree(g, point, Range(3.5f, 5f));
                     }

@@ -85,7 +85,7 @@ namespace Pritanor
             // Every seventh sample becomes a loose rock instead of a plant tuft.
             for(int i=0;i<1150;i++){Vector3 p=new Vector3(Range(-160,160),0,Range(-208,156));if(DistanceToRoutes(p)<3.3f||DistanceToSlots(p)<2.7f||RiverDistance(p)<6)continue;p.y=GroundHeight(p);bool openingClearing=OpeningHillClearing(p)||MiddleWoodlandClearing(p)||MiddleWoodlandOverlook(p)||NearVolcanoFootprint(p,1.3f)||NearGarrisonClearance(p,1.3f);if(i%7==0){int checkpoint=obstacles.Count;Rock(openingClearing?creature:t,"stoneLight",p,Range(.35f,1.1f),Range(.35f,.9f),6);if(openingClearing)obstacles.RemoveRange(checkpoint,obstacles.Count-checkpoint);continue;}Group parent=NearVolcanoFootprint(p,1.2f)?creature:t;
                     string lowPlant=RiverDistance(p)<12?"reeds":(i%9==0?"flowers":"grass");
-                    for(int k=0;k<3;k++)Cone(parent,lowPlant,p+new Vector3(k*.28f,.03f,(k%2)*.22f),Range(.18f,.36f),Range(.30f,CreatureMaximumGrade),4);
+                    for(int k=0;k<3;k++)Cone(parent,lowPlant,p+new Vector3(k*.28f,.03f,(k%2)*.22f),Range(.18f,.36f),Range(.30f,.85f),4);
                     if(i%9==0 && Corruption(p)<.7f) for(int k=0;k<5;k++){Vector3 o=p+new Vector3(Mathf.Cos(k*2.4f)*.65f,.35f+(k%2)*.2f,Mathf.Sin(k*2.4f)*.65f);Rock(parent,k%3==0?"flowerRose":"flowers",o,.17f,.12f,5);}}
             Ruin(t,new Vector3(-103,0,73));Ruin(t,new Vector3(109,0,-127));Ruin(t,new Vector3(-8,0,-126));Landmarks(t);RecipeLandmarks(t);
             for(int i=0;i<150;i++){Vector3 p=new Vector3(Range(-154,154),.028f,Range(-218,-92));if(RiverDistance(p)<9||DistanceToRoutes(p)<3.5f)continue;Vector3 w=new Vector3(Range(-2.5f,2.5f),0,Range(1,4));Ribbon(t["blightCrack"],new[]{p-w,p,p+w+Vector3.right},.1f,.02f);}
@@ -121,7 +121,7 @@ namespace Pritanor
             for(int i=0;i<river.Length;i++)river[i].y=0;
             DefinePosts();
             var expanded = new Vector3[RouteCount][]; Array.Copy(Routes,expanded,4);
-            expanded[4]=JoinRoute(Smooth(P(-102,-8),P(-106,25),P(-110,55),P(-85,CritterMinimumLongitudinalTravel),P(-48,93)),Routes[0],P(-48,93));
+            expanded[4]=JoinRoute(Smooth(P(-102,-8),P(-106,25),P(-110,55),P(-85,80),P(-48,93)),Routes[0],P(-48,93));
             var lowBranch=new List<Vector3>(Smooth(P(129,-150),P(132,-116),P(132,-92),P(120,-75),P(120,-67))); int merge=NearestIndex(Routes[3],P(120,-67));
             for(int i=merge+1;i<=NearestIndex(Routes[3],P(120,-34));i++) lowBranch.Add(Routes[3][i]);
             var highBranch=Smooth(P(120,-34),P(130,-12),P(134,16),P(134,51),P(122,78),P(90,98),P(28,108))
@@ -160,10 +160,10 @@ namespace Pritanor
             for(int n=i+1;n<route.Length;n++) joined.Add(route[n]); return joined.ToArray(); }
         /// <summary>
         /// Routes 0–3 are always open. Route 6 opens at wave 4, 4 at wave 5, 7 at wave 7, and 5 at
-        /// wave 8. Routes 8 and 9 open only from wave RouteCount onward, and any other index is
+        /// wave 8. Routes 8 and 9 open only from wave 10 onward, and any other index is
         /// never active.
         /// </summary>
-        public static bool IsRouteActive(int route,int wave){if(route<0)return false;if(route<4)return true;if(route==4)return wave>=5;if(route==5)return wave>=8;if(route==6)return wave>=4;if(route==7)return wave>=7;return (route==8||route==9)&&wave>=RouteCount;}
+        public static bool IsRouteActive(int route,int wave){if(route<0)return false;if(route<4)return true;if(route==4)return wave>=5;if(route==5)return wave>=8;if(route==6)return wave>=4;if(route==7)return wave>=7;return (route==8||route==9)&&wave>=10;}
         public static string RouteName(int route) => route==9?"Blightscar Grotto":route==8?"Ashfang Den":route==7?"Eastwatch Mountain Pass":route==6?"Westwatch Mountain Pass":route==5?"Orc Warcamp":route==4?"Graveyard Crypt":"Mountain approach "+(route+1);
         /// <summary>
         /// Enemies given a garrison index (ga ≥ 0) are left out of every route's ingress count.
@@ -212,7 +212,7 @@ namespace Pritanor
             var chosen=new List<PostCandidate>();
             // The breaks split gate distance into bands of 0–60, 60–120, 120–230 and beyond.
             // perLane sets the ground target for each band and ridgeTarget sets the ridge target.
-            float[] breaks={0,60,120,230,10000};int[] perLane={20,20,24,32};int[] ridgeTarget={8,RouteCount,14,16};
+            float[] breaks={0,60,120,230,10000};int[] perLane={20,20,24,32};int[] ridgeTarget={8,10,14,16};
             for(int segment=0;segment<perLane.Length;segment++)for(int ridge=0;ridge<2;ridge++){
                 bool wanted=ridge==1;int target=wanted?ridgeTarget[segment]:perLane[segment];
                 var band=new List<PostCandidate>();
@@ -255,7 +255,7 @@ namespace Pritanor
         /// 160 to 220, and then 220 up to longestRoute+1. Wave 5 gives 180. From wave 10, Lerp
         /// clamps the result at longestRoute+1.
         /// </summary>
-        public float FrontierLength(int wave) { wave=Mathf.Clamp(wave,1,RouteCount); return wave<=4 ? Mathf.Lerp(120f,160f,(wave-1)/3f) : wave<=7 ? Mathf.Lerp(160f,220f,(wave-4)/3f) : Mathf.Lerp(220f,longestRoute+1,(wave-7)/3f); }
+        public float FrontierLength(int wave) { wave=Mathf.Clamp(wave,1,10); return wave<=4 ? Mathf.Lerp(120f,160f,(wave-1)/3f) : wave<=7 ? Mathf.Lerp(160f,220f,(wave-4)/3f) : Mathf.Lerp(220f,longestRoute+1,(wave-7)/3f); }
         public int StartSegment(int route, int wave) {
             if(Routes==null||route<0||route>=Routes.Length)return 0;
             // An inactive branch returns its last index, so its spawn point sits at the gate end.

@@ -28,7 +28,7 @@ namespace Pritanor
             // Single-member units use a larger body, and multi-member formations use 0.43 per
             // soldier.
             return CouncilModel.MemberCount(kind, star) == 1
-                ? (kind == UnitKind.AetherColossus ? BossApproachLineWidth : 0.94f) * scale : 0.43f * scale;
+                ? (kind == UnitKind.AetherColossus ? 1.1f : 0.94f) * scale : 0.43f * scale;
         }
 
         public static bool FormationsOverlap(UnitKind firstKind, int firstStar, Vector3 first,
@@ -492,7 +492,7 @@ namespace Pritanor
             {
                 Vector3 from = path[0] + forward * d, to = path[0] + forward * Mathf.Min(d + 5.5f, length);
                 Ribbon(gpu[layer], new[] { from, to }, 0.28f, 0.12f);
-                FlowArrow(gpu[layer], to + Vector3.up * 0.12f, forward, BossApproachLineWidth);
+                FlowArrow(gpu[layer], to + Vector3.up * 0.12f, forward, 1.1f);
             }
             Ring(gpu[layer], path[0] + Vector3.up * 0.12f, 2.25f, 1.85f, 24);
         }
@@ -556,7 +556,7 @@ namespace Pritanor
                     for (int pair = 0; pair + 1 < count; pair += 2)
                     {
                         Vector3 first = crossings[pair], second = crossings[pair + 1];
-                        Ribbon(gpu["deployBoundaryShade"], new[] { first, second }, CreatureMaximumGrade, 0.05f);
+                        Ribbon(gpu["deployBoundaryShade"], new[] { first, second }, 0.85f, 0.05f);
                         Ribbon(gpu["deployBoundary"], new[] { first, second }, 0.25f, 0.08f);
                         // A post is placed on every seventh boundary segment.
                         if (segment++ % 7 == 0) Cylinder(gpu, "deployBoundary", (first + second) * 0.5f, 0.12f, 1.15f, 6);

@@ -162,7 +162,7 @@ void Landmarks(Group g)
         Box(g,"wood",post+new Vector3(0,1.4f,-3.08f),new Vector3(1.5f,2.8f,.22f),0);
         for(int i=0;i<4;i++)Box(g,"woodLight",post+new Vector3(-3+i*2,.18f,-4.2f),new Vector3(1.8f,.36f,2),0);
         for(int side=-1;side<=1;side+=2)Box(g,"wood",post+new Vector3(side*3.3f,1.5f,-4.8f),new Vector3(.3f,3,.3f),0);
-        Standard(g,post+new Vector3(3.4f,2.1f,-3.15f),CreatureMaximumGrade,1.4f,-1);
+        Standard(g,post+new Vector3(3.4f,2.1f,-3.15f),.85f,1.4f,-1);
         obstacles.Add(new PlacementObstacle{Position=post,Radius=6.5f,Top=post.y+7,Tree=true});
     }
     // Standing monument circle in the central field.

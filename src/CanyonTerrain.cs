@@ -230,7 +230,7 @@ namespace Pritanor {
             // Several z values are tried for the midpoint on x = 0, in order. The first value that
             // gives both halves of the traverse is used.
             foreach (var z in new[] {
-                 CritterMinimumLongitudinalTravel, CritterMinimumOffroadTravel, 90f, 60f, 100f
+                 80f, 70f, 90f, 60f, 100f
             }) {
                 Vector3 bridge = new Vector3(0f, 0f, z);
                 if (TryCreatureGroundPath(westPost, bridge, out westBackline)
@@ -454,8 +454,7 @@ namespace Pritanor {
                 if (wave[i].Kind == EnemyKind.Skeleton && routeAssignments[i] == 4 && garrisonAssignments[i] < 0) { cemeteryThreat = true; break; }
             if (!cemeteryThreat) return;
             foreach (var plot in CemeteryPlots) {
-                // CreatureMaximumGrade is passed here as a ring size argument.
-                Ring(group["routeDim"], plot.Origin + Vector3.up * .1f, CreatureMaximumGrade, .69f, 16);
+                Ring(group["routeDim"], plot.Origin + Vector3.up * .1f, .85f, .69f, 16);
                 // The origin is put first because plot.Walkout starts at the first step after it.
                 var walkout = new Vector3[plot.Walkout.Length + 1];
                 walkout[0] = plot.Origin;
@@ -672,7 +671,7 @@ namespace Pritanor {
         }
 
         bool MiddleWoodlandOverlook(Vector3 p) {
-            return p.z >= -10f && p.z <= CritterMinimumOffroadTravel
+            return p.z >= -10f && p.z <= 70f
                 && Mathf.Abs(p.x) <= 83f && TerrainHeight(p) >= 1.4f
                 && Array.Exists(woodlandOverlooks, c => {
                     // Each overlook is an ellipse with a half-width of 15 m in x and 6.5 m in z.
@@ -713,7 +712,7 @@ namespace Pritanor {
                     // same trees.
                     if (Mathf.Abs(p.x) < 8f || MiddleWoodlandClearing(p) || DistanceToRoutes(p) < 7.5f || DistanceToSlots(p) < 4f || RiverDistance(p) < 11f || NearGarrisonClearance(p, 2f) || NearRecipeSite(p, 3f)) { continue; }
                     p.y = GroundHeight(p);
-                    if (p.y < BossApproachLineWidth && MiddleMeadowAmount(p) > .05f) { continue; }
+                    if (p.y < 1.1f && MiddleMeadowAmount(p) > .05f) { continue; }
                     bool overlook = MiddleWoodlandOverlook(p);
                     // Trees on overlooks are built into a throwaway group and their obstacles are
                     // removed. They leave no visible mesh and do not block creatures.

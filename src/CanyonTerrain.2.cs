@@ -57,7 +57,7 @@ namespace Pritanor {
         /// (3, -5) gives 303295, which decodes back to the point (6, 0, -10).
         /// </summary>
         static int CreatureCell(int x, int z) { return (x + 300) * 1000 + z + 300; }
-        static Vector3 CreatureCellPoint(int key) { return new Vector3((key / 1000 - 300) * 2, 0, (key % 1000 - 300) * 2); }
+        static Vector3 CreatureCellPoint(int key) { return new Vector3((key / 1000 - 300) * CreatureGrid, 0, (key % 1000 - 300) * CreatureGrid); }
         void IndexCreatureObstacles() {
             if (creatureObstaclesReady) return;
             // The flag is set before indexing, and only ResetCreatureRoutes clears it. That method
@@ -73,8 +73,8 @@ namespace Pritanor {
                 // CreatureGroundClear tests only .5 m but looks in just one rounded cell, so the
                 // padding keeps edge cells listing the obstacle.
                 float reach = obstacle.Radius + .75f;
-                for (int x = Mathf.FloorToInt((obstacle.Position.x - reach) / 2); x <= Mathf.CeilToInt((obstacle.Position.x + reach) / 2); x++)
-                    for (int z = Mathf.FloorToInt((obstacle.Position.z - reach) / 2); z <= Mathf.CeilToInt((obstacle.Position.z + reach) / 2); z++) {
+                for (int x = Mathf.FloorToInt((obstacle.Position.x - reach) / CreatureGrid); x <= Mathf.CeilToInt((obstacle.Position.x + reach) / CreatureGrid); x++)
+                    for (int z = Mathf.FloorToInt((obstacle.Position.z - reach) / CreatureGrid); z <= Mathf.CeilToInt((obstacle.Position.z + reach) / CreatureGrid); z++) {
                         int key = CreatureCell(x, z);
                         List<PlacementObstacle> cell;
                         if (!creatureObstacles.TryGetValue(key, out cell)) { cell = new List<PlacementObstacle>(); creatureObstacles.Add(key, cell); }
@@ -95,7 +95,7 @@ namespace Pritanor {
             point.x = Mathf.Round(point.x * 4) * .25f; point.z = Mathf.Round(point.z * 4) * .25f;
             if (RiverDistance(point) < 6.2f) { creatureClearance[clearanceKey] = false; return false; }
             IndexCreatureObstacles();
-            int key = CreatureCell(Mathf.RoundToInt(point.x / 2), Mathf.RoundToInt(point.z / 2));
+            int key = CreatureCell(Mathf.RoundToInt(point.x / CreatureGrid), Mathf.RoundToInt(point.z / CreatureGrid));
             List<PlacementObstacle> nearby;
             if (creatureObstacles.TryGetValue(key, out nearby))
                 foreach (var candidate in nearby) {
@@ -270,7 +270,7 @@ namespace Pritanor {
                     var point = new Vector3(x, 0, z); point.y = GroundHeight(point);
                     if (!CreatureGroundClear(point)) continue;
                     float roadDistance = CritterRoadDistance(point);
-                    if (roadDistance < 5.5f) continue;
+                    if (roadDistance < CritterOffroadClearance) continue;
                     // Low ground is favoured strongly, with a slight pull toward the band centre.
                     // There is also a penalty within 9 m of a road, for example 4.8 at 6 m.
                     float height = point.y * 2.4f + Mathf.Abs(x - bandCentre) * .035f + Mathf.Max(0, 9 - roadDistance) * 1.6f;
@@ -316,7 +316,7 @@ namespace Pritanor {
                 var point = Vector3.Lerp(from, to, part / (float)parts);
                 // The lerped y is the straight chord between the two ends. Ground more than .5 m
                 // above it means the shortcut would cut through a rise.
-                if (CritterRoadDistance(point) < 5.5f || GroundHeight(point) > point.y + .5f) return false;
+                if (CritterRoadDistance(point) < CritterOffroadClearance || GroundHeight(point) > point.y + .5f) return false;
             }
             return true;
         }
@@ -358,7 +358,7 @@ namespace Pritanor {
             // Lanes keep their full spread until the last 16 m, then converge linearly onto the
             // end. For example, 8 m from the end the spread is halved.
             float fullSeparation = Mathf.Clamp01((1 - Mathf.Clamp01(progress)) * length / 16f);
-            var point = Vector3.Lerp(start, end, Mathf.Clamp01(progress)) + side * (Mathf.Clamp(lane, -5.5f, 5.5f) * fullSeparation);
+            var point = Vector3.Lerp(start, end, Mathf.Clamp01(progress)) + side * (Mathf.Clamp(lane, -HarpyCorridorHalfWidth, HarpyCorridorHalfWidth) * fullSeparation);
             point.x = Mathf.Clamp(point.x, -160, 160); point.z = Mathf.Clamp(point.z, -265, 155);
             // The cruise height and altitude offset apply, but never less than 3.2 m above the
             // local ground.
@@ -375,7 +375,7 @@ namespace Pritanor {
             // m, never below 6.
             int parts = Mathf.Max(2, Mathf.CeilToInt(FlatDistance(start, end) / 2));
             for (int i = 0; i <= parts; i++)
-                foreach (float lane in new[] { -5.5f, 0, 5.5f })
+                foreach (float lane in new[] { -HarpyCorridorHalfWidth, 0, HarpyCorridorHalfWidth })
                     cached = Mathf.Max(cached, GroundHeight(Vector3.Lerp(start, end, i / (float)parts) + side * lane) + 4.2f);
             harpyCruiseHeights[key] = cached;
             return cached;
@@ -390,12 +390,12 @@ namespace Pritanor {
             return points;
         }
         void BuildHarpyApproach(Group group, int route) { // Draws the three corridors, with the centre emphasised.
-            foreach (float lane in new[] { -5.5f, 0, 5.5f }) { var points = HarpyCorridorPath(route, currentWave, lane);
+            foreach (float lane in new[] { -HarpyCorridorHalfWidth, 0, HarpyCorridorHalfWidth }) { var points = HarpyCorridorPath(route, currentWave, lane);
                 // Every third segment is skipped to draw a dashed line. Arrows go on the centre
                 // lane only.
                 for (int i = 1; i < points.Length; i++) { if (i % 3 == 0) continue;
                     Ribbon(group["airRoute"], new[] { points[i - 1], points[i] }, lane == 0 ? .19f : .09f, .12f); if (lane == 0 && i % 3 == 1) FlowArrow(group["airRoute"], points[i] + Vector3.up * .12f, (points[i] - points[i - 1]).normalized, .85f); } }
-            var safetyStart = AirCorridorPoint(route, currentWave, 0, -5.5f); var safetyEnd = AirCorridorPoint(route, currentWave, 0, 5.5f);
+            var safetyStart = AirCorridorPoint(route, currentWave, 0, -HarpyCorridorHalfWidth); var safetyEnd = AirCorridorPoint(route, currentWave, 0, HarpyCorridorHalfWidth);
             Ribbon(group["airRoute"], new[] { safetyStart, safetyEnd }, .19f, .12f); Ring(group["airRoute"], SpawnPosition(route, currentWave, EnemyKind.Harpy) + Vector3.up * .12f, 6, 5.75f, 36);
         }
         void BuildWolfFlankApproaches(Group group) { if (!BattleSimulation.HasCritterFlanks(currentWave)) return;
@@ -416,15 +416,15 @@ namespace Pritanor {
                 PlanningText("Critter valley pack " + route, huntMouth + Vector3.up * 6.5f, "CRITTER PACKS · DOWN THE VALLEY\n" + wolves[route] + " wolves · " + skitterers[route] + " skitterers", new Color(1f, .81f, .38f));
             }
         }
-        static Vector3[] GarrisonCoordinates() { var result = new Vector3[6]; for (int i = 0; i < result.Length; i++) result[i] = P(GarrisonLayout.X(i), GarrisonLayout.Z(i)); return result; }
+        static Vector3[] GarrisonCoordinates() { var result = new Vector3[GarrisonCount]; for (int i = 0; i < result.Length; i++) result[i] = P(GarrisonLayout.X(i), GarrisonLayout.Z(i)); return result; }
         public static int GarrisonUnlockWave(int id) { return GarrisonLayout.UnlockWave(id); }
-        public Vector3 GarrisonPosition(int id) { if (id < 0 || id >= 6) return Vector3.zero; var position = garrisonSites[id]; position.y = GroundHeight(position); return position; }
-        public Vector3[] GarrisonApproach(int id, int wave) { if (id < 0 || id >= 6 || wave < GarrisonUnlockWave(id) || garrisonPaths == null) return System.Array.Empty<Vector3>(); return garrisonPaths[id]; }
+        public Vector3 GarrisonPosition(int id) { if (id < 0 || id >= GarrisonCount) return Vector3.zero; var position = garrisonSites[id]; position.y = GroundHeight(position); return position; }
+        public Vector3[] GarrisonApproach(int id, int wave) { if (id < 0 || id >= GarrisonCount || wave < GarrisonUnlockWave(id) || garrisonPaths == null) return System.Array.Empty<Vector3>(); return garrisonPaths[id]; }
         /// <summary>
         /// Odd ids join route 3 and even ids join route 0.
         /// </summary>
         public int GarrisonJoinRoute(int id) { return id % 2 != 0 ? 3 : 0; } // One integrated spur per road cluster; the defensive force is not a second lane.
-        public int GarrisonJoinSegment(int id) { if (id < 0 || id >= 6 || garrisonSpurs == null || Routes == null) return 0; var spur = garrisonSpurs[id]; return NearestIndex(Routes[GarrisonJoinRoute(id)], spur[spur.Length - 1]); }
+        public int GarrisonJoinSegment(int id) { if (id < 0 || id >= GarrisonCount || garrisonSpurs == null || Routes == null) return 0; var spur = garrisonSpurs[id]; return NearestIndex(Routes[GarrisonJoinRoute(id)], spur[spur.Length - 1]); }
         /// <summary>
         /// The footprint is an axis-aligned square with a 3.35 m half-width plus the clearance.
         /// </summary>

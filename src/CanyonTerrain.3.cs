@@ -25,13 +25,13 @@ namespace Pritanor
                 new[] { P(-94f, -248.5f), P(-96f, -233f), P(-94f, -216f), P(-84f, -194f), P(-91f, -175f), P(-106f, -157f), P(-119f, -142f) },
                 new[] { P(94f, -249.5f), P(96f, -234f), P(94f, -216f), P(84f, -194f), P(91f, -175f), P(106f, -157f), P(120f, -141f) }
             };
-            garrisonSpurs = new Vector3[6][];
+            garrisonSpurs = new Vector3[GarrisonCount][];
             // Cleared here and rebuilt by CompleteGarrisonRoutes, which must run after ground
             // heights exist.
             garrisonPaths = null;
-            garrisonSpurBounds = new Rect[6];
-            garrisonChokeIndices = new int[6];
-            for (int id = 0; id < 6; id++)
+            garrisonSpurBounds = new Rect[GarrisonCount];
+            garrisonChokeIndices = new int[GarrisonCount];
+            for (int id = 0; id < GarrisonCount; id++)
             {
                 // Spurs 2 and 3 follow the main route and then loop along the river side. The
                 // others are just the smoothed controls.
@@ -75,8 +75,8 @@ namespace Pritanor
         }
         void CompleteGarrisonRoutes()
         {
-            garrisonPaths = new Vector3[6][];
-            for (int id = 0; id < 6; id++)
+            garrisonPaths = new Vector3[GarrisonCount][];
+            for (int id = 0; id < GarrisonCount; id++)
             {
                 Vector3[] points = garrisonSpurs[id];
                 for (int i = 0; i < points.Length; i++)
@@ -117,7 +117,7 @@ namespace Pritanor
         }
         bool NearGarrisonClearance(Vector3 point, float extra = 0f)
         {
-            for (int id = 0; id < 6; id++)
+            for (int id = 0; id < GarrisonCount; id++)
             {
                 if (FlatDistance(point, garrisonSites[id]) < 24f + extra ||
                     FlatDistance(point, GarrisonRidge(id)) < 14f + extra ||
@@ -127,7 +127,7 @@ namespace Pritanor
         }
         bool GarrisonGroundUnlocked(Vector3 point, int wave)
         {
-            for (int id = 0; id < 6; id++)
+            for (int id = 0; id < GarrisonCount; id++)
             {
                 // Garrisons whose unlock wave has not been reached never unlock ground.
                 if (wave < GarrisonUnlockWave(id)) continue;
@@ -139,7 +139,7 @@ namespace Pritanor
         }
         float GarrisonTerrainHeight(Vector3 point, float height)
         {
-            for (int id = 0; id < 6; id++)
+            for (int id = 0; id < GarrisonCount; id++)
             {
                 // Each factor is 0 within 11.5 of a fort and within 4.6 of a spur, and 1 beyond 19
                 // and 10. For example, 15.25 from a fort gives 0.5 and halves the height. Factors
@@ -154,7 +154,7 @@ namespace Pritanor
         }
         void BuildGarrisonScenery(Group terrain, Group trails)
         {
-            for (int id = 0; id < 6; id++)
+            for (int id = 0; id < GarrisonCount; id++)
             {
                 var spur = garrisonSpurs[id];
                 // Offsetting by RouteCount keeps garrison trail ids clear of the main route ids.
@@ -216,10 +216,10 @@ namespace Pritanor
         {
             var spawns = BattleSimulation.RankedComposition(currentWave, forecastPlayers);
             int[] assignments = BattleSimulation.GarrisonAssignments(currentWave, forecastPlayers, spawns);
-            int[] counts = new int[6];
+            int[] counts = new int[GarrisonCount];
             // Ids outside 0..5, such as unassigned entries, are ignored.
-            foreach (int id in assignments) if (id >= 0 && id < 6) counts[id]++;
-            for (int id = 0; id < 6; id++)
+            foreach (int id in assignments) if (id >= 0 && id < GarrisonCount) counts[id]++;
+            for (int id = 0; id < GarrisonCount; id++)
             {
                 if (counts[id] == 0) continue;
                 Vector3[] points = GarrisonApproach(id, currentWave);

@@ -244,13 +244,13 @@ namespace Pritanor
                 new Vector3(130f, 3f, 76f) })
                 terraceCenters.Add(plateau);
             // Six build sites are sampled from the sloped lane margins, adjacent to their own routes.
-            for (int ridge = 0; ridge < 6; ridge++) terraceCenters.Add(GarrisonRidge(ridge));
+            for (int ridge = 0; ridge < GarrisonCount; ridge++) terraceCenters.Add(GarrisonRidge(ridge));
 
             terraceHeights = new float[HeightColumns, HeightRows];
             for (int column = 0; column < HeightColumns; column++)
                 for (int row = 0; row < HeightRows; row++)
                 {
-                    Vector3 p = new(HeightMinX + column * 2f, 0f, HeightMinZ + row * 2f);
+                    Vector3 p = new(HeightMinX + column * HeightStep, 0f, HeightMinZ + row * HeightStep);
                     float height = Mathf.Max(TerraceEnvelope(p), MountainPassRidgeHeight(p));
                     // Fades apply only to raised ground; flat ground stays at the base before the
                     // garrison pass.
@@ -327,7 +327,7 @@ namespace Pritanor
         float TerrainHeight(Vector3 p)
         {
             if (terraceHeights == null) return 0f;
-            float x = (p.x - HeightMinX) / 2f, z = (p.z - HeightMinZ) / 2f;
+            float x = (p.x - HeightMinX) / HeightStep, z = (p.z - HeightMinZ) / HeightStep;
             int column = Mathf.FloorToInt(x), row = Mathf.FloorToInt(z);
             // The cell reads column + 1 and row + 1, so the last row and column cannot start a
             // cell. Points off the grid read as height 0.
@@ -352,11 +352,11 @@ namespace Pritanor
                     // Cells with all corners at or below 0.008 m emit no quad.
                     if (maximum < 0.008f) continue;
                     float minimum = Mathf.Min(Mathf.Min(y0, y1), Mathf.Min(y2, y3));
-                    float x0 = HeightMinX + ix * 2f, z0 = HeightMinZ + iz * 2f;
+                    float x0 = HeightMinX + ix * HeightStep, z0 = HeightMinZ + iz * HeightStep;
                     // Cells whose corner rise exceeds CreatureMaximumGrade are drawn as stone, and
                     // gentler ones as moss.
                     terrain[maximum - minimum > CreatureMaximumGrade ? "stone" : "moss"].Quad(
-                        new(x0, y0, z0), new(x0, y1, z0 + 2f), new(x0 + 2f, y2, z0 + 2f), new(x0 + 2f, y3, z0));
+                        new(x0, y0, z0), new(x0, y1, z0 + HeightStep), new(x0 + HeightStep, y2, z0 + HeightStep), new(x0 + HeightStep, y3, z0));
                 }
 
             bool recording = recordingObstacles;

@@ -68,7 +68,7 @@ private void BuildRiver(Group terrain)
         // i steps 2, 5, 8, 11, 14…, so this hits 2, 8, 14: every other sampled point.
         if(i%6==2)Box(terrain,"foam",river[i]+new Vector3(0,.09f,0),new Vector3(Range(.8f,2.2f),.035f,.13f),-15);
     }
-    for(int crossing=0;crossing<4;crossing++)Bridge(terrain,RiverCrossingX(crossing));
+    for(int crossing=0;crossing<RiverCrossingCount;crossing++)Bridge(terrain,RiverCrossingX(crossing));
     Waterfall(terrain,new Vector3(-166f,0f,-57f),20f,1);
     Waterfall(terrain,new Vector3(166f,0f,-54f),16f,-1);
 }

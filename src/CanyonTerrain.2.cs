@@ -66,8 +66,7 @@ namespace Pritanor {
             creatureObstaclesReady = true;
             // Two-metre cells preserve decks and routine roadside trees while rejecting the camp,
             // ash wall, boulders and the old billboard.
-            foreach (var candidate in obstacles) {
-                var obstacle = candidate;
+            foreach (var obstacle in obstacles) {
                 if (obstacle.Top < .6f) continue;
                 // The index pads each obstacle by .75 m and rounds its cell range outward.
                 // CreatureGroundClear tests only .5 m but looks in just one rounded cell, so the
@@ -98,8 +97,7 @@ namespace Pritanor {
             int key = CreatureCell(Mathf.RoundToInt(point.x / CreatureGrid), Mathf.RoundToInt(point.z / CreatureGrid));
             List<PlacementObstacle> nearby;
             if (creatureObstacles.TryGetValue(key, out nearby))
-                foreach (var candidate in nearby) {
-                    var obstacle = candidate;
+                foreach (var obstacle in nearby) {
                     float reach = obstacle.Radius + .5f;
                     // An obstacle blocks only if its top stands more than half a metre above the
                     // ground at the point.

@@ -291,7 +291,7 @@ namespace Pritanor
             // A seed per watch makes each pass lay out the same way every build without consuming
             // the shared sequence. The finally block restores the shared generator even if
             // building throws.
-            System.Random formationRandom = random;
+            System.Random original = random;
             random = new System.Random(91841 + watch);
             try
             {
@@ -345,7 +345,7 @@ namespace Pritanor
                     }
                 }
             }
-            finally { random = formationRandom; }
+            finally { random = original; }
         }
 
         bool NearVolcanoFootprint(Vector3 point, float margin = 0f)

@@ -32,7 +32,7 @@ namespace Pritanor
             // these path circles; otherwise trees can intersect the routes.
             CompleteGarrisonRoutes();
             Group t = new Group();
-            Group soft = new Group(), creature = new Group();
+            Group soft = new Group(), discarded = new Group();
             Vector3 floorCenter = new Vector3(0f, -1.25f, -20f), floorSize = new Vector3(1200f, 2.4f, 1200f);
             Box(soft, "ground", floorCenter, floorSize, 0f);
             Emit(soft, contentRoot.transform, "Valley apron", true, false);
@@ -64,7 +64,7 @@ namespace Pritanor
             // Cliff height is capped at 65% of the free room. Spots with less than 4 units of
             // room, or within 15 of the river, get no cliff.
             for(int i=0;i<70;i++){Vector3 p=new Vector3(Range(-145,145),0,Range(-193,143));float room=Mathf.Min(DistanceToRoutes(p)-7,DistanceToSlots(p)-5);if(room<4||RiverDistance(p)<15)continue;float h=Mathf.Min(room*.65f,Range(7,17));Cliff(t,p,h,Range(8,24),true);Rock(HideCliff(p,h)?new Group():t,"moss",p+new Vector3(0,3,0),h*.92f,1.2f,8);}
-            BuildPosts(t);
+            BuildHeightField(t);
             Group stronghold = new Group { Scale = 1.5f, Offset = new Vector3(0, 0, 114.5f) }; Stronghold(stronghold);
             Emit(stronghold, contentRoot.transform, "Valeguard city gates and curtain walls", true, true);
             for(int i=0;i<46;i++){Vector3 c=new Vector3(Range(-152f,152f),0,Range(-200,141));for(int k=0;k<24;k++){float a=Range(0,Mathf.PI*2),d=Range(1,17);Vector3 p=c+new Vector3(Mathf.Cos(a)*d,0,Mathf.Sin(a)*d);if(DistanceToRoutes(p)<5.1f||DistanceToSlots(p)<4||RiverDistance(p)<8)continue;p.y=GroundHeight(p);
@@ -73,7 +73,7 @@ namespace Pritanor
                     bool village = OpeningHillClearing(p) || MiddleWoodlandClearing(p) || MiddleWoodlandOverlook(p) ||
                                    NearCave(p, 12f) || NearRecipeSite(p, 3f) || NearVolcanoFootprint(p, 3.5f) ||
                                    NearGarrisonClearance(p, 2f);
-                    Group parent = (curtain || cave || village) ? creature : t;
+                    Group parent = (curtain || cave || village) ? discarded : t;
                     // Rejected packages are discarded and cannot consume the
                     // clearing's colliders.
                     int checkpoint=obstacles.Count;
@@ -83,16 +83,16 @@ namespace Pritanor
                 }}
             BuildMiddleWoodlands(t);
             // Every seventh sample becomes a loose rock instead of a plant tuft.
-            for(int i=0;i<1150;i++){Vector3 p=new Vector3(Range(-160,160),0,Range(-208,156));if(DistanceToRoutes(p)<3.3f||DistanceToSlots(p)<2.7f||RiverDistance(p)<6)continue;p.y=GroundHeight(p);bool openingClearing=OpeningHillClearing(p)||MiddleWoodlandClearing(p)||MiddleWoodlandOverlook(p)||NearVolcanoFootprint(p,1.3f)||NearGarrisonClearance(p,1.3f);if(i%7==0){int checkpoint=obstacles.Count;Rock(openingClearing?creature:t,"stoneLight",p,Range(.35f,1.1f),Range(.35f,.9f),6);if(openingClearing)obstacles.RemoveRange(checkpoint,obstacles.Count-checkpoint);continue;}Group parent=NearVolcanoFootprint(p,1.2f)?creature:t;
+            for(int i=0;i<1150;i++){Vector3 p=new Vector3(Range(-160,160),0,Range(-208,156));if(DistanceToRoutes(p)<3.3f||DistanceToSlots(p)<2.7f||RiverDistance(p)<6)continue;p.y=GroundHeight(p);bool openingClearing=OpeningHillClearing(p)||MiddleWoodlandClearing(p)||MiddleWoodlandOverlook(p)||NearVolcanoFootprint(p,1.3f)||NearGarrisonClearance(p,1.3f);if(i%7==0){int checkpoint=obstacles.Count;Rock(openingClearing?discarded:t,"stoneLight",p,Range(.35f,1.1f),Range(.35f,.9f),6);if(openingClearing)obstacles.RemoveRange(checkpoint,obstacles.Count-checkpoint);continue;}Group parent=NearVolcanoFootprint(p,1.2f)?discarded:t;
                     string lowPlant=RiverDistance(p)<12?"reeds":(i%9==0?"flowers":"grass");
                     for(int k=0;k<3;k++)Cone(parent,lowPlant,p+new Vector3(k*.28f,.03f,(k%2)*.22f),Range(.18f,.36f),Range(.30f,.85f),4);
                     if(i%9==0 && Corruption(p)<.7f) for(int k=0;k<5;k++){Vector3 o=p+new Vector3(Mathf.Cos(k*2.4f)*.65f,.35f+(k%2)*.2f,Mathf.Sin(k*2.4f)*.65f);Rock(parent,k%3==0?"flowerRose":"flowers",o,.17f,.12f,5);}}
             Ruin(t,new Vector3(-103,0,73));Ruin(t,new Vector3(109,0,-127));Ruin(t,new Vector3(-8,0,-126));Landmarks(t);RecipeLandmarks(t);
             for(int i=0;i<150;i++){Vector3 p=new Vector3(Range(-154,154),.028f,Range(-218,-92));if(RiverDistance(p)<9||DistanceToRoutes(p)<3.5f)continue;Vector3 w=new Vector3(Range(-2.5f,2.5f),0,Range(1,4));Ribbon(t["blightCrack"],new[]{p-w,p,p+w+Vector3.right},.1f,.02f);}
             BuildCaves(t); BuildAshlandScatter(t);
-            Group gardenGround=new Group(); BuildGarrisonScenery(t,gardenGround);
+            Group garrisonTrails=new Group(); BuildGarrisonScenery(t,garrisonTrails);
             Emit(t,contentRoot.transform,"Valley chunk", true, true); Emit(trails,contentRoot.transform,"Worn cave trails", true, false);
-            Emit(roadSupport,contentRoot.transform,"Cave trail support", true, true); Emit(gardenGround, contentRoot.transform, "Garrison canyon trails", true, false);
+            Emit(roadSupport,contentRoot.transform,"Cave trail support", true, true); Emit(garrisonTrails, contentRoot.transform, "Garrison canyon trails", true, false);
             BuildVolcano();
             // One static box collider covers the whole battleground.
             BoxCollider bounds = contentRoot.AddComponent<BoxCollider>(); bounds.center=new Vector3(0,-.25f,-52.5f); bounds.size=new Vector3(350,.5f,475);

@@ -342,7 +342,7 @@ namespace Pritanor
         }
 
         // One persistent height field: every visible twist is vertices on the same mesh, welded by construction.
-        void BuildPosts(Group terrain)
+        void BuildHeightField(Group terrain)
         {
             for (int ix = 0; ix < HeightColumns - 1; ix++)
                 for (int iz = 0; iz < HeightRows - 1; iz++)
@@ -388,43 +388,43 @@ namespace Pritanor
             planningRoot.transform.SetParent(contentRoot.transform, false);
             bossApproachRoot = new GameObject("Boss routes and skull entrances");
             bossApproachRoot.transform.SetParent(contentRoot.transform, false);
-            var gpu = new Group();
-            DeploymentContour(gpu);
+            var group = new Group();
+            DeploymentContour(group);
             foreach (IngressForecast ingress in ForecastIngress(currentWave, forecastPlayers))
             {
                 int route = ingress.Route;
                 if (ingress.Total == 0) continue;
                 Vector3 spawn = Routes[route][StartSegment(route, currentWave)];
-                Ring(gpu["goldGlow"], spawn + Vector3.up * 0.21f, 3f, 2.65f, 36);
+                Ring(group["goldGlow"], spawn + Vector3.up * 0.21f, 3f, 2.65f, 36);
                 SpawnLabel(route, spawn + Vector3.up * 4.6f, ingress);
-                if (route == 4 && ingress.Ground > 0) BuildCemeteryGraveForecast(gpu);
+                if (route == 4 && ingress.Ground > 0) BuildCemeteryGraveForecast(group);
                 if (ingress.Ground > 0)
                 {
                     Vector3[] path = IngressPath(route, currentWave, EnemyKind.Orc);
-                    Ribbon(gpu["routeDim"], path, 0.50f, 0.15f);
-                    Ribbon(gpu["cyan"], path, 0.16f, 0.165f);
+                    Ribbon(group["routeDim"], path, 0.50f, 0.15f);
+                    Ribbon(group["cyan"], path, 0.16f, 0.165f);
                     // Arrows start at joint 2 and repeat every 5 joints. Each one reads the
                     // neighbours on both sides, so the loop stops before the last point.
                     for (int joint = 2; joint < path.Length - 1; joint += 5)
                     {
                         Vector3 forward = (path[joint + 1] - path[joint - 1]).normalized;
-                        FlowArrow(gpu["cyan"], path[joint] + Vector3.up * 0.20f, forward, 0.8f);
+                        FlowArrow(group["cyan"], path[joint] + Vector3.up * 0.20f, forward, 0.8f);
                     }
                 }
                 // A supported lane advertises its complete public contingent, including aerial menaces.
-                if (ingress.Harpies > 0) AirApproach(gpu, route, EnemyKind.Harpy);
-                if (ingress.Drakes > 0) AirApproach(gpu, route, EnemyKind.FrostDrake);
+                if (ingress.Harpies > 0) AirApproach(group, route, EnemyKind.Harpy);
+                if (ingress.Drakes > 0) AirApproach(group, route, EnemyKind.FrostDrake);
                 if (ingress.Airships > 0) {
                     Vector3 entrance = SpawnPosition(route, currentWave, EnemyKind.OrcAirship);
-                    Ring(gpu["airRoute"], entrance + Vector3.up * 0.4f, 4f, 3.5f, 32);
+                    Ring(group["airRoute"], entrance + Vector3.up * 0.4f, 4f, 3.5f, 32);
                     PlanningText("Airship ingress " + route, entrance + Vector3.up * 8f,
                         "ORC AIRSHIP\n" + ingress.Airships + " raider transport",
                         new Color(1f, 0.65f, 0.30f));
                 }
             }
-            BuildWolfFlankApproaches(gpu);
-            BuildGarrisonApproaches(gpu);
-            Emit(gpu, planningRoot.transform, "Frontier chunk", decorative: false, collide: true);
+            BuildWolfFlankApproaches(group);
+            BuildGarrisonApproaches(group);
+            Emit(group, planningRoot.transform, "Frontier chunk", decorative: false, collide: true);
             var planningMarks = new Group();
             BuildBossApproaches(planningMarks);
             Emit(planningMarks, bossApproachRoot.transform, "Boss approach", decorative: false, collide: false);
@@ -443,16 +443,16 @@ namespace Pritanor
         }
 
         // A recognized boss is telegraphed as the exact finite path from its skull gate to its current target.
-        void BuildBossApproaches(Group gpu)
+        void BuildBossApproaches(Group group)
         {
             var approaches = BossApproachForecast.Build(this, currentWave, forecastPlayers);
             foreach (BossApproach approach in approaches)
             {
                 string layer = approach.Optional ? "contractRoute" : "bossRoute";
                 Vector3 point = approach.Spawn + Vector3.up * 0.4f;
-                Ring(gpu[layer], point, 4.1f, 3.65f, 48);
+                Ring(group[layer], point, 4.1f, 3.65f, 48);
                 RegisterBossApproach(approach);
-                Ribbon(gpu[layer], approach.Path, BossApproachLineWidth, 0.4f);
+                Ribbon(group[layer], approach.Path, BossApproachLineWidth, 0.4f);
                 // Forward cues are placed every 16 m along the path, starting 8 m from the entrance.
                 float distance = 0f, nextCue = 8f;
                 for (int point_index = 1; point_index < approach.Path.Length; point_index++)
@@ -465,7 +465,7 @@ namespace Pritanor
                     while (nextCue <= distance + length)
                     {
                         if (nextCue >= distance)
-                            FlowArrow(gpu[layer], from + forward * (nextCue - distance) + Vector3.up * 0.43f, forward, 1.8f);
+                            FlowArrow(group[layer], from + forward * (nextCue - distance) + Vector3.up * 0.43f, forward, 1.8f);
                         nextCue += 16f;
                     }
                     distance += length;
@@ -473,15 +473,15 @@ namespace Pritanor
                 if (approach.Optional)
                 {
                     Vector3 objective = BarrierPosition + Vector3.up * 0.4f;
-                    Ring(gpu[layer], objective, 5.4f, 4.95f, 48);
+                    Ring(group[layer], objective, 5.4f, 4.95f, 48);
                     PlanningText("Contract objective - Stone Seal", objective + Vector3.up * 5.4f, "STONE SEAL", new Color(1f, 0.4f, 0.42f), bossApproachRoot.transform);
                 }
             }
         }
 
-        void AirApproach(Group gpu, int route, EnemyKind kind)
+        void AirApproach(Group group, int route, EnemyKind kind)
         {
-            if (kind == EnemyKind.Harpy) { BuildHarpyApproach(gpu, route); return; }
+            if (kind == EnemyKind.Harpy) { BuildHarpyApproach(group, route); return; }
             Vector3[] path = IngressPath(route, currentWave, kind);
             Vector3 forward = (path[1] - path[0]).normalized;
             float length = Vector3.Distance(path[0], path[1]);
@@ -491,10 +491,10 @@ namespace Pritanor
             for (float d = 0f; d < length - 1f; d += 11f)
             {
                 Vector3 from = path[0] + forward * d, to = path[0] + forward * Mathf.Min(d + 5.5f, length);
-                Ribbon(gpu[layer], new[] { from, to }, 0.28f, 0.12f);
-                FlowArrow(gpu[layer], to + Vector3.up * 0.12f, forward, 1.1f);
+                Ribbon(group[layer], new[] { from, to }, 0.28f, 0.12f);
+                FlowArrow(group[layer], to + Vector3.up * 0.12f, forward, 1.1f);
             }
-            Ring(gpu[layer], path[0] + Vector3.up * 0.12f, 2.25f, 1.85f, 24);
+            Ring(group[layer], path[0] + Vector3.up * 0.12f, 2.25f, 1.85f, 24);
         }
 
         void SpawnLabel(int route, Vector3 point, IngressForecast ingress)
@@ -534,7 +534,7 @@ namespace Pritanor
         }
 
         // The visible deployment edge is a height-aware isocontour of the unlocked region.
-        void DeploymentContour(Group gpu)
+        void DeploymentContour(Group group)
         {
             // This is an 83 × 94 sample grid at 4 m spacing, covering x from -164 to 164.
             var inside = new bool[83, 94];
@@ -556,10 +556,10 @@ namespace Pritanor
                     for (int pair = 0; pair + 1 < count; pair += 2)
                     {
                         Vector3 first = crossings[pair], second = crossings[pair + 1];
-                        Ribbon(gpu["deployBoundaryShade"], new[] { first, second }, 0.85f, 0.05f);
-                        Ribbon(gpu["deployBoundary"], new[] { first, second }, 0.25f, 0.08f);
+                        Ribbon(group["deployBoundaryShade"], new[] { first, second }, 0.85f, 0.05f);
+                        Ribbon(group["deployBoundary"], new[] { first, second }, 0.25f, 0.08f);
                         // A post is placed on every seventh boundary segment.
-                        if (segment++ % 7 == 0) Cylinder(gpu, "deployBoundary", (first + second) * 0.5f, 0.12f, 1.15f, 6);
+                        if (segment++ % 7 == 0) Cylinder(group, "deployBoundary", (first + second) * 0.5f, 0.12f, 1.15f, 6);
                     }
                 }
         }
@@ -588,13 +588,13 @@ namespace Pritanor
             recordingObstacles = false;
             barrierRoot = new GameObject("Breakable central rock barrier");
             barrierRoot.transform.SetParent(contentRoot.transform, false);
-            var blue = new Group();
-            Rock(blue, "stone", BarrierPosition + new Vector3(-0.7f, 0f, -0.15f), 1.25f, 2.15f, 6);
-            Rock(blue, "stoneLight", BarrierPosition + new Vector3(0.6f, 0f, 0.1f), 1.1f, 2.8f, 5);
-            Rock(blue, "stone", BarrierPosition + new Vector3(0.1f, 1.3f, 0.15f), 1.3f, 1.2f, 6);
+            var monolith = new Group();
+            Rock(monolith, "stone", BarrierPosition + new Vector3(-0.7f, 0f, -0.15f), 1.25f, 2.15f, 6);
+            Rock(monolith, "stoneLight", BarrierPosition + new Vector3(0.6f, 0f, 0.1f), 1.1f, 2.8f, 5);
+            Rock(monolith, "stone", BarrierPosition + new Vector3(0.1f, 1.3f, 0.15f), 1.3f, 1.2f, 6);
             // Gold detail makes the objective visibly readable from the deployment field.
-            Box(blue, "gold", BarrierPosition + new Vector3(0.45f, 1.4f, -0.92f), new Vector3(0.13f, 1.45f, 0.055f), -8f);
-            Emit(blue, barrierRoot.transform, "Fractured monolith", decorative: true, collide: true);
+            Box(monolith, "gold", BarrierPosition + new Vector3(0.45f, 1.4f, -0.92f), new Vector3(0.13f, 1.45f, 0.055f), -8f);
+            Emit(monolith, barrierRoot.transform, "Fractured monolith", decorative: true, collide: true);
             brokenRoot = new GameObject("Broken barrier rubble"); brokenRoot.transform.SetParent(contentRoot.transform, false);
             var rubble = new Group();
             for (int fragment = 0; fragment < 14; fragment++)   // mutually penetrating nearby shards, not separate stone rings

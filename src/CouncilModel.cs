@@ -10,13 +10,12 @@ namespace Pritanor
     public sealed class CouncilModel
     {
         /// <summary>
-        /// BenchCapacity works out to 8 and MaxQueuedContractRewards to 5, both derived from
-        /// MaxReinforcements (12). Money is tracked in units: one coin is GoldUnitsPerCoin (120)
+        /// Money is tracked in units: one coin is GoldUnitsPerCoin (120)
         /// units, so bounties can be split into fractions of a coin without floats.
         /// </summary>
-        public const int MaxDebugGold = 9999, MaxWaves=25, BenchCapacity = MaxReinforcements-4, MapSlotCount=144, StartingLevel = 1, MaxLevel = 9, MaxPlayers = 4,
+        public const int MaxDebugGold = 9999, MaxWaves=25, BenchCapacity = 8, MapSlotCount=144, StartingLevel = 1, MaxLevel = 9, MaxPlayers = 4,
             MaxRarityTier = 5, StartingGold = 20, RerollCost = 2, XpCost = 4, XpPerPurchase = 4, GoldUnitsPerCoin = 120,
-            SurvivedWaveGold = 8, MaxBountyPoolUnits = 120000000, MaxOutpostGold = 42, MaxOutpostXp = 8, MaxQueuedContractRewards = MaxReinforcements-7;
+            SurvivedWaveGold = 8, MaxBountyPoolUnits = 120000000, MaxOutpostGold = 42, MaxOutpostXp = 8, MaxQueuedContractRewards = 5;
         public const int MaxReinforcements = 12;
 
         private Random random;
@@ -130,17 +129,17 @@ namespace Pritanor
         /// These are the XP needed to leave each level; level 9 returns 0, meaning no further
         /// levels. For example, reaching level 4 from level 1 costs 4 + 8 + 12 = 24 XP.
         /// </summary>
-        public static int XpRequirement(int level) { switch (level) { case 1: return 4; case 2: return 8; case 3: return MaxReinforcements; case 4: return 14; case 5: return 20; case 6: return 34; case 7: return 48; case 8: return 64; default: return 0; } }
+        public static int XpRequirement(int level) { switch (level) { case 1: return 4; case 2: return 8; case 3: return 12; case 4: return 14; case 5: return 20; case 6: return 34; case 7: return 48; case 8: return 64; default: return 0; } }
         /// <summary>
         /// This is the number of squads that may be on the field at each level, from 6 at level 1
         /// to 20 at level 9. Unknown levels give 0.
         /// </summary>
-        public static int GetDeploymentCap(int level) { switch (level) { case 1: return 6; case 2: return 8; case 3: return 10; case 4: return MaxReinforcements; case 5: return 14; case 6: return 16; case 7: return 18; case 8: return 19; case 9: return 20; default: return 0; } }
+        public static int GetDeploymentCap(int level) { switch (level) { case 1: return 6; case 2: return 8; case 3: return 10; case 4: return 12; case 5: return 14; case 6: return 16; case 7: return 18; case 8: return 19; case 9: return 20; default: return 0; } }
         /// <summary>
         /// Once at max level, XP buys reinforcements instead. Ranks 0–3 cost 12 XP each, 4–7 cost
         /// 16 and 8–11 cost 20. Rank 12 (fully reinforced) returns 0.
         /// </summary>
-        public static int ReinforcementXp(int rank) {return rank>=0&&rank<MaxReinforcements?MaxReinforcements+rank/4*4:0;}
+        public static int ReinforcementXp(int rank) {return rank>=0&&rank<MaxReinforcements?12+rank/4*4:0;}
         public static int[] GetShopOdds(int level) {
             // The row is cloned so callers cannot alter the shared odds table.
             if (level >= StartingLevel && level <= MaxLevel) return (int[])ShopOdds[level - StartingLevel].Clone() ;

@@ -117,9 +117,9 @@ namespace Pritanor
         /// </summary>
         public bool SetPlayerActive(int player, bool active, string name=null) {
             if(player<0 || player>=MaxPlayers) return Fail("Unknown commander."); if(Phase!=Phase.Council) return Fail("Party membership changes during the War Council.");
-            CommanderState p=Players[player]; string description= name == null ? p.Name : name.Trim(); if(string.IsNullOrEmpty(description)) description="Commander "+(player+1); if(description.Length>32) description=description.Substring(0,32);
+            CommanderState p=Players[player]; string newName= name == null ? p.Name : name.Trim(); if(string.IsNullOrEmpty(newName)) newName="Commander "+(player+1); if(newName.Length>32) newName=newName.Substring(0,32);
             // A call that changes nothing returns true without touching anyone's ready votes.
-            if(p.IsActive==active && p.Name==description) return true; p.IsActive=active; p.Name=description; if(active) CommanderInfluence.InitializeJoiningHome(this,player);
+            if(p.IsActive==active && p.Name==newName) return true; p.IsActive=active; p.Name=newName; if(active) CommanderInfluence.InitializeJoiningHome(this,player);
             // Every commander's ready vote and contract consent is cleared, because readiness was
             // agreed for a different party.
             foreach(CommanderState q in Players){q.Ready=false;q.ContractConsent=false;} LastMessage=p.Name+(active ? " joined the council. Confirm your ready votes." : " left the council. Confirm your ready votes."); return true;
@@ -478,11 +478,11 @@ namespace Pritanor
         {
             // The arithmetic is done in long because a raw share can reach 120,000,000 units and
             // the cap can reach 4080, whose product overflows an int.
-            long raw = RawBountyShareUnits(player); long captured=BountyLimitCoins(WaveEconomyCaptured ? WaveEconomyWave : Wave)*GoldUnitsPerCoin;
+            long raw = RawBountyShareUnits(player); long cap=BountyLimitCoins(WaveEconomyCaptured ? WaveEconomyWave : Wave)*GoldUnitsPerCoin;
             // The share is cap × raw / (cap + raw), which gives diminishing returns that approach
             // but never reach the cap. At wave 1 the cap is 720, so a raw share of 720 pays 360
             // and a raw share of 7200 pays about 654.
-            return raw>0 ? (int)(captured*raw/(captured+raw)) : 0;
+            return raw>0 ? (int)(cap*raw/(cap+raw)) : 0;
         }
         /// <summary>
         /// A streak of 1 pays 1, a streak of 2–3 pays 2, and a streak of 4 or more pays 3.
@@ -622,14 +622,14 @@ namespace Pritanor
             // The id and slot sets span all commanders, so duplicate ids or overlapping posts
             // between players are rejected.
             CommanderState[] loaded = new CommanderState[MaxPlayers]; HashSet<int> ids = new HashSet<int>(); HashSet<int> slots = new HashSet<int>(); int highestLoadedId=0;
-            for(int players=0;players<MaxPlayers;players++) {
-                CommanderSnapshot raw = snapshot.Players[players];
+            for(int playerIndex=0;playerIndex<MaxPlayers;playerIndex++) {
+                CommanderSnapshot raw = snapshot.Players[playerIndex];
                 // XP must be below the current threshold, as AddXp leaves it. Reinforcements exist
                 // only at max level. A full reinforcement count requires zero XP.
-                if (raw == null || raw.Id != players || raw.Gold < 0 || raw.Level < StartingLevel || raw.Level>MaxLevel || raw.Xp < 0 || (raw.Level < MaxLevel && raw.Xp >= XpRequirement(raw.Level)) || raw.Reinforcements < 0 || raw.Reinforcements>MaxReinforcements || (raw.Level < MaxLevel && raw.Reinforcements!=0) || (raw.Level==MaxLevel && (raw.Reinforcements==MaxReinforcements ? raw.Xp!=0 : raw.Xp>=ReinforcementXp(raw.Reinforcements))) || (!raw.IsActive && raw.Ready) || raw.Shop == null || raw.Shop.Length != 5 || raw.ShopStars == null || raw.ShopStars.Length != 5 || raw.Squads == null || raw.PendingContractRewards == null || raw.PendingContractRewards.Length > MaxQueuedContractRewards || (raw.ContractConsent && (!raw.IsActive || !IsContractMilestone(snapshot.Wave))) || raw.GoldRemainderUnits < 0 || raw.GoldRemainderUnits >= GoldUnitsPerCoin || raw.FlawlessStreak < 0 || raw.FlawlessStreak > MaxWaves || raw.LastWaveIncome < 0 || raw.LastWaveBaseIncome < 0 || raw.LastWaveBaseIncome > BaseIncome(MaxWaves) || raw.LastWaveXp < 0 || raw.LastWaveXp > PassiveExperience(MaxWaves)+MaxOutpostXp || raw.LastWaveOutpostGold < 0 || raw.LastWaveOutpostGold > MaxOutpostGold || raw.LastWaveOutpostXp < 0 || raw.LastWaveOutpostXp > MaxOutpostXp || raw.LastWaveInterest < 0 || raw.LastWaveInterest > 5 || raw.LastWaveFlawless < 0 || raw.LastWaveFlawless > 3 || raw.LastWaveBountyUnits < 0 || raw.LastWaveBountyUnits >= BountyLimitCoins(MaxWaves)*GoldUnitsPerCoin || raw.LastWaveRawBountyUnits < 0 || raw.LastWaveRawBountyUnits > MaxBountyPoolUnits || raw.LastWaveBountyUnits>raw.LastWaveRawBountyUnits || float.IsNaN(raw.HomeX) || float.IsInfinity(raw.HomeX) || float.IsNaN(raw.HomeZ) || float.IsInfinity(raw.HomeZ) || raw.HasHome && (raw.HomeX<-175f || raw.HomeX>175f||raw.HomeZ<-220f||raw.HomeZ>180f) ||
+                if (raw == null || raw.Id != playerIndex || raw.Gold < 0 || raw.Level < StartingLevel || raw.Level>MaxLevel || raw.Xp < 0 || (raw.Level < MaxLevel && raw.Xp >= XpRequirement(raw.Level)) || raw.Reinforcements < 0 || raw.Reinforcements>MaxReinforcements || (raw.Level < MaxLevel && raw.Reinforcements!=0) || (raw.Level==MaxLevel && (raw.Reinforcements==MaxReinforcements ? raw.Xp!=0 : raw.Xp>=ReinforcementXp(raw.Reinforcements))) || (!raw.IsActive && raw.Ready) || raw.Shop == null || raw.Shop.Length != 5 || raw.ShopStars == null || raw.ShopStars.Length != 5 || raw.Squads == null || raw.PendingContractRewards == null || raw.PendingContractRewards.Length > MaxQueuedContractRewards || (raw.ContractConsent && (!raw.IsActive || !IsContractMilestone(snapshot.Wave))) || raw.GoldRemainderUnits < 0 || raw.GoldRemainderUnits >= GoldUnitsPerCoin || raw.FlawlessStreak < 0 || raw.FlawlessStreak > MaxWaves || raw.LastWaveIncome < 0 || raw.LastWaveBaseIncome < 0 || raw.LastWaveBaseIncome > BaseIncome(MaxWaves) || raw.LastWaveXp < 0 || raw.LastWaveXp > PassiveExperience(MaxWaves)+MaxOutpostXp || raw.LastWaveOutpostGold < 0 || raw.LastWaveOutpostGold > MaxOutpostGold || raw.LastWaveOutpostXp < 0 || raw.LastWaveOutpostXp > MaxOutpostXp || raw.LastWaveInterest < 0 || raw.LastWaveInterest > 5 || raw.LastWaveFlawless < 0 || raw.LastWaveFlawless > 3 || raw.LastWaveBountyUnits < 0 || raw.LastWaveBountyUnits >= BountyLimitCoins(MaxWaves)*GoldUnitsPerCoin || raw.LastWaveRawBountyUnits < 0 || raw.LastWaveRawBountyUnits > MaxBountyPoolUnits || raw.LastWaveBountyUnits>raw.LastWaveRawBountyUnits || float.IsNaN(raw.HomeX) || float.IsInfinity(raw.HomeX) || float.IsNaN(raw.HomeZ) || float.IsInfinity(raw.HomeZ) || raw.HasHome && (raw.HomeX<-175f || raw.HomeX>175f||raw.HomeZ<-220f||raw.HomeZ>180f) ||
                     float.IsNaN(raw.RallyX) || float.IsInfinity(raw.RallyX) || float.IsNaN(raw.RallyZ) || float.IsInfinity(raw.RallyZ) || raw.HasRally && (raw.RallyX < -175f || raw.RallyX > 175f || raw.RallyZ < -220f || raw.RallyZ > 180f) ||
                     (!raw.HasRally && (raw.RallyX != 0f || raw.RallyZ != 0f)) || raw.Squads.Length > BenchCapacity + GetDeploymentCap(raw.Level) + raw.Reinforcements) return Fail("Snapshot contains invalid commander state.");
-                CommanderState player = new CommanderState(players, raw.Name ?? "Commander " + (players + 1), raw.IsActive) { Gold=raw.Gold,Level=raw.Level,Xp=raw.Xp,Reinforcements=raw.Reinforcements,
+                CommanderState player = new CommanderState(playerIndex, raw.Name ?? "Commander " + (playerIndex + 1), raw.IsActive) { Gold=raw.Gold,Level=raw.Level,Xp=raw.Xp,Reinforcements=raw.Reinforcements,
                     GoldRemainderUnits=raw.GoldRemainderUnits,FlawlessStreak=raw.FlawlessStreak,LastWaveIncome=raw.LastWaveIncome,LastWaveInterest=raw.LastWaveInterest,LastWaveBaseIncome=raw.LastWaveBaseIncome,LastWaveXp=raw.LastWaveXp,LastWaveOutpostGold=raw.LastWaveOutpostGold,LastWaveOutpostXp=raw.LastWaveOutpostXp,LastWaveFlawless=raw.LastWaveFlawless,LastWaveBountyUnits=raw.LastWaveBountyUnits,LastWaveRawBountyUnits=raw.LastWaveRawBountyUnits,HasHome=raw.HasHome,HomeX=raw.HomeX,HomeZ=raw.HomeZ,HasRally=raw.HasRally,RallyX=raw.RallyX,RallyZ=raw.RallyZ,
                     Ready=raw.Ready,ShopLocked=raw.ShopLocked,ContractConsent=raw.ContractConsent,Shop=(int[])raw.Shop.Clone(),ShopStars=(int[])raw.ShopStars.Clone() };
                 foreach(int kind in player.Shop) if (kind < -1 || kind >= Definitions.Length) return Fail("Snapshot contains an invalid draft card.");
@@ -640,17 +640,17 @@ namespace Pritanor
                 // tiers.
                 foreach(int kind in raw.PendingContractRewards) { if(kind<0 || kind>=Definitions.Length || Definitions[kind].Cost<3) return Fail("Snapshot contains an invalid queued bounty recruit."); player.PendingContractRewards.Add(kind); }
                 foreach(SquadState squad in raw.Squads) {
-                    if(squad==null || squad.Id<1 || squad.Id>=int.MaxValue-1 || !ids.Add(squad.Id) || squad.Owner!=players || (int)squad.Kind<0 || (int)squad.Kind>=Definitions.Length || squad.Star<1 || squad.Star>3 || squad.Slot<-2 || squad.Slot>=MapSlotCount || squad.FreePlaced&&(squad.Slot<0||!IsDeploymentPositionValid(squad.X,squad.Y,squad.Z)) || squad.Priority<TargetPriority.Auto || squad.Priority>TargetPriority.Strongest || squad.Slot>=0 && !slots.Add(squad.Slot)) return Fail("Snapshot contains invalid or overlapping squads.");
+                    if(squad==null || squad.Id<1 || squad.Id>=int.MaxValue-1 || !ids.Add(squad.Id) || squad.Owner!=playerIndex || (int)squad.Kind<0 || (int)squad.Kind>=Definitions.Length || squad.Star<1 || squad.Star>3 || squad.Slot<-2 || squad.Slot>=MapSlotCount || squad.FreePlaced&&(squad.Slot<0||!IsDeploymentPositionValid(squad.X,squad.Y,squad.Z)) || squad.Priority<TargetPriority.Auto || squad.Priority>TargetPriority.Strongest || squad.Slot>=0 && !slots.Add(squad.Slot)) return Fail("Snapshot contains invalid or overlapping squads.");
                     highestLoadedId=Math.Max(highestLoadedId,squad.Id); player.Squads.Add(squad.Copy()); }
                 // StagingCount is bounded by deployment cap plus bench capacity, matching the
                 // owned-squad limit in Buy.
                 if (player.BenchCount > BenchCapacity || player.DeployedCount > player.DeploymentCap || player.StagingCount > player.DeploymentCap + BenchCapacity) return Fail("Snapshot exceeds a commander's capacity.");
                 foreach(SquadState loadedSquad in player.Squads) if(loadedSquad.FreePlaced&&loadedSquad.Slot>=0&&!player.HasRally) return Fail("A deployed army must have a war flag.");
-                loaded[players]=player;
+                loaded[playerIndex]=player;
             }
             // Values are copied into the existing commander objects, so references held elsewhere
             // keep tracking the model.
-            for(int players=0;players<MaxPlayers;players++){CommanderState player=Players[players],raw=loaded[players];player.Id=raw.Id;player.Name=raw.Name;player.IsActive=raw.IsActive;player.Gold=raw.Gold;player.Level=raw.Level;player.Xp=raw.Xp;player.Reinforcements=raw.Reinforcements;
+            for(int playerIndex=0;playerIndex<MaxPlayers;playerIndex++){CommanderState player=Players[playerIndex],raw=loaded[playerIndex];player.Id=raw.Id;player.Name=raw.Name;player.IsActive=raw.IsActive;player.Gold=raw.Gold;player.Level=raw.Level;player.Xp=raw.Xp;player.Reinforcements=raw.Reinforcements;
                 player.GoldRemainderUnits=raw.GoldRemainderUnits;player.FlawlessStreak=raw.FlawlessStreak;player.LastWaveIncome=raw.LastWaveIncome;player.LastWaveInterest=raw.LastWaveInterest;player.LastWaveBaseIncome=raw.LastWaveBaseIncome;player.LastWaveXp=raw.LastWaveXp;player.LastWaveOutpostGold=raw.LastWaveOutpostGold;player.LastWaveOutpostXp=raw.LastWaveOutpostXp;player.LastWaveFlawless=raw.LastWaveFlawless;player.LastWaveBountyUnits=raw.LastWaveBountyUnits;player.LastWaveRawBountyUnits=raw.LastWaveRawBountyUnits;player.HasHome=raw.HasHome;player.HomeX=raw.HomeX;player.HomeZ=raw.HomeZ;player.HasRally=raw.HasRally;player.RallyX=raw.RallyX;player.RallyZ=raw.RallyZ;player.Ready=raw.Ready;player.ShopLocked=raw.ShopLocked;player.Shop=raw.Shop;player.ShopStars=raw.ShopStars;player.ContractConsent=raw.ContractConsent;
                 player.PendingContractRewards.Clear();player.PendingContractRewards.AddRange(raw.PendingContractRewards);player.Squads.Clear();player.Squads.AddRange(raw.Squads);}
             // nextId is raised past every loaded squad id, so new squads never collide with loaded

@@ -139,9 +139,9 @@ namespace UnityEngine {
 
         void Build(Mesh mesh, Matrix4x4 matrix) {
             cachedMesh = mesh; cachedVersion = mesh.version; cachedMatrix = matrix;
-            Vector3[] world = mesh.RawVertices;
-            var w = new Vector3[world.Length];
-            for (int i = 0; i < w.Length; i++) w[i] = matrix.MultiplyPoint3x4(world[i]);
+            Vector3[] vertices = mesh.RawVertices;
+            var w = new Vector3[vertices.Length];
+            for (int i = 0; i < w.Length; i++) w[i] = matrix.MultiplyPoint3x4(vertices[i]);
             int triangleCount = 0;
             foreach (int[] s in mesh.SubMeshes) triangleCount += s.Length / 3;
             a = new Vector3[triangleCount]; e1 = new Vector3[triangleCount]; e2 = new Vector3[triangleCount];
